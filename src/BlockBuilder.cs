@@ -1421,7 +1421,7 @@ namespace BlockRacers
 
         // --- Orienting ---
 
-        public void Turn(int worldAxis, bool reverse)
+        public void Turn(int worldAxis, bool reverse = false)
         {
             if (Selected >= 0 && !Dragging)
             {

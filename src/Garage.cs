@@ -196,7 +196,7 @@ namespace BlockRacers
 			for (int i = 0; i < design.blocks.Count; i++)
 			{
 				BlockData block = design.blocks[i];
-				if (block.type == BlockType.StarterBlock || block.type == BlockType.Wedge) block.color = color;
+				if (block.type == BlockType.Box || block.type == BlockType.Wedge) block.color = color;
 				// variant % 3 is 0 for the plain car. A negative variant gives a negative
 				// remainder and changes nothing.
 				if (variant % 3 == 1 && block.type == BlockType.SmallEngine)

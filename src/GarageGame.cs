@@ -312,7 +312,6 @@ namespace BlockRacers
             });
         }
 
-        enum MenuPage { Main, Browse }
         MenuPage menuPage;
 
         string joinAddress;
@@ -575,9 +574,6 @@ namespace BlockRacers
 
         // ---- VR menu (worldspace) ----
 
-        enum VrPage { Main, Browse, Name, Code }
-        enum VrKey { Keyboard, Name, Address, Code }
-        enum VrTab { Rooms, Settings, Modules }
 
         VrPage vrPage;
         VrKey vrKey;
@@ -674,6 +670,13 @@ namespace BlockRacers
             Settings = next;
             ApplySettings();        // Show it now; the real change comes back from the host.
             SendSettings();
+        }
+
+        void SetSettings(Action<RoomSettings> change)
+        {
+            var next = Settings.Copy();
+            change(next);
+            UseSettings(next);
         }
 
         int ModulesPanel(float x, float y, GUIStyle box, bool edit)

@@ -127,7 +127,7 @@ namespace BlockRacers
 			owner = place == Placement.Wrist ? host : null;
 			cell = cellPx;
 			scale = metersPerPixel;
-			root = new GameObject("Panel").transform;
+			root = new GameObject("Panel", typeof(RectTransform)).transform;
 			if (place == Placement.Wrist && host)
 			{
 				root.SetParent(host, false);

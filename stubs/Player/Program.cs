@@ -1,0 +1,14 @@
+// Stand-in for the Unity player: runs the game's assembly in the stand-in engine's frame loop until it quits.
+// Every command-line switch reaches the game unchanged through Environment.GetCommandLineArgs.
+using UnityEngine;
+
+namespace BlockRacers.Player
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            Host.Run(typeof(BlockRacers.GarageGame).Assembly);
+        }
+    }
+}

@@ -1,0 +1,152 @@
+// Stand-in for UnityEngine.Matrix4x4: real 4x4 transform matrices (mRC = row R, column C; points are columns).
+using System;
+
+namespace UnityEngine
+{
+    public struct Matrix4x4
+    {
+        public float m00, m01, m02, m03;
+        public float m10, m11, m12, m13;
+        public float m20, m21, m22, m23;
+        public float m30, m31, m32, m33;
+
+        public static Matrix4x4 identity
+        {
+            get
+            {
+                Matrix4x4 m = default;
+                m.m00 = m.m11 = m.m22 = m.m33 = 1f;
+                return m;
+            }
+        }
+
+        /// <summary>Translation * rotation * scale: scales first, then rotates, then moves.</summary>
+        public static Matrix4x4 TRS(Vector3 pos, Quaternion q, Vector3 s)
+        {
+            float xx = q.x * q.x, yy = q.y * q.y, zz = q.z * q.z;
+            float xy = q.x * q.y, xz = q.x * q.z, yz = q.y * q.z;
+            float wx = q.w * q.x, wy = q.w * q.y, wz = q.w * q.z;
+            Matrix4x4 m = default;
+            m.m00 = (1f - 2f * (yy + zz)) * s.x;
+            m.m10 = 2f * (xy + wz) * s.x;
+            m.m20 = 2f * (xz - wy) * s.x;
+            m.m01 = 2f * (xy - wz) * s.y;
+            m.m11 = (1f - 2f * (xx + zz)) * s.y;
+            m.m21 = 2f * (yz + wx) * s.y;
+            m.m02 = 2f * (xz + wy) * s.z;
+            m.m12 = 2f * (yz - wx) * s.z;
+            m.m22 = (1f - 2f * (xx + yy)) * s.z;
+            m.m03 = pos.x;
+            m.m13 = pos.y;
+            m.m23 = pos.z;
+            m.m33 = 1f;
+            return m;
+        }
+
+        public static Matrix4x4 Scale(Vector3 v)
+        {
+            Matrix4x4 m = default;
+            m.m00 = v.x;
+            m.m11 = v.y;
+            m.m22 = v.z;
+            m.m33 = 1f;
+            return m;
+        }
+
+        public Matrix4x4 inverse
+        {
+            get
+            {
+                // Cofactor expansion on 2x2 sub-determinants.
+                float s0 = m00 * m11 - m10 * m01;
+                float s1 = m00 * m12 - m10 * m02;
+                float s2 = m00 * m13 - m10 * m03;
+                float s3 = m01 * m12 - m11 * m02;
+                float s4 = m01 * m13 - m11 * m03;
+                float s5 = m02 * m13 - m12 * m03;
+                float c5 = m22 * m33 - m32 * m23;
+                float c4 = m21 * m33 - m31 * m23;
+                float c3 = m21 * m32 - m31 * m22;
+                float c2 = m20 * m33 - m30 * m23;
+                float c1 = m20 * m32 - m30 * m22;
+                float c0 = m20 * m31 - m30 * m21;
+                float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
+                if (Math.Abs(det) < 1e-30f)
+                {
+                    return default;
+                }
+                float k = 1f / det;
+                Matrix4x4 r;
+                r.m00 = (m11 * c5 - m12 * c4 + m13 * c3) * k;
+                r.m01 = (-m01 * c5 + m02 * c4 - m03 * c3) * k;
+                r.m02 = (m31 * s5 - m32 * s4 + m33 * s3) * k;
+                r.m03 = (-m21 * s5 + m22 * s4 - m23 * s3) * k;
+                r.m10 = (-m10 * c5 + m12 * c2 - m13 * c1) * k;
+                r.m11 = (m00 * c5 - m02 * c2 + m03 * c1) * k;
+                r.m12 = (-m30 * s5 + m32 * s2 - m33 * s1) * k;
+                r.m13 = (m20 * s5 - m22 * s2 + m23 * s1) * k;
+                r.m20 = (m10 * c4 - m11 * c2 + m13 * c0) * k;
+                r.m21 = (-m00 * c4 + m01 * c2 - m03 * c0) * k;
+                r.m22 = (m30 * s4 - m31 * s2 + m33 * s0) * k;
+                r.m23 = (-m20 * s4 + m21 * s2 - m23 * s0) * k;
+                r.m30 = (-m10 * c3 + m11 * c1 - m12 * c0) * k;
+                r.m31 = (m00 * c3 - m01 * c1 + m02 * c0) * k;
+                r.m32 = (-m30 * s3 + m31 * s1 - m32 * s0) * k;
+                r.m33 = (m20 * s3 - m21 * s1 + m22 * s0) * k;
+                return r;
+            }
+        }
+
+        /// <summary>Transforms a point, with the perspective divide.</summary>
+        public Vector3 MultiplyPoint(Vector3 p)
+        {
+            float x = m00 * p.x + m01 * p.y + m02 * p.z + m03;
+            float y = m10 * p.x + m11 * p.y + m12 * p.z + m13;
+            float z = m20 * p.x + m21 * p.y + m22 * p.z + m23;
+            float w = m30 * p.x + m31 * p.y + m32 * p.z + m33;
+            w = 1f / w;
+            return new Vector3(x * w, y * w, z * w);
+        }
+
+        /// <summary>Transforms a point by the affine part only.</summary>
+        public Vector3 MultiplyPoint3x4(Vector3 p)
+        {
+            return new Vector3(
+                m00 * p.x + m01 * p.y + m02 * p.z + m03,
+                m10 * p.x + m11 * p.y + m12 * p.z + m13,
+                m20 * p.x + m21 * p.y + m22 * p.z + m23);
+        }
+
+        /// <summary>Transforms a direction (no translation).</summary>
+        public Vector3 MultiplyVector(Vector3 v)
+        {
+            return new Vector3(
+                m00 * v.x + m01 * v.y + m02 * v.z,
+                m10 * v.x + m11 * v.y + m12 * v.z,
+                m20 * v.x + m21 * v.y + m22 * v.z);
+        }
+
+        /// <summary>(a * b) applies b first, then a.</summary>
+        public static Matrix4x4 operator *(Matrix4x4 a, Matrix4x4 b)
+        {
+            Matrix4x4 r;
+            r.m00 = a.m00 * b.m00 + a.m01 * b.m10 + a.m02 * b.m20 + a.m03 * b.m30;
+            r.m01 = a.m00 * b.m01 + a.m01 * b.m11 + a.m02 * b.m21 + a.m03 * b.m31;
+            r.m02 = a.m00 * b.m02 + a.m01 * b.m12 + a.m02 * b.m22 + a.m03 * b.m32;
+            r.m03 = a.m00 * b.m03 + a.m01 * b.m13 + a.m02 * b.m23 + a.m03 * b.m33;
+            r.m10 = a.m10 * b.m00 + a.m11 * b.m10 + a.m12 * b.m20 + a.m13 * b.m30;
+            r.m11 = a.m10 * b.m01 + a.m11 * b.m11 + a.m12 * b.m21 + a.m13 * b.m31;
+            r.m12 = a.m10 * b.m02 + a.m11 * b.m12 + a.m12 * b.m22 + a.m13 * b.m32;
+            r.m13 = a.m10 * b.m03 + a.m11 * b.m13 + a.m12 * b.m23 + a.m13 * b.m33;
+            r.m20 = a.m20 * b.m00 + a.m21 * b.m10 + a.m22 * b.m20 + a.m23 * b.m30;
+            r.m21 = a.m20 * b.m01 + a.m21 * b.m11 + a.m22 * b.m21 + a.m23 * b.m31;
+            r.m22 = a.m20 * b.m02 + a.m21 * b.m12 + a.m22 * b.m22 + a.m23 * b.m32;
+            r.m23 = a.m20 * b.m03 + a.m21 * b.m13 + a.m22 * b.m23 + a.m23 * b.m33;
+            r.m30 = a.m30 * b.m00 + a.m31 * b.m10 + a.m32 * b.m20 + a.m33 * b.m30;
+            r.m31 = a.m30 * b.m01 + a.m31 * b.m11 + a.m32 * b.m21 + a.m33 * b.m31;
+            r.m32 = a.m30 * b.m02 + a.m31 * b.m12 + a.m32 * b.m22 + a.m33 * b.m32;
+            r.m33 = a.m30 * b.m03 + a.m31 * b.m13 + a.m32 * b.m23 + a.m33 * b.m33;
+            return r;
+        }
+    }
+}

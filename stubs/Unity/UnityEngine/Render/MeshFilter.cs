@@ -1,0 +1,14 @@
+// Stand-in for UnityEngine.MeshFilter: holds the mesh a renderer would draw.
+namespace UnityEngine
+{
+    public sealed class MeshFilter : Component
+    {
+        public Mesh sharedMesh { get; set; }
+
+        public Mesh mesh
+        {
+            get => sharedMesh;
+            set => sharedMesh = value;
+        }
+    }
+}
