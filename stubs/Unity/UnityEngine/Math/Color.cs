@@ -47,11 +47,6 @@ namespace UnityEngine
             return new Color(a.r * d, a.g * d, a.b * d, a.a * d);
         }
 
-        public static Color operator *(float d, Color a)
-        {
-            return new Color(a.r * d, a.g * d, a.b * d, a.a * d);
-        }
-
         // Approximate, as in Unity: equal when the RGBA distance is below 1e-5.
         public static bool operator ==(Color x, Color y)
         {

@@ -53,50 +53,6 @@ namespace UnityEngine
             return m;
         }
 
-        public Matrix4x4 inverse
-        {
-            get
-            {
-                // Cofactor expansion on 2x2 sub-determinants.
-                float s0 = m00 * m11 - m10 * m01;
-                float s1 = m00 * m12 - m10 * m02;
-                float s2 = m00 * m13 - m10 * m03;
-                float s3 = m01 * m12 - m11 * m02;
-                float s4 = m01 * m13 - m11 * m03;
-                float s5 = m02 * m13 - m12 * m03;
-                float c5 = m22 * m33 - m32 * m23;
-                float c4 = m21 * m33 - m31 * m23;
-                float c3 = m21 * m32 - m31 * m22;
-                float c2 = m20 * m33 - m30 * m23;
-                float c1 = m20 * m32 - m30 * m22;
-                float c0 = m20 * m31 - m30 * m21;
-                float det = s0 * c5 - s1 * c4 + s2 * c3 + s3 * c2 - s4 * c1 + s5 * c0;
-                if (Math.Abs(det) < 1e-30f)
-                {
-                    return default;
-                }
-                float k = 1f / det;
-                Matrix4x4 r;
-                r.m00 = (m11 * c5 - m12 * c4 + m13 * c3) * k;
-                r.m01 = (-m01 * c5 + m02 * c4 - m03 * c3) * k;
-                r.m02 = (m31 * s5 - m32 * s4 + m33 * s3) * k;
-                r.m03 = (-m21 * s5 + m22 * s4 - m23 * s3) * k;
-                r.m10 = (-m10 * c5 + m12 * c2 - m13 * c1) * k;
-                r.m11 = (m00 * c5 - m02 * c2 + m03 * c1) * k;
-                r.m12 = (-m30 * s5 + m32 * s2 - m33 * s1) * k;
-                r.m13 = (m20 * s5 - m22 * s2 + m23 * s1) * k;
-                r.m20 = (m10 * c4 - m11 * c2 + m13 * c0) * k;
-                r.m21 = (-m00 * c4 + m01 * c2 - m03 * c0) * k;
-                r.m22 = (m30 * s4 - m31 * s2 + m33 * s0) * k;
-                r.m23 = (-m20 * s4 + m21 * s2 - m23 * s0) * k;
-                r.m30 = (-m10 * c3 + m11 * c1 - m12 * c0) * k;
-                r.m31 = (m00 * c3 - m01 * c1 + m02 * c0) * k;
-                r.m32 = (-m30 * s3 + m31 * s1 - m32 * s0) * k;
-                r.m33 = (m20 * s3 - m21 * s1 + m22 * s0) * k;
-                return r;
-            }
-        }
-
         /// <summary>Transforms a point, with the perspective divide.</summary>
         public Vector3 MultiplyPoint(Vector3 p)
         {
@@ -115,15 +71,6 @@ namespace UnityEngine
                 m00 * p.x + m01 * p.y + m02 * p.z + m03,
                 m10 * p.x + m11 * p.y + m12 * p.z + m13,
                 m20 * p.x + m21 * p.y + m22 * p.z + m23);
-        }
-
-        /// <summary>Transforms a direction (no translation).</summary>
-        public Vector3 MultiplyVector(Vector3 v)
-        {
-            return new Vector3(
-                m00 * v.x + m01 * v.y + m02 * v.z,
-                m10 * v.x + m11 * v.y + m12 * v.z,
-                m20 * v.x + m21 * v.y + m22 * v.z);
         }
 
         /// <summary>(a * b) applies b first, then a.</summary>

@@ -237,17 +237,6 @@ namespace UnityEngine
                 v.z + q.w * tz + (q.x * ty - q.y * tx));
         }
 
-        // Approximate, as in Unity: equal when the dot product is within 1e-6 of 1.
-        public static bool operator ==(Quaternion a, Quaternion b)
-        {
-            return Dot(a, b) > 0.999999f;
-        }
-
-        public static bool operator !=(Quaternion a, Quaternion b)
-        {
-            return !(a == b);
-        }
-
         public bool Equals(Quaternion other)
         {
             return x == other.x && y == other.y && z == other.z && w == other.w;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Random: uniform random numbers from a shared, randomly seeded generator.
+// Stand-in for UnityEngine.Random: uniform random ints from a shared, randomly seeded generator.
 namespace UnityEngine
 {
     public static class Random
@@ -12,15 +12,5 @@ namespace UnityEngine
             }
             return System.Random.Shared.Next(min, max);
         }
-
-        /// <summary>A float in [min, max]: both ends included.</summary>
-        public static float Range(float min, float max)
-        {
-            float t = (float)(System.Random.Shared.Next(0, 16777217) / 16777216.0);
-            return min + (max - min) * t;
-        }
-
-        /// <summary>A float in [0, 1], both ends included.</summary>
-        public static float value => Range(0f, 1f);
     }
 }

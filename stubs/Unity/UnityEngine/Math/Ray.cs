@@ -37,7 +37,7 @@ namespace UnityEngine
         }
     }
 
-    /// <summary>The points p with Dot(normal, p) + distance == 0.</summary>
+    /// <summary>Kept as a unit normal n and a distance d: the points p with Dot(n, p) + d == 0.</summary>
     public struct Plane
     {
         private Vector3 m_Normal;
@@ -47,18 +47,6 @@ namespace UnityEngine
         {
             m_Normal = inNormal.normalized;
             m_Distance = -Vector3.Dot(m_Normal, inPoint);
-        }
-
-        public Vector3 normal
-        {
-            get => m_Normal;
-            set => m_Normal = value;
-        }
-
-        public float distance
-        {
-            get => m_Distance;
-            set => m_Distance = value;
         }
 
         /// <summary>True when the ray hits the plane in front of its origin; enter is the distance along the ray

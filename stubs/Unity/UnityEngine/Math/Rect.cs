@@ -94,24 +94,15 @@ namespace UnityEngine
             return point.x >= xMin && point.x < xMax && point.y >= yMin && point.y < yMax;
         }
 
-        public static bool operator ==(Rect a, Rect b)
-        {
-            return a.m_XMin == b.m_XMin && a.m_YMin == b.m_YMin && a.m_Width == b.m_Width && a.m_Height == b.m_Height;
-        }
-
-        public static bool operator !=(Rect a, Rect b)
-        {
-            return !(a == b);
-        }
-
         public bool Equals(Rect other)
         {
-            return this == other;
+            return m_XMin == other.m_XMin && m_YMin == other.m_YMin && m_Width == other.m_Width
+                && m_Height == other.m_Height;
         }
 
         public override bool Equals(object other)
         {
-            return other is Rect r && this == r;
+            return other is Rect r && Equals(r);
         }
 
         public override int GetHashCode()

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Vector2: real 2D vector math, converts to and from Vector3 (z dropped / 0).
+// Stand-in for UnityEngine.Vector2: real 2D vector math, widens implicitly to Vector3 (z = 0).
 using System;
 using System.Globalization;
 
@@ -22,11 +22,6 @@ namespace UnityEngine
 
         public float magnitude => (float)Math.Sqrt(x * x + y * y);
 
-        public static implicit operator Vector2(Vector3 v)
-        {
-            return new Vector2(v.x, v.y);
-        }
-
         public static implicit operator Vector3(Vector2 v)
         {
             return new Vector3(v.x, v.y, 0f);
@@ -42,35 +37,9 @@ namespace UnityEngine
             return new Vector2(a.x - b.x, a.y - b.y);
         }
 
-        public static Vector2 operator -(Vector2 a)
-        {
-            return new Vector2(-a.x, -a.y);
-        }
-
         public static Vector2 operator *(Vector2 a, float d)
         {
             return new Vector2(a.x * d, a.y * d);
-        }
-
-        public static Vector2 operator *(float d, Vector2 a)
-        {
-            return new Vector2(a.x * d, a.y * d);
-        }
-
-        public static Vector2 operator /(Vector2 a, float d)
-        {
-            return new Vector2(a.x / d, a.y / d);
-        }
-
-        // Approximate, as in Unity: equal when closer than 1e-5.
-        public static bool operator ==(Vector2 a, Vector2 b)
-        {
-            return (a - b).sqrMagnitude < 9.99999944e-11f;
-        }
-
-        public static bool operator !=(Vector2 a, Vector2 b)
-        {
-            return !(a == b);
         }
 
         public bool Equals(Vector2 other)

@@ -17,13 +17,6 @@ namespace UnityEngine
             this.z = z;
         }
 
-        public Vector3(float x, float y)
-        {
-            this.x = x;
-            this.y = y;
-            z = 0f;
-        }
-
         public static Vector3 zero => new Vector3(0f, 0f, 0f);
         public static Vector3 one => new Vector3(1f, 1f, 1f);
         public static Vector3 up => new Vector3(0f, 1f, 0f);
@@ -138,8 +131,8 @@ namespace UnityEngine
             float k = omega * deltaTime;
             float decay = 1f / (1f + k + 0.48f * k * k + 0.235f * k * k * k);
             Vector3 offset = current - target;
-            Vector3 step = (currentVelocity + omega * offset) * deltaTime;
-            currentVelocity = (currentVelocity - omega * step) * decay;
+            Vector3 step = (currentVelocity + offset * omega) * deltaTime;
+            currentVelocity = (currentVelocity - step * omega) * decay;
             Vector3 result = target + (offset + step) * decay;
             // Never overshoot the target.
             if (Dot(target - current, result - target) > 0f)
@@ -166,11 +159,6 @@ namespace UnityEngine
         }
 
         public static Vector3 operator *(Vector3 a, float d)
-        {
-            return new Vector3(a.x * d, a.y * d, a.z * d);
-        }
-
-        public static Vector3 operator *(float d, Vector3 a)
         {
             return new Vector3(a.x * d, a.y * d, a.z * d);
         }

@@ -72,17 +72,7 @@ namespace UnityEngine
             return new Vector3Int(a.x - b.x, a.y - b.y, a.z - b.z);
         }
 
-        public static Vector3Int operator -(Vector3Int a)
-        {
-            return new Vector3Int(-a.x, -a.y, -a.z);
-        }
-
         public static Vector3Int operator *(Vector3Int a, int d)
-        {
-            return new Vector3Int(a.x * d, a.y * d, a.z * d);
-        }
-
-        public static Vector3Int operator *(int d, Vector3Int a)
         {
             return new Vector3Int(a.x * d, a.y * d, a.z * d);
         }
