@@ -1,4 +1,5 @@
 using System;
+using System.Text;
 using Unity.Netcode;
 
 namespace BlockRacers
@@ -6,9 +7,18 @@ namespace BlockRacers
     /// <summary>The room protocol's helpers: writers, packed designs, the connect payload.</summary>
     public static class NetProtocol
     {
+        /// <summary>
+        /// A player name fit for the pipe-separated texts: no separators or control characters,
+        /// trimmed, at most 16 characters, and "Player" when nothing is left.
+        /// </summary>
         public static string Clean(string name)
         {
-            throw new NotImplementedException();
+            var kept = new StringBuilder();
+            foreach (char c in name ?? "")
+                if (c != '|' && !char.IsControl(c)) kept.Append(c);
+            string clean = kept.ToString().Trim();
+            if (clean.Length > 16) clean = clean.Substring(0, 16).TrimEnd();
+            return clean.Length > 0 ? clean : "Player";
         }
 
         public static FastBufferWriter Writer(int capacity)

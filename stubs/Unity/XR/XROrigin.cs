@@ -25,7 +25,7 @@ namespace Unity.XR.CoreUtils
             Vector3 to = Vector3.ProjectOnPlane(destinationForward, up);
             if (from.sqrMagnitude < 1e-12f || to.sqrMagnitude < 1e-12f) return true;
             float degrees = Vector3.SignedAngle(from, to, up);
-            Quaternion turn = AngleAxis(degrees, up);
+            Quaternion turn = Quaternion.AngleAxis(degrees, up);
             Vector3 pivot = cam.position;
             origin.position = pivot + turn * (origin.position - pivot);
             origin.rotation = turn * origin.rotation;
@@ -40,14 +40,6 @@ namespace Unity.XR.CoreUtils
             return true;
         }
 
-        // Rotation of the given degrees about a unit axis.
-        static Quaternion AngleAxis(float degrees, Vector3 axis)
-        {
-            float half = degrees * (System.MathF.PI / 180f) * 0.5f;
-            float s = System.MathF.Sin(half);
-            return new Quaternion(axis.x * s, axis.y * s, axis.z * s, System.MathF.Cos(half));
-        }
-
         // Shortest rotation taking unit vector a to unit vector b.
         static Quaternion FromTo(Vector3 a, Vector3 b)
         {
@@ -56,19 +48,14 @@ namespace Unity.XR.CoreUtils
             if (dot < -0.999999f)
             {
                 // Opposite: half a turn about any axis square to a.
-                Vector3 axis = Cross(new Vector3(1f, 0f, 0f), a);
-                if (axis.sqrMagnitude < 1e-6f) axis = Cross(new Vector3(0f, 1f, 0f), a);
-                return AngleAxis(180f, axis.normalized);
+                Vector3 axis = Vector3.Cross(new Vector3(1f, 0f, 0f), a);
+                if (axis.sqrMagnitude < 1e-6f) axis = Vector3.Cross(new Vector3(0f, 1f, 0f), a);
+                return Quaternion.AngleAxis(180f, axis.normalized);
             }
-            Vector3 c = Cross(a, b);
+            Vector3 c = Vector3.Cross(a, b);
             float w = 1f + dot;
             float n = System.MathF.Sqrt(c.x * c.x + c.y * c.y + c.z * c.z + w * w);
             return new Quaternion(c.x / n, c.y / n, c.z / n, w / n);
-        }
-
-        static Vector3 Cross(Vector3 a, Vector3 b)
-        {
-            return new Vector3(a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x);
         }
     }
 }
