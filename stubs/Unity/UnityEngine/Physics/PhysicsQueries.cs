@@ -1,4 +1,6 @@
-// Stand-in for UnityEngine.Physics, RaycastHit, Collision and ContactPoint: queries find nothing yet.
+// Stand-in for UnityEngine.Physics, RaycastHit, Collision and ContactPoint: rays and swept spheres against the live colliders.
+using System.Collections.Generic;
+
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction
@@ -51,20 +53,54 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = default;
-            return false;
+            return SphereCast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
 
+        /// <summary>One hit for each collider the ray meets, in no set order.</summary>
         public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            return new RaycastHit[0];
+            var hits = new List<RaycastHit>();
+            foreach (Collider collider in Colliders(layerMask, queryTriggerInteraction))
+            {
+                if (collider.Cast(ray.origin, ray.direction, 0f, maxDistance, out RaycastHit hit)) hits.Add(hit);
+            }
+            return hits.ToArray();
         }
 
+        /// <summary>The nearest collider the moving sphere meets; distance is how far the sphere's centre went.</summary>
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance,
             int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             hitInfo = default;
-            return false;
+            Vector3 unit = direction.normalized;
+            if (unit == Vector3.zero) return false;
+            bool found = false;
+            foreach (Collider collider in Colliders(layerMask, queryTriggerInteraction))
+            {
+                if (collider.Cast(origin, unit, radius, found ? hitInfo.distance : maxDistance, out RaycastHit hit))
+                {
+                    hitInfo = hit;
+                    found = true;
+                }
+            }
+            return found;
+        }
+
+        // Live colliders on the mask's layers. Triggers count unless the query ignores them (Unity's default hits them).
+        static IEnumerable<Collider> Colliders(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            foreach (GameObject go in World.Objects())
+            {
+                if ((layerMask & (1 << go.layer)) == 0 || !go.activeInHierarchy) continue;
+                foreach (Component component in go.components)
+                {
+                    if (component is Collider collider && collider.Live
+                        && !(collider.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore))
+                    {
+                        yield return collider;
+                    }
+                }
+            }
         }
     }
 }

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Camera: keeps its settings, knows the enabled cameras, casts screen rays; draws nothing.
+// Stand-in for UnityEngine.Camera: keeps its settings, knows the enabled cameras, casts screen rays and finds where points show; draws nothing.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -68,23 +68,37 @@ namespace UnityEngine
         /// <summary>A world ray from the near plane through a pixel of this camera's view.</summary>
         public Ray ScreenPointToRay(Vector3 pos)
         {
-            float fullWidth = targetTexture != null ? targetTexture.width : Screen.width;
-            float fullHeight = targetTexture != null ? targetTexture.height : Screen.height;
-            float pixelX = rect.x * fullWidth;
-            float pixelY = rect.y * fullHeight;
-            float pixelWidth = Mathf.Max(1f, rect.width * fullWidth);
-            float pixelHeight = Mathf.Max(1f, rect.height * fullHeight);
-
-            float ndcX = (pos.x - pixelX) / pixelWidth * 2f - 1f;
-            float ndcY = (pos.y - pixelY) / pixelHeight * 2f - 1f;
-            float tanHalf = System.MathF.Tan(fieldOfView * 0.5f * System.MathF.PI / 180f);
-            float aspect = pixelWidth / pixelHeight;
-            Vector3 local = new Vector3(ndcX * tanHalf * aspect, ndcY * tanHalf, 1f);
+            Rect pixels = PixelRect();
+            float ndcX = (pos.x - pixels.x) / pixels.width * 2f - 1f;
+            float ndcY = (pos.y - pixels.y) / pixels.height * 2f - 1f;
+            float tanHalf = TanHalfFieldOfView();
+            Vector3 local = new Vector3(ndcX * tanHalf * pixels.width / pixels.height, ndcY * tanHalf, 1f);
 
             Vector3 direction = transform.TransformDirection(local).normalized;
             Vector3 origin = transform.position + direction * (nearClipPlane / Vector3.Dot(direction, transform.forward));
             return new Ray(origin, direction);
         }
+
+        /// <summary>The pixel a world point shows at; z is its distance in front of the camera.</summary>
+        public Vector3 WorldToScreenPoint(Vector3 position)
+        {
+            Rect pixels = PixelRect();
+            Vector3 local = transform.InverseTransformDirection(position - transform.position);
+            float tanHalf = TanHalfFieldOfView();
+            float ndcX = local.x / (local.z * tanHalf * pixels.width / pixels.height);
+            float ndcY = local.y / (local.z * tanHalf);
+            return new Vector3(pixels.x + (ndcX + 1f) * 0.5f * pixels.width, pixels.y + (ndcY + 1f) * 0.5f * pixels.height, local.z);
+        }
+
+        // The camera's part of the screen (or of its target texture), in pixels.
+        Rect PixelRect()
+        {
+            float fullWidth = targetTexture != null ? targetTexture.width : Screen.width;
+            float fullHeight = targetTexture != null ? targetTexture.height : Screen.height;
+            return new Rect(rect.x * fullWidth, rect.y * fullHeight, Mathf.Max(1f, rect.width * fullWidth), Mathf.Max(1f, rect.height * fullHeight));
+        }
+
+        float TanHalfFieldOfView() => System.MathF.Tan(fieldOfView * 0.5f * System.MathF.PI / 180f);
 
         public void Render()
         {

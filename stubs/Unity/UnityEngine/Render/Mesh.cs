@@ -6,8 +6,8 @@ namespace UnityEngine
 {
     public sealed class Mesh : Object
     {
-        private Vector3[] vertexArray = new Vector3[0];
-        private int[] triangleArray = new int[0];
+        internal Vector3[] vertexArray = new Vector3[0];
+        internal int[] triangleArray = new int[0];
         private Vector2[] uvArray = new Vector2[0];
         private Vector3[] normalArray = new Vector3[0];
         private Color[] colorArray = new Color[0];
