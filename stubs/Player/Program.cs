@@ -8,7 +8,7 @@ namespace BlockRacers.Player
     {
         public static void Main()
         {
-            Host.Run(typeof(BlockRacers.GarageGame).Assembly);
+            Host.Run(null, typeof(BlockRacers.GarageGame).Assembly);
         }
     }
 }

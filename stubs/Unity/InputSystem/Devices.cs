@@ -1,4 +1,6 @@
-// Stand-in for the Input System devices: a keyboard and mouse always exist but nothing feeds them yet; no gamepad or touchscreen.
+// Stand-in for the Input System devices: a keyboard and a mouse, fed each frame by TypedInput; no gamepad or touchscreen.
+using System;
+using System.Reflection;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.InputSystem.Utilities;
 
@@ -6,8 +8,22 @@ namespace UnityEngine.InputSystem
 {
     public abstract class InputDevice : InputControl
     {
+        private InputControl[] controls;
+
         internal InputDevice(string name) : base(name)
         {
+        }
+
+        /// <summary>The device's controls: its public properties that are controls.</summary>
+        internal InputControl[] Controls => controls ??= Array.ConvertAll(
+            Array.FindAll(GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance),
+                p => typeof(InputControl).IsAssignableFrom(p.PropertyType)),
+            p => (InputControl)p.GetValue(this));
+
+        /// <summary>The control with this name ("w", "leftCtrl", "leftButton"), any case; null if none.</summary>
+        internal InputControl Find(string name)
+        {
+            return Array.Find(Controls, c => string.Equals(c.name, name, StringComparison.OrdinalIgnoreCase));
         }
     }
 

@@ -1,6 +1,7 @@
-// Stand-in for UnityEngine.InputSystem.InputAction: keeps its bindings; reads nothing yet (and nothing until enabled).
+// Stand-in for UnityEngine.InputSystem.InputAction: reads its keyboard bindings once enabled; gamepad and XR bindings read nothing.
 using System;
 using System.Collections.Generic;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
@@ -53,18 +54,55 @@ namespace UnityEngine.InputSystem
 
         public TValue ReadValue<TValue>() where TValue : struct
         {
-            // Disabled actions read nothing; no device feeds enabled ones yet.
-            return default;
+            // Only float actions are read; disabled actions read nothing.
+            return enabled && Value(false) is TValue value ? value : default;
         }
 
         public bool IsPressed()
         {
-            return false;
+            return enabled && Mathf.Abs(Value(false)) >= 0.5f;
         }
 
         public bool WasPressedThisFrame()
         {
-            return false;
+            return IsPressed() && Mathf.Abs(Value(true)) < 0.5f;
+        }
+
+        /// <summary>
+        /// The action's value this frame (or the last): of its bindings, the one actuated most,
+        /// the first on a tie. A 1DAxis composite reads Positive minus Negative, so both held give 0.
+        /// </summary>
+        private float Value(bool lastFrame)
+        {
+            float best = 0f;
+            for (int i = 0; i < bindingList.Count; i++)
+            {
+                InputBinding binding = bindingList[i];
+                if (binding.isPartOfComposite) continue;
+                float value = 0f;
+                if (!binding.isComposite) value = Read(binding.path, lastFrame);
+                else
+                {
+                    for (int part = i + 1; part < bindingList.Count && bindingList[part].isPartOfComposite; part++)
+                    {
+                        float read = Read(bindingList[part].path, lastFrame);
+                        value += bindingList[part].name == "Negative" ? -read : read;
+                    }
+                }
+                if (Mathf.Abs(value) > Mathf.Abs(best)) best = value;
+            }
+            return best;
+        }
+
+        /// <summary>A "&lt;Keyboard&gt;/w" path's value; 0 for the absent devices (gamepad, XR).</summary>
+        private static float Read(string path, bool lastFrame)
+        {
+            const string keyboard = "<Keyboard>/";
+            if (!path.StartsWith(keyboard) || Keyboard.current?.Find(path.Substring(keyboard.Length)) is not KeyControl key)
+            {
+                return 0f;
+            }
+            return lastFrame ? key.previous : key.value;
         }
     }
 

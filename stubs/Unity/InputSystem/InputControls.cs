@@ -1,4 +1,4 @@
-// Stand-in for the Input System controls: each keeps the value last fed to it; nothing feeds them yet.
+// Stand-in for the Input System controls: each keeps the value fed to it this frame (buttons also last frame's).
 
 namespace UnityEngine.InputSystem
 {
@@ -36,6 +36,9 @@ namespace UnityEngine.InputSystem.Controls
         internal AxisControl(string name) : base(name)
         {
         }
+
+        // The value in the frame before this one.
+        internal float previous;
     }
 
     public class ButtonControl : AxisControl
@@ -46,8 +49,16 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => value >= 0.5f;
 
-        // Set by whatever feeds the device, for the frame the press happened in.
-        public bool wasPressedThisFrame { get; internal set; }
+        public bool wasPressedThisFrame => isPressed && previous < 0.5f;
+
+        internal bool wasReleasedThisFrame => !isPressed && previous >= 0.5f;
+
+        /// <summary>This frame's state, down or up; the last one becomes the previous.</summary>
+        internal void Set(bool down)
+        {
+            previous = value;
+            value = down ? 1f : 0f;
+        }
     }
 
     public class KeyControl : ButtonControl

@@ -32,6 +32,7 @@ namespace UnityEngine
         {
             if (!Running) return false;
             Time.BeginFrame(Math.Max(0f, deltaTime));
+            TypedInput.NextFrame();
             RunStarts();
             FixedSteps();
             RunStarts();
@@ -44,9 +45,10 @@ namespace UnityEngine
             return Running;
         }
 
-        // Start, then frames in real time paced to Application.targetFrameRate (60 when unset), until Quit.
+        // Start, then frames in real time paced to Application.targetFrameRate (60 when unset), until Quit,
+        // with betweenFrames (when given) run before each frame after the first.
         // The first Ctrl+C quits as Application.Quit does; a second one ends the process at once.
-        public static void Run(params Assembly[] game)
+        public static void Run(Action betweenFrames, params Assembly[] game)
         {
             bool interrupted = false;
             ConsoleCancelEventHandler onCancel = (sender, e) =>
@@ -72,6 +74,7 @@ namespace UnityEngine
                     now = clock.Elapsed.TotalSeconds;
                     delta = (float)(now - previous);
                     previous = now;
+                    betweenFrames?.Invoke();
                 }
             }
             finally
@@ -99,6 +102,9 @@ namespace UnityEngine
             Screen.Reset();
             Resources.Reset();
             GameObject.ResetPrimitives();
+            TypedInput.Reset();
+            GuiHost.Reset();
+            Cursor.Reset();
             QuitRequested = false;
             Running = false;
         }
@@ -173,19 +179,25 @@ namespace UnityEngine
             }
         }
 
-        // OnGUI once per frame to every live script.
+        // One IMGUI pass a frame: OnGUI to every live script, each from the default GUI state.
         static void Gui()
         {
-            SendToLive(m => m.OnGUI);
+            GuiHost.BeginPass();
+            SendToLive(m => m.OnGUI, GuiHost.BeginScript);
+            GuiHost.EndPass();
         }
 
         // Started, enabled scripts on active objects, by execution order.
-        static void SendToLive(Func<World.Messages, MethodInfo> pick)
+        static void SendToLive(Func<World.Messages, MethodInfo> pick, Action before = null)
         {
             foreach (MonoBehaviour script in World.Ordered())
             {
                 MethodInfo message = pick(script.messages);
-                if (message != null && script.started && script.enabledCalled && !script.destroyed) World.Send(script, message);
+                if (message != null && script.started && script.enabledCalled && !script.destroyed)
+                {
+                    before?.Invoke();
+                    World.Send(script, message);
+                }
             }
         }
 

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Event and EventType: the event OnGUI is handling (a repaint until input is wired in).
+// Stand-in for UnityEngine.Event and EventType: the event OnGUI is handling, set by GuiHost each pass (a mouse press or release, else a repaint).
 namespace UnityEngine
 {
     public enum EventType

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.GUI: keeps its state and hands every control to GuiHost; draws nothing yet.
+// Stand-in for UnityEngine.GUI: keeps its state and hands every control to GuiHost, which records it and answers for the input.
 namespace UnityEngine
 {
     public class GUI

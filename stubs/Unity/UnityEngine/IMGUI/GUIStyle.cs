@@ -118,7 +118,7 @@ namespace UnityEngine
             return longest * CharWidth + padding.horizontal;
         }
 
-        private string Visible(string text)
+        internal string Visible(string text)
         {
             text ??= "";
             return richText ? richTags.Replace(text, "") : text;

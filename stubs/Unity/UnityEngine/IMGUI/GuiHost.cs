@@ -1,5 +1,9 @@
-// Stand-in only (not a Unity type): the one place every GUI and GUILayout control passes, with its screen rect.
+// Stand-in only (not a Unity type): the one place every GUI and GUILayout control passes, with its screen rect; records each pass.
+using System;
 using System.Collections.Generic;
+using System.Text;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine
 {
@@ -9,8 +13,7 @@ namespace UnityEngine
         Box,
         Button,
         Toggle,
-        TextField,
-        Texture
+        TextField
     }
 
     internal static class GuiHost
@@ -26,25 +29,120 @@ namespace UnityEngine
             public float Extent;
         }
 
+        // A control as drawn: what `screen` prints.
+        private struct Drawn
+        {
+            public GuiControlKind Kind;
+            public Rect Rect;
+            public string Text;
+            public bool Greyed;
+            public bool On;
+            public int Field;
+        }
+
         private const float DefaultHeight = 22f;
 
         private static readonly Stack<Vector2> savedOrigins = new Stack<Vector2>();
         private static readonly Stack<LayoutGroup> groups = new Stack<LayoutGroup>();
         private static Vector2 origin;
-        private static int passFrame = -1;
+        private static List<Drawn> drawing = new List<Drawn>();
+        private static List<Drawn> shown = new List<Drawn>();
+        private static int fields;
+        private static int typedField;
+        private static string typedText;
 
-        /// <summary>Forgets the scroll views, areas and layout groups left open by an earlier pass.</summary>
+        /// <summary>Set for the pass a click lands in: the first enabled button or toggle whose caption holds it returns true.</summary>
+        internal static string Clicking;
+
+        /// <summary>
+        /// A new pass (one a frame): a new record, and Event.current a mouse press or release
+        /// when one happened this frame, else a repaint.
+        /// </summary>
         internal static void BeginPass()
+        {
+            drawing = new List<Drawn>();
+            fields = 0;
+            Event e = new Event { type = EventType.Repaint };
+            ButtonControl[] buttons = { Mouse.current.leftButton, Mouse.current.rightButton, Mouse.current.middleButton };
+            for (int i = 0; i < buttons.Length && e.type == EventType.Repaint; i++)
+            {
+                if (buttons[i].wasPressedThisFrame) e.type = EventType.MouseDown;
+                else if (buttons[i].wasReleasedThisFrame) e.type = EventType.MouseUp;
+                e.button = i;
+            }
+            Vector2 at = Mouse.current.position.ReadValue();
+            e.mousePosition = new Vector2(at.x, Screen.height - at.y);
+            Event.current = e;
+        }
+
+        /// <summary>Each OnGUI starts from the default GUI state, with no area, group or scroll view open.</summary>
+        internal static void BeginScript()
         {
             savedOrigins.Clear();
             groups.Clear();
             origin = Vector2.zero;
-            passFrame = Time.frameCount;
+            GUI.enabled = true;
+            GUI.color = Color.white;
+            GUI.matrix = Matrix4x4.identity;
         }
 
-        private static void CheckPass()
+        /// <summary>The pass is done: its record is what `screen` shows; a click or typing it didn't take is dropped.</summary>
+        internal static void EndPass()
         {
-            if (Time.frameCount != passFrame) BeginPass();
+            shown = drawing;
+            Clicking = null;
+            typedField = 0;
+        }
+
+        internal static void Reset()
+        {
+            drawing = new List<Drawn>();
+            shown = new List<Drawn>();
+            Clicking = null;
+            typedField = 0;
+            Event.current = new Event { type = EventType.Repaint };
+        }
+
+        /// <summary>The centre of the first enabled button or toggle in the last pass whose caption holds the text; null if none.</summary>
+        internal static Vector2? Clickable(string caption)
+        {
+            foreach (Drawn d in shown)
+            {
+                if ((d.Kind == GuiControlKind.Button || d.Kind == GuiControlKind.Toggle) && !d.Greyed
+                    && d.Text.Contains(caption, StringComparison.OrdinalIgnoreCase)) return d.Rect.center;
+            }
+            return null;
+        }
+
+        /// <summary>Text field N (counted in the last pass) holds the text from the next pass; why not, if it can't.</summary>
+        internal static string Type(int field, string text)
+        {
+            foreach (Drawn d in shown)
+            {
+                if (d.Kind != GuiControlKind.TextField || d.Field != field) continue;
+                if (d.Greyed) return "text field " + field + " is greyed";
+                typedField = field;
+                typedText = text;
+                return null;
+            }
+            return "no text field " + field;
+        }
+
+        /// <summary>The last pass in drawing order, a line a control: kind, caption, state, rect in top-left pixels.</summary>
+        internal static string Print()
+        {
+            StringBuilder text = new StringBuilder("screen " + Screen.width + "x" + Screen.height);
+            if (Cursor.lockState == CursorLockMode.Locked) text.Append(", cursor locked");
+            foreach (Drawn d in shown)
+            {
+                text.Append('\n').Append(d.Kind == GuiControlKind.TextField ? "field " + d.Field : d.Kind.ToString().ToLowerInvariant());
+                text.Append(" \"").Append(d.Text.Replace("\n", "\\n")).Append('"');
+                if (d.Kind == GuiControlKind.Toggle) text.Append(d.On ? " on" : " off");
+                if (d.Greyed) text.Append(" greyed");
+                text.Append(" at ").Append(Mathf.RoundToInt(d.Rect.x)).Append(',').Append(Mathf.RoundToInt(d.Rect.y))
+                    .Append(' ').Append(Mathf.RoundToInt(d.Rect.width)).Append('x').Append(Mathf.RoundToInt(d.Rect.height));
+            }
+            return text.ToString();
         }
 
         /// <summary>A rect in the current group's coordinates, in screen pixels after GUI.matrix.</summary>
@@ -80,22 +178,40 @@ namespace UnityEngine
 
         internal static string TextField(Rect rect, string text, int maxLength, GUIStyle style)
         {
-            return (string)Control(GuiControlKind.TextField, rect, text, style, text);
+            return (string)Control(GuiControlKind.TextField, rect, text, style, text, maxLength);
         }
 
+        // Textures are drawn but not part of the record.
         internal static void Texture(Rect rect, Texture image)
         {
-            Control(GuiControlKind.Texture, rect, image != null ? image.name : null, null, null);
         }
 
         /// <summary>
         /// Every control comes here: kind, rect in screen pixels, caption, and the value it returns
         /// when nothing is clicked or typed (buttons false, toggles and fields their current value).
+        /// Returns what the input did, and records the control as drawn.
         /// </summary>
-        private static object Control(GuiControlKind kind, Rect rect, string text, GUIStyle style, object value)
+        private static object Control(GuiControlKind kind, Rect rect, string text, GUIStyle style, object value, int maxLength = 0)
         {
-            CheckPass();
-            Rect screen = ToScreen(rect);
+            Drawn d = new Drawn { Kind = kind, Rect = ToScreen(rect), Text = style.Visible(text), Greyed = !GUI.enabled };
+            bool clickable = kind == GuiControlKind.Button || kind == GuiControlKind.Toggle;
+            if (clickable && GUI.enabled && Clicking != null && d.Text.Contains(Clicking, StringComparison.OrdinalIgnoreCase))
+            {
+                Clicking = null;
+                value = kind == GuiControlKind.Button || !(bool)value;
+            }
+            if (kind == GuiControlKind.TextField)
+            {
+                d.Field = ++fields;
+                if (GUI.enabled && d.Field == typedField)
+                {
+                    typedField = 0;
+                    value = maxLength > 0 && typedText.Length > maxLength ? typedText.Substring(0, maxLength) : typedText;
+                }
+                d.Text = (string)value ?? "";
+            }
+            if (kind == GuiControlKind.Toggle) d.On = (bool)value;
+            drawing.Add(d);
             return value;
         }
 
@@ -103,7 +219,6 @@ namespace UnityEngine
 
         internal static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
-            CheckPass();
             PushOrigin(position.x - scrollPosition.x, position.y - scrollPosition.y);
             return scrollPosition;
         }
@@ -130,7 +245,6 @@ namespace UnityEngine
         {
             get
             {
-                CheckPass();
                 if (groups.Count == 0) groups.Push(new LayoutGroup { Area = true, Width = Screen.width });
                 return groups.Peek();
             }
@@ -138,7 +252,6 @@ namespace UnityEngine
 
         internal static void BeginArea(Rect area)
         {
-            CheckPass();
             PushOrigin(area.x, area.y);
             groups.Push(new LayoutGroup { Area = true, Width = area.width });
         }

@@ -1,4 +1,4 @@
-// Stand-in for SystemInfo, QualitySettings, GraphicsSettings and Cursor: a headless device that keeps what is set.
+// Stand-in for SystemInfo, QualitySettings, GraphicsSettings and Cursor: a headless device that keeps what is set (a locked cursor holds the mouse in the middle).
 using UnityEngine.Rendering;
 
 namespace UnityEngine
@@ -24,6 +24,12 @@ namespace UnityEngine
     {
         public static CursorLockMode lockState { get; set; } = CursorLockMode.None;
         public static bool visible { get; set; } = true;
+
+        internal static void Reset()
+        {
+            lockState = CursorLockMode.None;
+            visible = true;
+        }
     }
 
     public static class SystemInfo

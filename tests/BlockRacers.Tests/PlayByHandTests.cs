@@ -1,0 +1,74 @@
+using UnityEngine;
+using Xunit;
+
+namespace BlockRacers.Tests
+{
+    /// <summary>The keyboard and the mouse as the player's typed commands, read by the game's own code.</summary>
+    public class PlayByHandTests : Scene
+    {
+        static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Host.Step(1f / 60f);
+        }
+
+        [Fact]
+        public void VehicleInputReadsTheKeyboard()
+        {
+            Host.Start();
+            var input = new VehicleInput();
+            TypedInput.Do("key w 0.1");
+            Frames(1);
+            // Actions read nothing until enabled.
+            Assert.Equal(0f, input.Pedal);
+            input.Enable();
+            Assert.Equal(1f, input.Pedal);
+            // Throttle and brake held together cancel.
+            TypedInput.Do("key s 0.1");
+            Frames(1);
+            Assert.Equal(0f, input.Pedal);
+            Frames(10);
+
+            // A and D through one composite, cancelling when both are held; the arrows through the other.
+            TypedInput.Do("key a 0.1");
+            Frames(1);
+            Assert.Equal(-1f, input.Steer);
+            TypedInput.Do("key d 0.1");
+            Frames(1);
+            Assert.Equal(0f, input.Steer);
+            Frames(10);
+            TypedInput.Do("key rightArrow 0.1");
+            Frames(1);
+            Assert.Equal(1f, input.Steer);
+
+            // Touch adds to the keys, and the sum is clamped.
+            input.SetTouch(0.5f, -0.25f, false, false);
+            Assert.Equal(0.75f, input.Steer);
+            TypedInput.Do("key upArrow 0.1");
+            Frames(1);
+            Assert.Equal(1f, input.Pedal);
+
+            // Space holds the handbrake; R resets once, in the frame it goes down.
+            TypedInput.Do("key space 0.1");
+            TypedInput.Do("key r 0.1");
+            Frames(1);
+            Assert.True(input.Handbrake);
+            Assert.True(input.ResetPressed);
+            Frames(1);
+            Assert.False(input.ResetPressed);
+        }
+
+        [Fact(Skip = "needs Build a car: BlockBuilder.Awake stops at BlockCatalog.DefaultSize, so CreateRoom fails at "
+            + "Builder.Revalidate (then VehicleDesign.Validate, and VehicleDesign.Starter for the bots)")]
+        public void PlayOfflineClickedOpensAnOfflineRoom()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+
+            Assert.Null(TypedInput.Do("click Play offline"));
+            Frames(2);
+
+            Assert.Equal(GarageGame.Phase.Lobby, game.State);
+            Assert.Equal(GarageGame.Mode.Offline, game.Net);
+        }
+    }
+}
