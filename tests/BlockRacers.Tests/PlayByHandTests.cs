@@ -57,8 +57,7 @@ namespace BlockRacers.Tests
             Assert.False(input.ResetPressed);
         }
 
-        [Fact(Skip = "needs Build a car: BlockBuilder.Awake stops at BlockCatalog.DefaultSize, so CreateRoom fails at "
-            + "Builder.Revalidate (then VehicleDesign.Validate, and VehicleDesign.Starter for the bots)")]
+        [Fact]
         public void PlayOfflineClickedOpensAnOfflineRoom()
         {
             Play(3);
