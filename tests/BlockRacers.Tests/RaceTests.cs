@@ -83,5 +83,28 @@ namespace BlockRacers.Tests
             Assert.NotEqual(before, game.ModulePlan[0]);
             Assert.Equal(game.Settings.ModuleCount, game.ModulePlan.Count);
         }
+
+        [Fact]
+        public void TheBuiltRoadTellsItsSurfaceAndFindsItsSamples()
+        {
+            Play(3);
+            CourseBuilder course = Host.Find<GarageGame>().Course;
+            CourseData data = CourseGenerator.Generate(5, 2, CourseModules.AllMask, new List<int> { 8, 7, 6 });
+            course.Build(data, 5);
+
+            for (int i = 0; i < data.Points.Length; i += 7)
+            {
+                Vector3 p = course.WorldPoint(i) + course.transform.TransformDirection(data.Right(i)) * 5f;
+                // Nothing lies over the road but a tunnel's roof, which rays pass.
+                Assert.True(Physics.Raycast(p + Vector3.up * 100f, Vector3.down, out RaycastHit hit, 200f, ~0, QueryTriggerInteraction.Ignore));
+                Assert.Equal(p.y, hit.point.y, 2);
+                Assert.Equal(data.Surfaces[i], hit.collider.GetComponent<SurfaceTag>().Type);
+                Assert.Equal(i, course.Nearest(p, -1));
+                Assert.Equal(i, course.Nearest(p, data.Wrap(i + 20), 30));
+            }
+
+            course.SetVisible(false);
+            Assert.False(Physics.Raycast(course.WorldPoint(0) + Vector3.up, Vector3.down, out _, 2f, ~0, QueryTriggerInteraction.Ignore));
+        }
     }
 }
