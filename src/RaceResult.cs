@@ -19,7 +19,16 @@ namespace BlockRacers
 
         public static RaceResult From(CourseRun run, int place)
         {
-            throw new System.NotImplementedException();
+            return new RaceResult
+            {
+                Racing = true,
+                Finished = run.Finished,
+                Time = run.Time,
+                BestLap = run.BestLap,
+                Place = place,
+                Lap = run.Lap,
+                Laps = run.Laps
+            };
         }
     }
 }
