@@ -31,6 +31,8 @@ namespace UnityEngine
         public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
         public static string graphicsDeviceName => "Null";
         public static string graphicsDeviceVersion => "Null";
+        public static string deviceUniqueIdentifier => System.Convert.ToHexString(
+            System.Security.Cryptography.SHA1.HashData(System.Text.Encoding.UTF8.GetBytes(System.Environment.MachineName))).ToLowerInvariant();
     }
 
     public static class QualitySettings
