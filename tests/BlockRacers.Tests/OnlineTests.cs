@@ -17,6 +17,20 @@ namespace BlockRacers.Tests
 {
     public class OnlineTests : Scene
     {
+        /// <summary>A master whose rooms are only recorded, not started.</summary>
+        class RecordingMaster : MasterServer
+        {
+            public List<string> Switches;
+
+            protected override Process StartRoom(List<string> switches)
+            {
+                Switches = switches;
+                return null;
+            }
+
+            public string Arg(string name) => Switches[Switches.IndexOf(name) + 1];
+        }
+
         [Fact]
         public void AServerRefusesOneClientWithItsReasonAndTalksWithTheOther()
         {
@@ -61,6 +75,95 @@ namespace BlockRacers.Tests
             Until(() => playerLeft && dropped.Count == 1);
             Assert.Equal("The host removed you from the room.", player.DisconnectReason);
             Assert.Empty(server.ConnectedClientsIds);
+        }
+
+        [Fact]
+        public void TheMasterMakesARoomThenFindsAndListsItFromItsReports()
+        {
+            Host.Start();
+            int port = FreePort();
+            var master = new GameObject("Master").AddComponent<RecordingMaster>();
+            master.Begin(port);
+
+            var created = MasterClient.Ask("127.0.0.1", port, "CREATE|Ann|3|1|4|3|2|0|7|6", 5000, 1);
+            Until(() => master.Switches != null);
+            string code = master.Arg("-code");
+            Assert.Matches("^[A-Z]{4}$", code);
+            Assert.Equal(port.ToString(), master.Arg("-master"));
+            Assert.Equal(("3", "2", "7", "6"), (master.Arg("-bots"), master.Arg("-laps"), master.Arg("-modules"), master.Arg("-sections")));
+            // The answer waits for the room's first report.
+            Step(30);
+            Assert.False(created.IsCompleted);
+            Report(port, code + "|Ann|1|3|1|1|4|3|2|0");
+
+            string found = "OK|" + code + "|" + master.Arg("-port");
+            Assert.Equal(found, Answer(created));
+            Assert.Equal(found, Ask(port, "FIND|" + code));
+            Assert.StartsWith("ERR|", Ask(port, "FIND|" + (code == "ABCD" ? "ABCE" : "ABCD")));
+            string[] lines = Ask(port, "LIST").Split('\n');
+            Assert.Equal(2, lines.Length);
+            Assert.Equal("LIST", lines[0]);
+            RoomListing room = RoomListing.Parse(lines[1]);
+            Assert.Equal((code, "Ann", 1, 3, "Lobby"), (room.Code, room.Host, room.Humans, room.Bots, room.PhaseName));
+            Assert.Equal((1, 4, 3, 2), (room.Dirt, room.Cores, room.Build, room.Laps));
+            Assert.Null(RoomListing.Parse("ABCD|Ann|one|3|1|1|4|3|2"));
+            Assert.Null(RoomListing.Parse("ERR|No"));
+        }
+
+        [Fact]
+        public void PrivateRoomsAreFoundButNotListedAndSilentRoomsAreForgotten()
+        {
+            Host.Start();
+            int port = FreePort();
+            var master = new GameObject("Master").AddComponent<RecordingMaster>();
+            master.Begin(port);
+            var created = MasterClient.Ask("127.0.0.1", port, "CREATE|Ann|3|1|4|3|2|1|7|6", 5000, 1);
+            Until(() => master.Switches != null);
+            string code = master.Arg("-code");
+            Assert.Contains("-private", master.Switches);
+            Report(port, code + "|-|0|3|1|1|4|3|2|1");
+            Assert.StartsWith("OK|", Answer(created));
+
+            Assert.Equal("LIST", Ask(port, "LIST"));
+            Assert.StartsWith("OK|", Ask(port, "FIND|" + code));
+            // Reports come every 2 s; after 10 s without one the room is gone.
+            for (int i = 0; i < 11; i++) Host.Step(1f);
+            Assert.StartsWith("ERR|", Ask(port, "FIND|" + code));
+
+            // A room that never reports fails its CREATE.
+            master.Switches = null;
+            var lost = MasterClient.Ask("127.0.0.1", port, "CREATE|Ann|3|1|4|3|2|0|7|6", 5000, 1);
+            Until(() => master.Switches != null);
+            for (int i = 0; i < 31; i++) Host.Step(1f);
+            Assert.StartsWith("ERR|", Answer(lost));
+        }
+
+        [Fact]
+        public async Task AskSendsAgainOnEachTimeoutThenFails()
+        {
+            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            silent.Client.ReceiveTimeout = 1000;
+            int port = ((IPEndPoint)silent.Client.LocalEndPoint).Port;
+
+            var ask = MasterClient.Ask("127.0.0.1", port, "LIST", 100, 3);
+
+            await Assert.ThrowsAsync<TimeoutException>(() => ask);
+            var from = new IPEndPoint(IPAddress.Any, 0);
+            for (int i = 0; i < 3; i++) Assert.Equal(MasterClient.Tag + "|LIST", Encoding.UTF8.GetString(silent.Receive(ref from)));
+            Assert.Equal(0, silent.Available);
+        }
+
+        [Fact]
+        public void SplitTakesThePortOffTheAddress()
+        {
+            MasterClient.Split(" rooms.example:7700 ", out string host, out int port);
+            Assert.Equal(("rooms.example", 7700), (host, port));
+            MasterClient.Split("rooms.example", out host, out port);
+            Assert.Equal(("rooms.example", 7777), (host, port));
+            MasterClient.Split("[::1]:7700", out host, out port);
+            Assert.Equal(("::1", 7700), (host, port));
+            MasterClient.Split("::1", out host, out port);
+            Assert.Equal(("::1", 7777), (host, port));
         }
 
         [Fact]
@@ -124,6 +227,31 @@ namespace BlockRacers.Tests
             Assert.Null(NetProtocol.Unpack(new byte[] { 0xff, 0xfe, 0x01, 0x02, 0x03 }));
         }
 
+        [Fact]
+        public void TheMonitorLogsFrameRateSlowFramesAndExtra()
+        {
+            Host.Start();
+            var monitor = new GameObject("Monitor").AddComponent<ServerMonitor>();
+            monitor.Label = "room ABCD";
+            monitor.Interval = 2f;
+            monitor.Extra = () => "Lobby";
+            var lines = new List<string>();
+            Action<LogType, string> log = (type, text) => { if (text.StartsWith("[perf]")) lines.Add(text); };
+            Debug.Logged += log;
+            try
+            {
+                Host.Step(0.25f);
+                Host.Step(0.75f);
+                for (int i = 0; i < 5; i++) Host.Step(0.25f);
+            }
+            finally
+            {
+                Debug.Logged -= log;
+            }
+
+            Assert.Equal(new[] { "[perf] room ABCD: 3.0 fps, 1 frames over 0.5 s, Lobby" }, lines);
+        }
+
         static NetworkManager Manager(ushort port)
         {
             var holder = new GameObject("Network");
@@ -143,6 +271,21 @@ namespace BlockRacers.Tests
             from.CustomMessagingManager.SendNamedMessage(name, to, w, NetworkDelivery.ReliableSequenced);
         }
 
+        static string Ask(int port, string request) => Answer(MasterClient.Ask("127.0.0.1", port, request, 2000, 1));
+
+        static string Answer(Task<string> ask)
+        {
+            Until(() => ask.IsCompleted);
+            return ask.Result;
+        }
+
+        static void Report(int port, string fields)
+        {
+            using var udp = new UdpClient();
+            byte[] b = Encoding.UTF8.GetBytes(MasterClient.Tag + "|REG|" + fields);
+            udp.Send(b, b.Length, "127.0.0.1", port);
+        }
+
         // Frames of 1/60 s until done, a few real seconds at most.
         static void Until(Func<bool> done)
         {
@@ -150,6 +293,15 @@ namespace BlockRacers.Tests
             while (!done())
             {
                 Assert.True(clock.Elapsed.TotalSeconds < 5, "Timed out waiting");
+                Host.Step(1f / 60f);
+                Thread.Sleep(1);
+            }
+        }
+
+        static void Step(int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
                 Host.Step(1f / 60f);
                 Thread.Sleep(1);
             }
