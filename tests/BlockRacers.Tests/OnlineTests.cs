@@ -202,7 +202,7 @@ namespace BlockRacers.Tests
             Assert.Equal(r.Length, r.Position);
         }
 
-        [Fact(Skip = "needs the Build a car issue")]
+        [Fact]
         public void APackedDesignUnpacksToTheSameBlocks()
         {
             var design = new VehicleDesign();
