@@ -1,4 +1,4 @@
-// Stand-in for the Input System devices: a keyboard and a mouse, fed each frame by TypedInput; no gamepad or touchscreen.
+// Stand-in for the Input System devices: a keyboard and a mouse, fed each frame by TypedInput, and with -mobile a touchscreen fed by TypedTouch; no gamepad.
 using System;
 using System.Reflection;
 using UnityEngine.InputSystem.Controls;
@@ -104,7 +104,7 @@ namespace UnityEngine.InputSystem
             touches = new ReadOnlyArray<TouchControl>(list);
         }
 
-        public static Touchscreen current { get; internal set; }
+        public static Touchscreen current => Application.isMobilePlatform ? TypedTouch.Device : null;
 
         public ReadOnlyArray<TouchControl> touches { get; }
     }

@@ -20,7 +20,7 @@ namespace UnityEngine
         }
 
         private const string Usage = "commands: screen, click TEXT, type N TEXT, key NAME [SECONDS], mouse X Y, "
-            + "drag left|right|middle X1 Y1 X2 Y2 [SECONDS], scroll DY, wait SECONDS, quit";
+            + "drag left|right|middle X1 Y1 X2 Y2 [SECONDS], scroll DY, touch ID X Y, release ID, wait SECONDS, quit";
 
         // Buttons down until this real time; a press for one frame is down until the time it starts.
         private static readonly Dictionary<ButtonControl, double> held = new Dictionary<ButtonControl, double>();
@@ -80,6 +80,9 @@ namespace UnityEngine
                     if (words.Length != 2 || !Number(words[1], out float dy)) return "scroll DY";
                     scrolled += dy;
                     return null;
+                case "touch":
+                case "release":
+                    return TypedTouch.Do(words);
                 default:
                     return Usage;
             }
@@ -117,6 +120,7 @@ namespace UnityEngine
                 asked.RemoveAt(i);
             }
             if (drag != null) MoveDrag(now);
+            TypedTouch.NextFrame();
 
             foreach (ButtonControl button in Buttons())
             {
@@ -176,6 +180,7 @@ namespace UnityEngine
             asked.Clear();
             drag = null;
             scrolled = 0f;
+            TypedTouch.Reset();
             foreach (ButtonControl button in Buttons())
             {
                 button.value = button.previous = 0f;

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Application: a desktop player; -batchmode on the command line makes it batch mode.
+// Stand-in for UnityEngine.Application: a desktop player; -batchmode on the command line makes it batch mode, -mobile a phone.
 using System;
 
 namespace UnityEngine
@@ -13,7 +13,8 @@ namespace UnityEngine
 
         public static bool isEditor => false;
 
-        public static bool isMobilePlatform => false;
+        // Stand-in only: settable, for a test that plays on a phone; Host.Reset leaves it as it is.
+        public static bool isMobilePlatform { get; set; } = Array.IndexOf(Environment.GetCommandLineArgs(), "-mobile") >= 0;
 
         // -1: the platform's default pace (Host.Run paces unset rates at 60).
         public static int targetFrameRate { get; set; } = -1;

@@ -1,0 +1,101 @@
+using System;
+using System.Globalization;
+using UnityEngine;
+using Xunit;
+
+namespace BlockRacers.Tests
+{
+    /// <summary>The game on a phone: fingers as the player's typed touches, read by the touch controls and the touch builder.</summary>
+    public class PhoneTests : Scene, IDisposable
+    {
+        readonly GarageGame game;
+
+        public PhoneTests()
+        {
+            Application.isMobilePlatform = true;
+            Play(3);
+            game = Host.Find<GarageGame>();
+            TypedInput.Do("click Play offline");
+            Frames(2);
+        }
+
+        // Scene's Dispose clears the world; then the player is a desktop again.
+        void IDisposable.Dispose()
+        {
+            Dispose();
+            Application.isMobilePlatform = false;
+        }
+
+        static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Host.Step(1f / 60f);
+        }
+
+        /// <summary>A finger down or moved at a point in Unity's bottom-left screen pixels, for a frame.</summary>
+        static void Touch(int finger, Vector2 at)
+        {
+            Assert.Null(TypedInput.Do(string.Format(CultureInfo.InvariantCulture, "touch {0} {1} {2}", finger, at.x, Screen.height - at.y)));
+            Frames(1);
+        }
+
+        static void Release(int finger)
+        {
+            Assert.Null(TypedInput.Do("release " + finger));
+            Frames(1);
+        }
+
+        [Fact]
+        public void TheSteeringPadAndGasDriveTheCarsInput()
+        {
+            var touch = Host.Find<TouchControls>();
+            // Seated in a car that never runs: the controls only ask whether there is one.
+            var car = new GameObject("Car");
+            car.SetActive(false);
+            game.Local.Car = car.AddComponent<VehicleBody>();
+
+            Touch(1, touch.SteerPad.center);
+            Touch(2, touch.Gas.center);
+            Assert.Equal(1f, touch.Drive.Pedal);
+            Assert.Equal(0f, touch.Drive.Steer);
+
+            // Measured from where the thumb landed: on the 440-wide pad 95 pixels to the right is half lock.
+            Touch(1, touch.SteerPad.center + new Vector2(95f, 0f));
+            Assert.Equal(0.5f, touch.Drive.Steer, 3);
+
+            Release(2);
+            Release(1);
+            Assert.Equal(0f, touch.Drive.Pedal);
+            Assert.Equal(0f, touch.Drive.Steer);
+        }
+
+        [Fact]
+        public void ABlockDraggedFromThePaletteLandsOnTheStarterCar()
+        {
+            var builder = Host.Find<BlockBuilder>();
+            // With no saved design a phone starts with a car that drives.
+            int parts = builder.Design.Count;
+            builder.Design.Validate(out bool drivable);
+            Assert.True(drivable);
+            // The camera settles on the garage first.
+            Frames(60);
+
+            // The first tile, the box, tops the first of the panel's three columns; IMGUI counts y down.
+            Rect panel = builder.MenuRect;
+            Vector2 tile = new Vector2(panel.x + panel.width / 6f, Screen.height - (panel.y + panel.height * 0.09f));
+            // The top of the body, behind the seat.
+            Vector3 top = builder.DesktopCamera.WorldToScreenPoint(builder.transform.TransformPoint(new Vector3(-0.6f, 0.5f, -1.35f)));
+
+            Touch(1, tile);
+            Touch(1, new Vector2(top.x, top.y));
+            Release(1);
+            // The builder runs before the touch builder, so it takes the finger's lift a frame later.
+            Frames(1);
+
+            Assert.Equal("Placed Box", builder.Status);
+            Assert.Equal(parts + 1, builder.Design.Count);
+            // Joined to the seat through the body, so the car still drives.
+            builder.Design.Validate(out drivable);
+            Assert.True(drivable);
+        }
+    }
+}
