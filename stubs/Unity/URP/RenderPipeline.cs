@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Rendering's pipeline hooks: the asset base, the per-camera events and the context they pass.
 using System;
+using System.Linq;
 
 namespace UnityEngine.Rendering
 {
@@ -15,10 +16,13 @@ namespace UnityEngine.Rendering
     {
         public static event Action<ScriptableRenderContext, Camera> endCameraRendering;
 
-        // For whatever renders a camera, once it has finished with it.
-        internal static void EndCameraRendering(ScriptableRenderContext context, Camera camera)
+        /// <summary>The frame's rendering, after LateUpdate: each enabled camera in depth order draws nothing, then is reported done.</summary>
+        internal static void RenderFrame()
         {
-            endCameraRendering?.Invoke(context, camera);
+            foreach (Camera camera in Camera.allCameras.OrderBy(c => c.depth))
+            {
+                if (camera) endCameraRendering?.Invoke(default, camera);
+            }
         }
     }
 }

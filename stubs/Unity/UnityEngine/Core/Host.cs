@@ -39,6 +39,7 @@ namespace UnityEngine
             SendToLive(m => m.Update);
             World.ResumeCoroutines();
             SendToLive(m => m.LateUpdate);
+            Rendering.RenderPipelineManager.RenderFrame();
             Gui();
             World.DestroyDue();
             if (QuitRequested) Shutdown();

@@ -1,8 +1,12 @@
-// Stand-in for UnityEngine.Rendering.GraphicsSettings: no render pipeline asset is set yet.
+// Stand-in for UnityEngine.Rendering.GraphicsSettings: the project renders with one URP asset.
+using UnityEngine.Rendering.Universal;
+
 namespace UnityEngine.Rendering
 {
     public static class GraphicsSettings
     {
-        public static RenderPipelineAsset currentRenderPipeline => null;
+        private static readonly RenderPipelineAsset pipeline = new UniversalRenderPipelineAsset { name = "UniversalRenderPipelineAsset" };
+
+        public static RenderPipelineAsset currentRenderPipeline => pipeline;
     }
 }
