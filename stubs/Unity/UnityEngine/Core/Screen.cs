@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Screen: 1920x1080 unless -screen-width / -screen-height say otherwise; keeps what is set.
+// Stand-in for UnityEngine.Screen: 1920x1080 unless -screen-width / -screen-height say otherwise; a phone turns to a side its orientation settings allow.
 using System;
 using System.Globalization;
 
@@ -36,9 +36,9 @@ namespace UnityEngine
 
     public static class Screen
     {
-        public static int width => Switch("-screen-width", 1920);
+        public static int width => Turned ? GivenHeight : GivenWidth;
 
-        public static int height => Switch("-screen-height", 1080);
+        public static int height => Turned ? GivenWidth : GivenHeight;
 
         public static Rect safeArea => new Rect(0f, 0f, width, height);
 
@@ -49,7 +49,23 @@ namespace UnityEngine
             refreshRateRatio = new RefreshRate { numerator = 60, denominator = 1 },
         };
 
-        public static ScreenOrientation orientation { get; set; } = ScreenOrientation.LandscapeLeft;
+        /// <summary>The side the screen shows; AutoRotation lets it turn to any side the autorotateTo settings allow.</summary>
+        public static ScreenOrientation orientation
+        {
+            get
+            {
+                if (asked != ScreenOrientation.AutoRotation) return asked;
+                // Held as the switches give the screen: upright when it is taller than wide.
+                ScreenOrientation held = GivenHeight > GivenWidth ? ScreenOrientation.Portrait : ScreenOrientation.LandscapeLeft;
+                if (Allowed(held)) return held;
+                for (ScreenOrientation side = ScreenOrientation.Portrait; side < ScreenOrientation.AutoRotation; side++)
+                {
+                    if (Allowed(side)) return side;
+                }
+                return held;
+            }
+            set => asked = value;
+        }
 
         public static bool autorotateToPortrait { get; set; } = true;
 
@@ -58,6 +74,24 @@ namespace UnityEngine
         public static bool autorotateToLandscapeLeft { get; set; } = true;
 
         public static bool autorotateToLandscapeRight { get; set; } = true;
+
+        static ScreenOrientation asked = ScreenOrientation.AutoRotation;
+
+        static int GivenWidth => Switch("-screen-width", 1920);
+
+        static int GivenHeight => Switch("-screen-height", 1080);
+
+        // Only a phone turns: its screen shows the other way round when it shows a side across the way it is held.
+        static bool Turned => Application.isMobilePlatform
+            && (orientation == ScreenOrientation.Portrait || orientation == ScreenOrientation.PortraitUpsideDown) != GivenHeight > GivenWidth;
+
+        static bool Allowed(ScreenOrientation side) => side switch
+        {
+            ScreenOrientation.Portrait => autorotateToPortrait,
+            ScreenOrientation.PortraitUpsideDown => autorotateToPortraitUpsideDown,
+            ScreenOrientation.LandscapeLeft => autorotateToLandscapeLeft,
+            _ => autorotateToLandscapeRight,
+        };
 
         // The number after a switch such as "-screen-width 1280", as Unity's player reads it.
         static readonly string[] args = Environment.GetCommandLineArgs();
@@ -71,7 +105,7 @@ namespace UnityEngine
 
         internal static void Reset()
         {
-            orientation = ScreenOrientation.LandscapeLeft;
+            asked = ScreenOrientation.AutoRotation;
             autorotateToPortrait = autorotateToPortraitUpsideDown = autorotateToLandscapeLeft = autorotateToLandscapeRight = true;
         }
     }
