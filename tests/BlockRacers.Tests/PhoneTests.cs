@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine;
 using Xunit;
@@ -9,10 +10,12 @@ namespace BlockRacers.Tests
     public class PhoneTests : Scene, IDisposable
     {
         readonly GarageGame game;
+        readonly List<string> log = new List<string>();
 
         public PhoneTests()
         {
             Application.isMobilePlatform = true;
+            Debug.Logged += Note;
             Play(3);
             game = Host.Find<GarageGame>();
             TypedInput.Do("click Play offline");
@@ -22,9 +25,12 @@ namespace BlockRacers.Tests
         // Scene's Dispose clears the world; then the player is a desktop again.
         void IDisposable.Dispose()
         {
+            Debug.Logged -= Note;
             Dispose();
             Application.isMobilePlatform = false;
         }
+
+        void Note(LogType type, string line) => log.Add(line);
 
         static void Frames(int count)
         {
@@ -96,6 +102,13 @@ namespace BlockRacers.Tests
             // Joined to the seat through the body, so the car still drives.
             builder.Design.Validate(out drivable);
             Assert.True(drivable);
+        }
+
+        [Fact]
+        public void DiagnosticsLogTheDeviceAndTheCameras()
+        {
+            Assert.Contains(log, line => line.StartsWith("[diag] start:") && line.Contains("screen 1920x1080"));
+            Assert.Contains(log, line => line.StartsWith("[diag] t ") && line.Contains("cameras: [Desktop camera depth 0"));
         }
     }
 }
