@@ -39,6 +39,8 @@ namespace BlockRacers
             game.DesktopCamera = view;
             game.Course = course;
             game.Lobby = lobby;
+            // A headset scene also holds the XR rig.
+            if (UnityEngine.XR.XRSettings.isDeviceActive) XrRig.Build(game);
             holder.SetActive(true);
         }
     }

@@ -51,7 +51,7 @@ namespace BlockRacers.Player
             }
             else
             {
-                string shown = TypedInput.Do(line);
+                string shown = words.Length > 0 && words[0] == "xr" ? TypedXr.Do(line) : TypedInput.Do(line);
                 if (shown != null) Console.WriteLine(shown);
             }
         }

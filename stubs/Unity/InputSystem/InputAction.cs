@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.InputSystem.InputAction: reads its keyboard bindings once enabled; gamepad and XR bindings read nothing.
+// Stand-in for UnityEngine.InputSystem.InputAction: reads its keyboard and XR controller bindings once enabled; gamepad bindings read nothing.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -94,9 +94,10 @@ namespace UnityEngine.InputSystem
             return best;
         }
 
-        /// <summary>A "&lt;Keyboard&gt;/w" path's value; 0 for the absent devices (gamepad, XR).</summary>
+        /// <summary>A "&lt;Keyboard&gt;/w" or XR controller path's value; 0 for the absent devices (gamepad).</summary>
         private static float Read(string path, bool lastFrame)
         {
+            if (path.StartsWith("<XRController>")) return XR.XRController.Read(path, lastFrame);
             const string keyboard = "<Keyboard>/";
             if (!path.StartsWith(keyboard) || Keyboard.current?.Find(path.Substring(keyboard.Length)) is not KeyControl key)
             {

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.XR;
 
 namespace UnityEngine
 {
@@ -97,6 +98,9 @@ namespace UnityEngine
             return parts.Length > words ? parts[words].Trim() : "";
         }
 
+        /// <summary>A press of a button for a frame, or held for the seconds, as `key` asks.</summary>
+        internal static void Press(ButtonControl button, float seconds) => asked.Add((button, seconds, null));
+
         /// <summary>The frame's input update, before the scripts run: buttons, pointer, delta and scroll.</summary>
         internal static void NextFrame()
         {
@@ -132,11 +136,12 @@ namespace UnityEngine
             scrolled = 0f;
         }
 
-        /// <summary>The keyboard's keys and the mouse's buttons.</summary>
+        /// <summary>The keyboard's keys, the mouse's buttons and the XR controllers' buttons.</summary>
         private static IEnumerable<ButtonControl> Buttons()
         {
-            foreach (InputDevice device in new InputDevice[] { Keyboard.current, Mouse.current })
+            foreach (InputDevice device in new InputDevice[] { Keyboard.current, Mouse.current, XRController.leftHand, XRController.rightHand })
             {
+                if (device == null) continue;
                 foreach (InputControl control in device.Controls)
                 {
                     if (control is ButtonControl button) yield return button;
@@ -172,6 +177,7 @@ namespace UnityEngine
         /// <summary>Nothing held, asked or down; the pointer in the middle of the screen.</summary>
         internal static void Reset()
         {
+            TypedXr.Reset();
             held.Clear();
             asked.Clear();
             drag = null;

@@ -1,4 +1,4 @@
-// Stand-in for the UnityEngine.XR device API: no XR devices exist, so every device found is invalid.
+// Stand-in for the UnityEngine.XR device API: while TypedXr's headset is worn, it and the two hands are valid, tracked devices.
 using System.Collections.Generic;
 
 namespace UnityEngine.XR
@@ -14,6 +14,7 @@ namespace UnityEngine.XR
     {
         None = 0,
         HeadMounted = 1 << 0,
+        HeldInHand = 1 << 2,
     }
 
     public struct InputFeatureUsage<T>
@@ -33,19 +34,26 @@ namespace UnityEngine.XR
 
     public struct InputDevice
     {
-        public bool isValid => false;
-        public string name => null;
-        public InputDeviceCharacteristics characteristics => InputDeviceCharacteristics.None;
+        private readonly InputDeviceCharacteristics kind;
 
-        public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value)
+        internal InputDevice(InputDeviceCharacteristics kind)
         {
-            value = false;
-            return false;
+            this.kind = kind;
         }
 
+        public bool isValid => kind != InputDeviceCharacteristics.None && TypedXr.Worn;
+
+        /// <summary>A worn device is always tracked; it has no other bool features.</summary>
+        public bool TryGetFeatureValue(InputFeatureUsage<bool> usage, out bool value)
+        {
+            value = isValid && usage.name == CommonUsages.isTracked.name;
+            return value;
+        }
+
+        /// <summary>Accepted by any valid device; nothing is felt.</summary>
         public bool SendHapticImpulse(uint channel, float amplitude, float duration = 1f)
         {
-            return false;
+            return isValid;
         }
     }
 
@@ -53,12 +61,14 @@ namespace UnityEngine.XR
     {
         public static InputDevice GetDeviceAtXRNode(XRNode node)
         {
-            return default;
+            return new InputDevice(InputDeviceCharacteristics.HeldInHand);
         }
 
         public static void GetDevicesWithCharacteristics(InputDeviceCharacteristics desiredCharacteristics, List<InputDevice> inputDevices)
         {
             inputDevices.Clear();
+            var headset = new InputDevice(InputDeviceCharacteristics.HeadMounted);
+            if (headset.isValid && (desiredCharacteristics & ~InputDeviceCharacteristics.HeadMounted) == 0) inputDevices.Add(headset);
         }
     }
 }

@@ -1,9 +1,9 @@
-// Stand-in for UnityEngine.XR.Management: no XR loader, so there are no settings to reach.
+// Stand-in for UnityEngine.XR.Management: the settings are always there; stopping the subsystems takes the headset off.
 namespace UnityEngine.XR.Management
 {
     public class XRGeneralSettings : ScriptableObject
     {
-        public static XRGeneralSettings Instance { get; internal set; }
+        public static XRGeneralSettings Instance { get; } = new XRGeneralSettings { Manager = new XRManagerSettings() };
 
         public XRManagerSettings Manager { get; set; }
     }
@@ -12,6 +12,7 @@ namespace UnityEngine.XR.Management
     {
         public void StopSubsystems()
         {
+            TypedXr.Worn = false;
         }
     }
 }

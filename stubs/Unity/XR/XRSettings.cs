@@ -1,9 +1,9 @@
-// Stand-in for UnityEngine.XR.XRSettings: no headset is ever active.
+// Stand-in for UnityEngine.XR.XRSettings: a device is active while TypedXr's headset is worn.
 namespace UnityEngine.XR
 {
     public static class XRSettings
     {
-        public static bool isDeviceActive => false;
-        public static string loadedDeviceName => "";
+        public static bool isDeviceActive => TypedXr.Worn;
+        public static string loadedDeviceName => TypedXr.Worn ? "Typed headset" : "";
     }
 }

@@ -128,7 +128,7 @@ namespace UnityEngine
             return "no text field " + field;
         }
 
-        /// <summary>The last pass in drawing order, a line a control: kind, caption, state, rect in top-left pixels.</summary>
+        /// <summary>The last pass in drawing order, a line a control: kind, caption, state, rect in top-left pixels; then the VR panels.</summary>
         internal static string Print()
         {
             StringBuilder text = new StringBuilder("screen " + Screen.width + "x" + Screen.height);
@@ -142,6 +142,7 @@ namespace UnityEngine
                 text.Append(" at ").Append(Mathf.RoundToInt(d.Rect.x)).Append(',').Append(Mathf.RoundToInt(d.Rect.y))
                     .Append(' ').Append(Mathf.RoundToInt(d.Rect.width)).Append('x').Append(Mathf.RoundToInt(d.Rect.height));
             }
+            PanelPrinter.Print(text);
             return text.ToString();
         }
 

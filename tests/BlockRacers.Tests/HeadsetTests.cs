@@ -1,0 +1,104 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace BlockRacers.Tests
+{
+    /// <summary>A worn headset with two controllers, as the player's -xr switch gives, read by the game's own code.</summary>
+    public class HeadsetTests : Scene, IDisposable
+    {
+        public HeadsetTests()
+        {
+            TypedXr.Worn = true;
+        }
+
+        void IDisposable.Dispose()
+        {
+            TypedXr.Worn = false;
+            Dispose();
+        }
+
+        static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Host.Step(1f / 60f);
+        }
+
+        [Fact(Skip = "needs Drive a car and the race: Start throws at VehicleBody.SetCarCollisions and CourseBuilder.SetVisible before it sets up the VR menu")]
+        public void PlayOfflineTriggeredOnTheVrMenuOpensAnOfflineRoom()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+            Transform origin = game.XrOrigin.transform;
+
+            // The menu floats in front of the head; point the right hand at its button from 30 cm
+            // back and pull the trigger.
+            Image button = origin.GetComponentsInChildren<Image>().Single(i => i.name == "Button Play offline");
+            RectTransform rect = button.rectTransform;
+            Vector3 at = origin.InverseTransformPoint(rect.parent.TransformPoint(rect.anchoredPosition));
+            TypedXr.Do(FormattableString.Invariant($"xr hand right {at.x} {at.y} {at.z - 0.3f}"));
+            Frames(1);
+            TypedXr.Do("xr press right trigger");
+            Frames(2);
+
+            Assert.Equal(GarageGame.Phase.Lobby, game.State);
+            Assert.Equal(GarageGame.Mode.Offline, game.Net);
+        }
+
+        [Fact]
+        public void TheRightTriggerPlacesTheBlockOnTheTable()
+        {
+            Host.Start();
+            var builder = new GameObject("Builder").AddComponent<BlockBuilder>();
+            builder.UsingXR = true;
+            builder.RightController = new GameObject("Right Controller").transform;
+            // Straight down at the pad.
+            builder.RightController.SetPositionAndRotation(new Vector3(0.6f, 1f, 0.3f), Quaternion.Euler(90f, 0f, 0f));
+            Frames(1);
+
+            TypedXr.Do("xr press right trigger");
+            Frames(2);
+
+            Assert.Equal(1, builder.Design.Count);
+            Assert.Equal(new Vector3Int(2, 0, 1), builder.Design.blocks[0].min);
+        }
+
+        [Fact]
+        public void TheTriggersDriveUntilTheGrabbedWheelTakesOver()
+        {
+            Host.Start();
+            var car = new GameObject("Car").AddComponent<VehicleBody>();
+            // The wheel's forward runs down the column, away from the driver.
+            car.SteeringWheel = new GameObject("Steering wheel").transform;
+            car.SteeringWheel.position = new Vector3(0f, 1f, 0.5f);
+            var input = new VehicleInput();
+            input.Enable();
+            Transform left = new GameObject("Left Controller").transform, right = new GameObject("Right Controller").transform;
+            left.position = new Vector3(-0.5f, 1f, 0f);
+            right.position = new Vector3(0.2f, 1f, 0.5f);
+            VrCockpit.Create(car, input, left, right);
+
+            // Wheel and levers off: the right trigger is the gas.
+            TypedXr.Do("xr press right trigger 0.1");
+            Frames(1);
+            Assert.Equal(1f, input.Pedal);
+            Frames(10);
+
+            // On, the right hand grips the rim at three o'clock and sweeps down to six: a quarter turn
+            // clockwise as the driver sees it is three quarters of right lock.
+            VrCockpit.Physical = true;
+            TypedXr.Do("xr press right grip 0.1");
+            Frames(1);
+            right.position = new Vector3(0f, 0.8f, 0.5f);
+            Frames(1);
+            Assert.Equal(0.75f, input.Steer, 3);
+
+            // Let go, the wheel centres itself and the trigger no longer drives.
+            TypedXr.Do("xr press right trigger 1");
+            Frames(30);
+            Assert.Equal(0f, input.Steer);
+            Assert.Equal(0f, input.Pedal);
+        }
+    }
+}
