@@ -105,6 +105,7 @@ namespace UnityEngine
             TypedInput.Reset();
             GuiHost.Reset();
             Cursor.Reset();
+            Physics.Reset();
             QuitRequested = false;
             Running = false;
         }
@@ -161,7 +162,7 @@ namespace UnityEngine
             }
         }
 
-        // Fixed steps of Time.fixedDeltaTime until fixed time catches up with frame time.
+        // Fixed steps of Time.fixedDeltaTime, each FixedUpdate then physics, until fixed time catches up with frame time.
         static void FixedSteps()
         {
             while (Time.fixedTime + Time.fixedDeltaTime <= Time.frameTime)
@@ -171,6 +172,7 @@ namespace UnityEngine
                 try
                 {
                     SendToLive(m => m.FixedUpdate);
+                    Simulation.Step(Time.fixedDeltaTime);
                 }
                 finally
                 {

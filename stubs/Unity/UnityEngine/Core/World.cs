@@ -11,7 +11,7 @@ namespace UnityEngine
         // The messages one script type implements, found on it and its base classes, and its execution order.
         internal sealed class Messages
         {
-            public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit;
+            public MethodInfo Awake, OnEnable, Start, FixedUpdate, Update, LateUpdate, OnGUI, OnDisable, OnDestroy, OnApplicationQuit, OnCollisionEnter;
             public int Order;
         }
 
@@ -33,7 +33,7 @@ namespace UnityEngine
                     Awake = Find(type, "Awake"), OnEnable = Find(type, "OnEnable"), Start = Find(type, "Start"),
                     FixedUpdate = Find(type, "FixedUpdate"), Update = Find(type, "Update"), LateUpdate = Find(type, "LateUpdate"),
                     OnGUI = Find(type, "OnGUI"), OnDisable = Find(type, "OnDisable"), OnDestroy = Find(type, "OnDestroy"),
-                    OnApplicationQuit = Find(type, "OnApplicationQuit"),
+                    OnApplicationQuit = Find(type, "OnApplicationQuit"), OnCollisionEnter = Find(type, "OnCollisionEnter", typeof(Collision)),
                     Order = type.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
                 };
                 messageCache[type] = m;
@@ -41,25 +41,25 @@ namespace UnityEngine
             }
         }
 
-        // The most derived parameterless instance method of that name, at any access level.
-        static MethodInfo Find(Type type, string name)
+        // The most derived instance method of that name and parameters (none unless given), at any access level.
+        static MethodInfo Find(Type type, string name, params Type[] parameters)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
             for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
             {
-                MethodInfo m = t.GetMethod(name, flags, null, Type.EmptyTypes, null);
+                MethodInfo m = t.GetMethod(name, flags, null, parameters, null);
                 if (m != null) return m;
             }
             return null;
         }
 
-        // Sends one message; an exception goes to the log and the caller goes on.
-        internal static object Send(MonoBehaviour script, MethodInfo message)
+        // Sends one message, with its argument when it takes one; an exception goes to the log and the caller goes on.
+        internal static object Send(MonoBehaviour script, MethodInfo message, object argument = null)
         {
             if (message == null) return null;
             try
             {
-                return message.Invoke(script, BindingFlags.DoNotWrapExceptions, null, null, null);
+                return message.Invoke(script, BindingFlags.DoNotWrapExceptions, null, argument == null ? null : new[] { argument }, null);
             }
             catch (Exception e)
             {

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Collider, BoxCollider and MeshCollider: keep their shapes and take rays and swept spheres; no contacts yet.
+// Stand-in for UnityEngine.Collider, BoxCollider and MeshCollider: keep their shapes and take rays and swept spheres; Simulation makes their contacts.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -69,9 +69,7 @@ namespace UnityEngine
             {
                 float t = (r - Vector3.Dot(o - a, n)) / toward;
                 Vector3 q = o + d * t - n * r;
-                float slack = -1e-5f * area;
-                if (t >= 0f && t <= best && Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= slack
-                    && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= slack && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= slack)
+                if (t >= 0f && t <= best && Within(q, a, b, c, n, area))
                 {
                     best = t;
                     hit.point = q;
@@ -84,6 +82,14 @@ namespace UnityEngine
             found |= Edge(o, d, r, a, b, ref best, ref hit) | Edge(o, d, r, b, c, ref best, ref hit) | Edge(o, d, r, c, a, ref best, ref hit);
             found |= Corner(o, d, r, a, ref best, ref hit) | Corner(o, d, r, b, ref best, ref hit) | Corner(o, d, r, c, ref best, ref hit);
             return found;
+        }
+
+        // Whether q, on the plane of the triangle with unit normal n and twice that area, lies on it.
+        internal static bool Within(Vector3 q, Vector3 a, Vector3 b, Vector3 c, Vector3 n, float area)
+        {
+            float slack = -1e-5f * area;
+            return Vector3.Dot(Vector3.Cross(b - a, q - a), n) >= slack && Vector3.Dot(Vector3.Cross(c - b, q - b), n) >= slack
+                && Vector3.Dot(Vector3.Cross(a - c, q - c), n) >= slack;
         }
 
         // Where the moving centre enters the cylinder of radius r around the edge, between its ends (the corners

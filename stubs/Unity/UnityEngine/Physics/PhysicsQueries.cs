@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Physics, RaycastHit, Collision and ContactPoint: rays and swept spheres against the live colliders.
+// Stand-in for UnityEngine.Physics, RaycastHit, Collision and ContactPoint: rays and swept spheres against the live colliders, and which layers collide.
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -48,7 +48,34 @@ namespace UnityEngine
 
     public class Physics
     {
+        // For each layer, the layers it passes through.
+        static readonly int[] ignored = new int[32];
+
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
+
+        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
+        {
+            if (ignore)
+            {
+                ignored[layer1] |= 1 << layer2;
+                ignored[layer2] |= 1 << layer1;
+            }
+            else
+            {
+                ignored[layer1] &= ~(1 << layer2);
+                ignored[layer2] &= ~(1 << layer1);
+            }
+        }
+
+        internal static bool LayersCollide(int layer1, int layer2)
+        {
+            return (ignored[layer1] & (1 << layer2)) == 0;
+        }
+
+        internal static void Reset()
+        {
+            System.Array.Clear(ignored, 0, ignored.Length);
+        }
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)

@@ -1,4 +1,4 @@
-// Stand-in for UnityEngine.Rigidbody and its enums: keeps what is set; no simulation yet.
+// Stand-in for UnityEngine.Rigidbody and its enums: forces and torques gathered between steps, moved by the physics step.
 namespace UnityEngine
 {
     public enum ForceMode
@@ -69,20 +69,51 @@ namespace UnityEngine
             set => transform.rotation = value;
         }
 
+        // Force and torque gathered since the last step, in world space.
+        internal Vector3 force, torque;
+
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
+            if (isKinematic) return;
+            switch (mode)
+            {
+                case ForceMode.Force: this.force += force; break;
+                case ForceMode.Acceleration: this.force += force * mass; break;
+                case ForceMode.Impulse: linearVelocity += force / mass; break;
+                default: linearVelocity += force; break;
+            }
         }
 
         public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force)
         {
+            AddForce(transform.TransformDirection(force), mode);
         }
 
         public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
         {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - worldCenterOfMass, force), mode);
         }
 
         public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
         {
+            if (isKinematic) return;
+            switch (mode)
+            {
+                case ForceMode.Force: this.torque += torque; break;
+                case ForceMode.Acceleration: angularVelocity += torque * Time.fixedDeltaTime; break;
+                case ForceMode.Impulse: angularVelocity += InverseInertia(torque); break;
+                default: angularVelocity += torque; break;
+            }
+        }
+
+        // The world angular velocity an angular impulse gives, through the tensor on the body's own axes.
+        internal Vector3 InverseInertia(Vector3 impulse)
+        {
+            Quaternion r = rotation;
+            Vector3 local = Quaternion.Inverse(r) * impulse;
+            Vector3 t = inertiaTensor;
+            return r * new Vector3(local.x / t.x, local.y / t.y, local.z / t.z);
         }
 
         /// <summary>The velocity of the body at a world point: its linear velocity plus the spin about its centre of mass.</summary>
