@@ -104,7 +104,7 @@ namespace BlockRacers
 
         /// <summary>Faces meet: the boxes meet on one axis and overlap on the other two. Edges or
         /// corners alone don't count.</summary>
-        static bool Touching(BlockData a, BlockData b)
+        internal static bool Touching(BlockData a, BlockData b)
         {
             Vector3Int aMax = a.min + a.RotatedSize, bMax = b.min + b.RotatedSize;
             int meet = 0, overlap = 0;

@@ -1,0 +1,214 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace BlockRacers.Tests
+{
+    /// <summary>Cars driven on the build lot's ground, as the stand-in's physics moves them.</summary>
+    public class DriveTests : Scene
+    {
+        /// <summary>The lot's ground as Startup makes it.</summary>
+        static void Lot()
+        {
+            Host.Start();
+            var ground = new GameObject("Test ground");
+            ground.SetActive(false);
+            var lot = ground.AddComponent<TestGround>();
+            lot.Size = 400f;
+            lot.FlatRadius = 95f;
+            lot.TrackRadius = 125f;
+            ground.SetActive(true);
+        }
+
+        /// <summary>The starter car on the lot, settled on its wheels.</summary>
+        static VehicleBody StarterOnTheLot(Vector3 position)
+        {
+            Lot();
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), position, Quaternion.identity);
+            Run(1f);
+            return car;
+        }
+
+        static void Run(float seconds)
+        {
+            for (float t = 0f; t < seconds; t += 0.05f) Host.Step(0.05f);
+        }
+
+        [Fact]
+        public void StarterCarDrivesTurnsRightBrakesReversesAndStopsOnTheHandbrake()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
+            Assert.Equal(4, car.GroundedWheels);
+            Assert.Equal(SurfaceType.Concrete, car.Wheels[0].Surface);
+
+            car.Pedal = 1f;
+            Run(3f);
+            Assert.True(car.SpeedKmh > 40f, "speed " + car.SpeedKmh);
+            Assert.True(car.transform.position.z > 20f && Mathf.Abs(car.transform.position.x) < 0.5f);
+
+            car.SteerInput = 1f;
+            Run(1f);
+            float heading = car.transform.eulerAngles.y;
+            Assert.True(heading > 20f && heading < 120f, "heading " + heading);
+            Assert.True(car.transform.position.x > 1f);
+
+            car.SteerInput = 0f;
+            car.Pedal = -1f;
+            float before = car.SpeedKmh;
+            Run(1f);
+            Assert.True(car.SpeedKmh < before - 20f, before + " then " + car.SpeedKmh);
+            // Slow enough, the same pedal backs the car up.
+            Run(4f);
+            Assert.True(car.SpeedKmh < -5f, "speed " + car.SpeedKmh);
+
+            car.Pedal = 0f;
+            car.Handbrake = true;
+            Run(4f);
+            Assert.True(Mathf.Abs(car.SpeedKmh) < 1f, "speed " + car.SpeedKmh);
+        }
+
+        [Fact]
+        public void LockedCarStaysPut()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
+            Vector3 where = car.transform.position;
+            car.Locked = true;
+            car.Pedal = 1f;
+            car.SteerInput = 1f;
+            Run(2f);
+            Assert.Equal(where, car.transform.position);
+
+            car.Locked = false;
+            Run(1f);
+            Assert.True(car.transform.position.z > where.z + 1f);
+        }
+
+        [Fact]
+        public void DriveTestLogsItsReportWithARowASecondAndNoFlip()
+        {
+            Lot();
+            var logged = new List<string>();
+            System.Action<LogType, string> log = (type, text) => logged.Add(text);
+            Debug.Logged += log;
+            DriveTest test = DriveTest.Run(VehicleDesign.Starter(), new Vector3(0f, 0.05f, -60f), 0f);
+            for (int i = 0; i < 250 && !test.Done; i++) Host.Step(0.1f);
+            Debug.Logged -= log;
+
+            Assert.True(test.Done);
+            string[] lines = test.Report.Trim().Split('\n');
+            Assert.Equal(24, lines.Length);
+            Assert.StartsWith("1.0s accelerate: ", lines[0]);
+            Assert.Contains("wheels 4/4", lines[0]);
+            Assert.EndsWith("flipped False", lines[^1].Trim());
+            Assert.Contains(logged, text => text.StartsWith("[DriveTest]"));
+        }
+
+        [Fact]
+        public void ImpactProbeLogsTheCarHittingAWall()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
+            GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.name = "Wall";
+            wall.transform.position = new Vector3(0f, 1f, 20f);
+            wall.transform.localScale = new Vector3(8f, 2f, 1f);
+            ImpactProbe probe = car.gameObject.AddComponent<ImpactProbe>();
+
+            car.Pedal = 1f;
+            Run(4f);
+
+            Assert.True(probe.Hits >= 1);
+            Assert.Contains("hit Wall rel=", probe.Report());
+            Assert.True(probe.MaxImpulse > 1000f);
+            // Stopped at the wall's face, not through it.
+            Assert.True(car.transform.position.z < 19.5f && car.transform.position.z > 16f, "at " + car.transform.position);
+        }
+
+        [Fact]
+        public void CarsPassThroughEachOtherOnlyWhileCollisionsAreOff()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
+            VehicleBody parked = VehicleBody.Spawn(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 12f), Quaternion.identity);
+            parked.Locked = true;
+            ImpactProbe probe = car.gameObject.AddComponent<ImpactProbe>();
+
+            VehicleBody.SetCarCollisions(false);
+            car.Pedal = 1f;
+            Run(3f);
+            Assert.True(car.transform.position.z > 20f);
+            Assert.Equal(0, probe.Hits);
+
+            VehicleBody.SetCarCollisions(true);
+            car.PlaceOn(new Vector3(0f, 0.05f, 0f), Vector3.forward);
+            Run(3f);
+            Assert.True(probe.Hits >= 1);
+            Assert.True(car.transform.position.z < 10f, "at " + car.transform.position);
+        }
+
+        [Fact]
+        public void ProxyShowsTheReceivedPosesATenthOfASecondBehind()
+        {
+            Host.Start();
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), Vector3.zero, Quaternion.identity);
+            CarProxy proxy = car.MakeProxy();
+            Quaternion turned = Quaternion.Euler(0f, 90f, 0f);
+            double sent = 0.0;
+            for (int frame = 0; frame < 60; frame++)
+            {
+                Host.Step(1f / 60f);
+                // The sender's clock runs two seconds behind ours; the car drives along x at 10 m/s.
+                sent = Time.timeAsDouble - 2.0;
+                proxy.Push(new CarState { Position = new Vector3((float)sent * 10f, 0f, 0f), Rotation = turned, Velocity = new Vector3(10f, 0f, 0f), Time = sent });
+            }
+            Host.Step(1f / 60f);
+
+            float expected = (float)(Time.timeAsDouble - 2.0 - 0.1) * 10f;
+            Assert.InRange(car.transform.position.x, expected - 0.2f, expected + 0.2f);
+            Assert.True(Vector3.Angle(car.transform.forward, Vector3.right) < 1f);
+            Assert.Equal(10f, proxy.Speed, 2);
+            Assert.Equal(2f, proxy.ClockOffset, 2);
+            Assert.Equal(60, proxy.Received);
+            Assert.True(proxy.BufferCount <= 10);
+
+            // A pose older than one already taken is dropped. With no newer pose the car waits at the last one,
+            // and gravity never moves it.
+            proxy.Push(new CarState { Position = Vector3.zero, Rotation = turned, Time = sent - 0.5 });
+            Assert.Equal(1, proxy.Dropped);
+            for (int frame = 0; frame < 30; frame++) Host.Step(1f / 60f);
+            Assert.Equal(new Vector3((float)sent * 10f, 0f, 0f), car.transform.position);
+        }
+
+        [Fact]
+        public void TestDriveSeatsThePlayerTheKeysDriveAndCShowsTheSeatViewWithTheDash()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+            TypedInput.Do("click Play offline");
+            Run(0.1f);
+            game.Builder.UseDesign(VehicleDesign.Starter());
+            // What Tab does in the lobby.
+            game.ToggleBuildDrive();
+            VehicleBody car = game.DesktopCamera.Follow;
+            Assert.NotNull(car);
+            Run(1.5f);
+
+            Vector3 start = car.transform.position;
+            TypedInput.Do("key w 1.5");
+            Run(1.5f);
+            Assert.True(Vector3.Dot(car.transform.position - start, car.transform.forward) > 3f);
+
+            TypedInput.Do("key c");
+            Run(0.1f);
+            Assert.True(game.DesktopCamera.FirstPerson);
+            Assert.True(car.Dash.gameObject.activeSelf);
+            string speed = car.Dash.GetComponentsInChildren<TextMesh>().Select(t => t.text).Single(t => t.EndsWith("km/h"));
+            Assert.NotEqual("0\nkm/h", speed);
+
+            int resets = 0;
+            car.ResetOverride = c => resets++;
+            TypedInput.Do("key r");
+            Run(0.1f);
+            Assert.Equal(1, resets);
+        }
+    }
+}
