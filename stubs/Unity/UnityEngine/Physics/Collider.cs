@@ -146,6 +146,11 @@ namespace UnityEngine
 
         internal override IEnumerable<(Vector3, Vector3, Vector3)> Triangles(Vector3 origin, Vector3 direction, float radius, float maxDistance)
         {
+            // None when the cast passes wide of the ball around the box.
+            Vector3 middle = transform.TransformPoint(center);
+            float reach = Vector3.Scale(size, transform.lossyScale).magnitude * 0.5f + radius;
+            float along = Mathf.Clamp(Vector3.Dot(middle - origin, direction), 0f, maxDistance);
+            if ((origin + direction * along - middle).sqrMagnitude > reach * reach) yield break;
             var corners = new Vector3[8];
             for (int i = 0; i < 8; i++)
             {
