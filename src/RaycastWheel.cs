@@ -19,7 +19,7 @@ namespace BlockRacers
         const int Ground = ~(260 | VehicleBody.LayerMask);
 
         public bool Grounded { get; private set; }
-        /// <summary>The kind of ground under the wheel; the ground tells only concrete.</summary>
+        /// <summary>The kind of ground under the wheel: concrete, as no ground collider tells another kind.</summary>
         public SurfaceType Surface => SurfaceType.Concrete;
         /// <summary>How far the spring (or the tyre, on a wheel with none) is pushed in, in metres.</summary>
         internal float Compression { get; private set; }

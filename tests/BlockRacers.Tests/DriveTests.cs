@@ -69,6 +69,31 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
+        public void WheelsHeldBySuspensionBlocksRideOnSprings()
+        {
+            // The starter with its rear wheels moved out onto a suspension block each.
+            VehicleDesign design = VehicleDesign.Starter();
+            for (int i = 0; i < design.Count; i++)
+            {
+                BlockData b = design.blocks[i];
+                if (b.type != BlockType.RoadWheel || b.min.z != -5) continue;
+                int side = b.min.x > 0 ? 1 : -1;
+                b.min.x += side;
+                design.Replace(i, b);
+                design.Add(BlockData.Create(BlockType.Suspension, new Vector3Int(side > 0 ? 3 : -4, 1, -4), Vector3Int.one, 0));
+            }
+            design.Validate(out bool drivable);
+            Assert.True(drivable);
+
+            Lot();
+            VehicleBody car = VehicleBody.Spawn(design, new Vector3(0f, 0.05f, 0f), Quaternion.identity);
+            Run(1.5f);
+            Assert.Equal(4, car.GroundedWheels);
+            Assert.Equal(2, car.SpringCount);
+            for (int i = 0; i < 2; i++) Assert.InRange(car.SpringCompression(i), 0.03f, 0.1f);
+        }
+
+        [Fact]
         public void LockedCarStaysPut()
         {
             VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
