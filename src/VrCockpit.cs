@@ -159,7 +159,7 @@ namespace BlockRacers
                 // skipped, but its direction is still stored.
                 if (direction.sqrMagnitude > 1e-6f && hand.PrevDirection.sqrMagnitude > 1e-6f)
                 {
-                    sweep += Vector3.SignedAngle(hand.PrevDirection, direction, wheel.forward);
+                    sweep += Vector3.SignedAngle(hand.PrevDirection, direction, car.transform.InverseTransformDirection(wheel.forward));
                     holders++;
                 }
                 hand.PrevDirection = direction;
@@ -202,11 +202,12 @@ namespace BlockRacers
         }
 
         // The hand's direction from the wheel's centre, flat in the plane the
-        // wheel turns in.
+        // wheel turns in, in the car's own space so the car turning under a
+        // still hand sweeps nothing.
         Vector3 WheelDirection(Vector3 hand)
         {
             var wheel = car.SteeringWheel;
-            return Vector3.ProjectOnPlane(hand - wheel.position, wheel.forward);
+            return car.transform.InverseTransformDirection(Vector3.ProjectOnPlane(hand - wheel.position, wheel.forward));
         }
 
         // How far the hand has swung around the hinge, in the lever's own

@@ -25,7 +25,7 @@ namespace BlockRacers.Tests
             for (int i = 0; i < count; i++) Host.Step(1f / 60f);
         }
 
-        [Fact(Skip = "needs Drive a car and the race: Start throws at VehicleBody.SetCarCollisions and CourseBuilder.SetVisible before it sets up the VR menu")]
+        [Fact(Skip = "needs the race: Start throws at CourseBuilder.SetVisible before it sets up the VR menu")]
         public void PlayOfflineTriggeredOnTheVrMenuOpensAnOfflineRoom()
         {
             Play(3);
@@ -68,37 +68,45 @@ namespace BlockRacers.Tests
         public void TheTriggersDriveUntilTheGrabbedWheelTakesOver()
         {
             Host.Start();
-            var car = new GameObject("Car").AddComponent<VehicleBody>();
-            // The wheel's forward runs down the column, away from the driver.
-            car.SteeringWheel = new GameObject("Steering wheel").transform;
-            car.SteeringWheel.position = new Vector3(0f, 1f, 0.5f);
+            // Seated as TakeSeat does it: the car reads the input and the cockpit feeds it.
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), Vector3.zero, Quaternion.identity);
+            car.Locked = true;
             var input = new VehicleInput();
-            input.Enable();
+            car.UsePlayerInput(input);
+            // The hands ride in the car, as the seated XR origin does.
             Transform left = new GameObject("Left Controller").transform, right = new GameObject("Right Controller").transform;
-            left.position = new Vector3(-0.5f, 1f, 0f);
-            right.position = new Vector3(0.2f, 1f, 0.5f);
+            left.SetParent(car.transform, false);
+            right.SetParent(car.transform, false);
             VrCockpit.Create(car, input, left, right);
+            Transform wheel = car.SteeringWheel;
 
             // Wheel and levers off: the right trigger is the gas.
             TypedXr.Do("xr press right trigger 0.1");
             Frames(1);
-            Assert.Equal(1f, input.Pedal);
+            Assert.Equal(1f, car.Pedal);
             Frames(10);
 
             // On, the right hand grips the rim at three o'clock and sweeps down to six: a quarter turn
             // clockwise as the driver sees it is three quarters of right lock.
             VrCockpit.Physical = true;
+            right.position = wheel.position + wheel.right * 0.2f;
+            Vector3 six = wheel.position - wheel.up * 0.2f;
             TypedXr.Do("xr press right grip 0.1");
             Frames(1);
-            right.position = new Vector3(0f, 0.8f, 0.5f);
-            Frames(1);
-            Assert.Equal(0.75f, input.Steer, 3);
+            right.position = six;
+            Frames(2);
+            Assert.Equal(0.75f, car.SteerInput, 3);
+
+            // The car turning under the still hand turns the wheel no further.
+            car.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+            Frames(2);
+            Assert.Equal(0.75f, car.SteerInput, 3);
 
             // Let go, the wheel centres itself and the trigger no longer drives.
             TypedXr.Do("xr press right trigger 1");
             Frames(30);
-            Assert.Equal(0f, input.Steer);
-            Assert.Equal(0f, input.Pedal);
+            Assert.Equal(0f, car.SteerInput);
+            Assert.Equal(0f, car.Pedal);
         }
     }
 }
