@@ -1,4 +1,4 @@
-// Stand-in only (not a Unity type): what `screen` shows of the open world-space canvases (the VR panels): title, texts and buttons.
+// Stand-in only (not a Unity type): what `screen` shows of the open world-space canvases (the VR panels) and of what the XR origin rides on.
 using System.Collections.Generic;
 using System.Globalization;
 using System.Text;
@@ -12,7 +12,8 @@ namespace UnityEngine
         /// A panel a line, with its title (its first text), where it is and the yaw and pitch a hand
         /// points along to point into it; under it each text, and each button (an image named
         /// "Button ...") with its caption, greyed when the caption is faded, its colour and its
-        /// centre. Places are in the XR origin's space when there is one, in metres.
+        /// centre. Places are in the XR origin's space when there is one, in metres. Then, while the
+        /// origin rides on something, that thing's compass heading and its texts.
         /// </summary>
         internal static void Print(StringBuilder text)
         {
@@ -57,6 +58,17 @@ namespace UnityEngine
                 }
                 text.Append(lines);
             }
+            // Text that rides along with a parented origin, such as the dash of the car it sits in.
+            if (space && space.parent)
+            {
+                Vector3 ahead = space.root.forward;
+                text.Append("\nriding \"").Append(space.root.name).Append("\" heading ")
+                    .Append(Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(ahead.x, ahead.z) * Mathf.Rad2Deg, 360f)));
+                foreach (TextMesh mesh in space.root.GetComponentsInChildren<TextMesh>())
+                {
+                    if (mesh.text.Length > 0) text.Append("\n  text \"").Append(Line(mesh.text)).Append("\" at ").Append(Point(space, mesh.transform.position));
+                }
+            }
         }
 
         static string Line(string s) => s.Replace("\n", "\\n");
@@ -64,7 +76,9 @@ namespace UnityEngine
         static string Point(Transform space, Vector3 world)
         {
             Vector3 p = space ? space.InverseTransformPoint(world) : world;
-            return string.Format(CultureInfo.InvariantCulture, "{0:0.00} {1:0.00} {2:0.00}", p.x, p.y, p.z);
+            // Adding zero turns a rounded -0 into 0.
+            return string.Format(CultureInfo.InvariantCulture, "{0:0.00} {1:0.00} {2:0.00}",
+                System.MathF.Round(p.x * 100f) / 100f + 0f, System.MathF.Round(p.y * 100f) / 100f + 0f, System.MathF.Round(p.z * 100f) / 100f + 0f);
         }
     }
 }
