@@ -47,7 +47,7 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
-        public void TheRightTriggerPlacesTheBlockOnTheTable()
+        public void TheRightTriggerPlacesTheBlockWhereTheControllerPoints()
         {
             Host.Start();
             var builder = new GameObject("Builder").AddComponent<BlockBuilder>();
