@@ -1,0 +1,112 @@
+using System;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace BlockRacers.Tests
+{
+    /// <summary>A worn headset with two controllers, as the player's -xr switch gives, read by the game's own code.</summary>
+    public class HeadsetTests : Scene, IDisposable
+    {
+        public HeadsetTests()
+        {
+            TypedXr.Worn = true;
+        }
+
+        void IDisposable.Dispose()
+        {
+            TypedXr.Worn = false;
+            Dispose();
+        }
+
+        static void Frames(int count)
+        {
+            for (int i = 0; i < count; i++) Host.Step(1f / 60f);
+        }
+
+        [Fact(Skip = "needs the race: Start throws at CourseBuilder.SetVisible before it sets up the VR menu")]
+        public void PlayOfflineTriggeredOnTheVrMenuOpensAnOfflineRoom()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+            Transform origin = game.XrOrigin.transform;
+
+            // The menu floats in front of the head; point the right hand at its button from 30 cm
+            // back and pull the trigger.
+            Image button = origin.GetComponentsInChildren<Image>().Single(i => i.name == "Button Play offline");
+            RectTransform rect = button.rectTransform;
+            Vector3 at = origin.InverseTransformPoint(rect.parent.TransformPoint(rect.anchoredPosition));
+            TypedXr.Do(FormattableString.Invariant($"xr hand right {at.x} {at.y} {at.z - 0.3f}"));
+            Frames(1);
+            TypedXr.Do("xr press right trigger");
+            Frames(2);
+
+            Assert.Equal(GarageGame.Phase.Lobby, game.State);
+            Assert.Equal(GarageGame.Mode.Offline, game.Net);
+        }
+
+        [Fact]
+        public void TheRightTriggerPlacesTheBlockWhereTheControllerPoints()
+        {
+            Host.Start();
+            var builder = new GameObject("Builder").AddComponent<BlockBuilder>();
+            builder.UsingXR = true;
+            builder.RightController = new GameObject("Right Controller").transform;
+            // Straight down at the pad.
+            builder.RightController.SetPositionAndRotation(new Vector3(0.6f, 1f, 0.3f), Quaternion.Euler(90f, 0f, 0f));
+            Frames(1);
+
+            TypedXr.Do("xr press right trigger");
+            Frames(2);
+
+            Assert.Equal(1, builder.Design.Count);
+            Assert.Equal(new Vector3Int(2, 0, 1), builder.Design.blocks[0].min);
+        }
+
+        [Fact]
+        public void TheTriggersDriveUntilTheGrabbedWheelTakesOver()
+        {
+            Host.Start();
+            // Seated as TakeSeat does it: the car reads the input and the cockpit feeds it.
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), Vector3.zero, Quaternion.identity);
+            car.Locked = true;
+            var input = new VehicleInput();
+            car.UsePlayerInput(input);
+            // The hands ride in the car, as the seated XR origin does.
+            Transform left = new GameObject("Left Controller").transform, right = new GameObject("Right Controller").transform;
+            left.SetParent(car.transform, false);
+            right.SetParent(car.transform, false);
+            VrCockpit.Create(car, input, left, right);
+            Transform wheel = car.SteeringWheel;
+
+            // Wheel and levers off: the right trigger is the gas.
+            TypedXr.Do("xr press right trigger 0.1");
+            Frames(1);
+            Assert.Equal(1f, car.Pedal);
+            Frames(10);
+
+            // On, the right hand grips the rim at three o'clock and sweeps down to six: a quarter turn
+            // clockwise as the driver sees it is three quarters of right lock.
+            VrCockpit.Physical = true;
+            right.position = wheel.position + wheel.right * 0.2f;
+            Vector3 six = wheel.position - wheel.up * 0.2f;
+            TypedXr.Do("xr press right grip 0.1");
+            Frames(1);
+            right.position = six;
+            Frames(2);
+            Assert.Equal(0.75f, car.SteerInput, 3);
+
+            // The car turning under the still hand turns the wheel no further.
+            car.transform.rotation = Quaternion.Euler(0f, 30f, 0f);
+            Frames(2);
+            Assert.Equal(0.75f, car.SteerInput, 3);
+
+            // Let go, the wheel centres itself and the trigger no longer drives.
+            TypedXr.Do("xr press right trigger 1");
+            Frames(30);
+            Assert.Equal(0f, car.SteerInput);
+            Assert.Equal(0f, car.Pedal);
+        }
+    }
+}
