@@ -51,27 +51,32 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
-        public void TheSteeringPadAndGasDriveTheCarsInput()
+        public void DriveSeatsThePlayerAndTheSteeringPadAndGasDriveTheCar()
         {
             var touch = Host.Find<TouchControls>();
-            // Seated in a car that never runs: the controls only ask whether there is one.
-            var car = new GameObject("Car");
-            car.SetActive(false);
-            game.Local.Car = car.AddComponent<VehicleBody>();
+            // The Drive / Back to the garage button runs along the top, just over the hint.
+            Vector2 seat = new Vector2(touch.Hint.center.x, touch.Hint.yMax + 20f);
+            Touch(1, seat);
+            Release(1);
+            VehicleBody car = game.Local.Car;
+            Assert.True(car != null);
 
-            Touch(1, touch.SteerPad.center);
-            Touch(2, touch.Gas.center);
-            Assert.Equal(1f, touch.Drive.Pedal);
-            Assert.Equal(0f, touch.Drive.Steer);
+            Touch(2, touch.SteerPad.center);
+            Touch(3, touch.Gas.center);
+            Assert.Equal(1f, car.Pedal);
+            Assert.Equal(0f, car.SteerInput);
 
             // Measured from where the thumb landed: on the 440-wide pad 95 pixels to the right is half lock.
-            Touch(1, touch.SteerPad.center + new Vector2(95f, 0f));
-            Assert.Equal(0.5f, touch.Drive.Steer, 3);
+            Touch(2, touch.SteerPad.center + new Vector2(95f, 0f));
+            Assert.Equal(0.5f, car.SteerInput, 3);
 
+            Release(3);
             Release(2);
-            Release(1);
-            Assert.Equal(0f, touch.Drive.Pedal);
-            Assert.Equal(0f, touch.Drive.Steer);
+            Assert.Equal(0f, car.Pedal);
+            Assert.Equal(0f, car.SteerInput);
+
+            Touch(1, seat);
+            Assert.False(game.Driving);
         }
 
         [Fact]
