@@ -574,7 +574,6 @@ namespace BlockRacers
 
         // ---- VR menu (worldspace) ----
 
-
         VrPage vrPage;
         VrKey vrKey;
         VrTab vrTab;                        // Which tab of the settings room is showing.
