@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
+using UnityEngine.InputSystem.XR;
 
 namespace UnityEngine
 {
@@ -20,7 +21,7 @@ namespace UnityEngine
         }
 
         private const string Usage = "commands: screen, click TEXT, type N TEXT, key NAME [SECONDS], mouse X Y, "
-            + "drag left|right|middle X1 Y1 X2 Y2 [SECONDS], scroll DY, wait SECONDS, quit";
+            + "drag left|right|middle X1 Y1 X2 Y2 [SECONDS], scroll DY, touch ID X Y, release ID, wait SECONDS, quit";
 
         // Buttons down until this real time; a press for one frame is down until the time it starts.
         private static readonly Dictionary<ButtonControl, double> held = new Dictionary<ButtonControl, double>();
@@ -80,6 +81,9 @@ namespace UnityEngine
                     if (words.Length != 2 || !Number(words[1], out float dy)) return "scroll DY";
                     scrolled += dy;
                     return null;
+                case "touch":
+                case "release":
+                    return TypedTouch.Do(words);
                 default:
                     return Usage;
             }
@@ -96,6 +100,9 @@ namespace UnityEngine
             string[] parts = line.Split(' ', words + 1, StringSplitOptions.RemoveEmptyEntries);
             return parts.Length > words ? parts[words].Trim() : "";
         }
+
+        /// <summary>A press of a button for a frame, or held for the seconds, as `key` asks.</summary>
+        internal static void Press(ButtonControl button, float seconds) => asked.Add((button, seconds, null));
 
         /// <summary>The frame's input update, before the scripts run: buttons, pointer, delta and scroll.</summary>
         internal static void NextFrame()
@@ -117,6 +124,7 @@ namespace UnityEngine
                 asked.RemoveAt(i);
             }
             if (drag != null) MoveDrag(now);
+            TypedTouch.NextFrame();
 
             foreach (ButtonControl button in Buttons())
             {
@@ -132,11 +140,12 @@ namespace UnityEngine
             scrolled = 0f;
         }
 
-        /// <summary>The keyboard's keys and the mouse's buttons.</summary>
+        /// <summary>The keyboard's keys, the mouse's buttons and the XR controllers' buttons.</summary>
         private static IEnumerable<ButtonControl> Buttons()
         {
-            foreach (InputDevice device in new InputDevice[] { Keyboard.current, Mouse.current })
+            foreach (InputDevice device in new InputDevice[] { Keyboard.current, Mouse.current, XRController.leftHand, XRController.rightHand })
             {
+                if (device == null) continue;
                 foreach (InputControl control in device.Controls)
                 {
                     if (control is ButtonControl button) yield return button;
@@ -172,10 +181,12 @@ namespace UnityEngine
         /// <summary>Nothing held, asked or down; the pointer in the middle of the screen.</summary>
         internal static void Reset()
         {
+            TypedXr.Reset();
             held.Clear();
             asked.Clear();
             drag = null;
             scrolled = 0f;
+            TypedTouch.Reset();
             foreach (ButtonControl button in Buttons())
             {
                 button.value = button.previous = 0f;
