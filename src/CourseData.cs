@@ -10,7 +10,7 @@ namespace BlockRacers
     public class CourseData
     {
         /// <summary>Half the road's width, in metres.</summary>
-        public const float Half = 6f;
+        public const float Half = 7f;
         /// <summary>How far the ground reaches out from the road's middle at most.</summary>
         public const float GroundWidth = 60f;
 

@@ -279,12 +279,13 @@ namespace BlockRacers
                 Vector3 a = c.Tangents[c.Wrap(i - 1)], b = c.Tangents[c.Wrap(i + 1)];
                 bend[i] = Mathf.Atan2(a.x * b.z - a.z * b.x, a.x * b.x + a.z * b.z) / (2f * length / n);
             }
-            // The racing line cuts in towards the inside of a bend, from the curvature 16 m either way.
+            // The racing line cuts in towards the inside of a bend, from the curvature 16 m either
+            // way; at most 2 m, as a car aiming ahead along it cuts in further still.
             for (int i = 0; i < n; i++)
             {
                 float around = 0f;
                 for (int j = -8; j <= 8; j++) around += bend[c.Wrap(i + j)] / 17f;
-                c.Line[i] = Mathf.Clamp(-around * 300f, -(CourseData.Half - 2.5f), CourseData.Half - 2.5f);
+                c.Line[i] = Mathf.Clamp(-around * 200f, -2f, 2f);
             }
             int gates = Mathf.Clamp(Mathf.RoundToInt(length / 150f), 4, 16);
             c.Checkpoints = new int[gates];

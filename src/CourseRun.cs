@@ -11,7 +11,7 @@ namespace BlockRacers
     public class CourseRun
     {
         public int Laps = 3;
-        /// <summary>Puts a car that has fallen, gone far off the road or lain on its roof back on the road.</summary>
+        /// <summary>Puts a car back on the road that has fallen, gone far off it, lain on its roof or stuck with its pedal down.</summary>
         public bool AutoReset = true;
 
         readonly CourseBuilder course;
@@ -87,9 +87,10 @@ namespace BlockRacers
             if (!AutoReset) return;
             Vector3 off = car.transform.position - course.WorldPoint(sample);
             float aside = (c.Flags[sample] & ModuleFlags.Open) != 0 ? 60f : 25f;
-            bool lost = off.y < -6f || new Vector2(off.x, off.z).magnitude > aside || car.transform.up.y < 0.2f;
+            bool stuck = Mathf.Abs(car.Pedal) > 0.1f && car.Body.linearVelocity.magnitude < 0.5f;
+            bool lost = off.y < -6f || new Vector2(off.x, off.z).magnitude > aside || car.transform.up.y < 0.2f || stuck;
             lostFor = lost ? lostFor + dt : 0f;
-            if (lostFor > 2f) ResetToTrack();
+            if (lostFor > 3f) ResetToTrack();
         }
 
         /// <summary>The car back on the road where it got to, facing the right way.</summary>

@@ -19,8 +19,8 @@ namespace BlockRacers
         const int Ground = ~(260 | VehicleBody.LayerMask);
 
         public bool Grounded { get; private set; }
-        /// <summary>The kind of ground under the wheel: concrete, as no ground collider tells another kind.</summary>
-        public SurfaceType Surface => SurfaceType.Concrete;
+        /// <summary>The kind of ground under the wheel, from the SurfaceTag on what it meets; concrete where none says.</summary>
+        public SurfaceType Surface { get; private set; }
         /// <summary>How far the spring (or the tyre, on a wheel with none) is pushed in, in metres.</summary>
         internal float Compression { get; private set; }
 
@@ -59,6 +59,8 @@ namespace BlockRacers
             float was = Compression;
             Grounded = Physics.Raycast(body.TransformPoint(hub), -body.up, out RaycastHit hit, reach, Ground, QueryTriggerInteraction.Ignore);
             Compression = Grounded ? reach - hit.distance : 0f;
+            SurfaceTag tag = Grounded ? hit.collider.GetComponent<SurfaceTag>() : null;
+            Surface = tag ? tag.Type : SurfaceType.Concrete;
             angle = steers ? (rear ? -steer : steer) : 0f;
 
             if (Grounded)

@@ -25,7 +25,7 @@ namespace BlockRacers.Tests
             for (int i = 0; i < count; i++) Host.Step(1f / 60f);
         }
 
-        [Fact(Skip = "needs the race: Start throws at CourseBuilder.SetVisible before it sets up the VR menu")]
+        [Fact]
         public void PlayOfflineTriggeredOnTheVrMenuOpensAnOfflineRoom()
         {
             Play(3);

@@ -93,8 +93,8 @@ namespace BlockRacers.Tests
             // The first tile, the box, tops the first of the panel's three columns; IMGUI counts y down.
             Rect panel = builder.MenuRect;
             Vector2 tile = new Vector2(panel.x + panel.width / 6f, Screen.height - (panel.y + panel.height * 0.09f));
-            // The top of the body, behind the seat.
-            Vector3 top = builder.DesktopCamera.WorldToScreenPoint(builder.transform.TransformPoint(new Vector3(-0.6f, 0.5f, -1.35f)));
+            // The top of the body, beside the engine, in sight from the front where the camera settles.
+            Vector3 top = builder.DesktopCamera.WorldToScreenPoint(builder.transform.TransformPoint(new Vector3(-0.6f, 0.5f, 1f)));
 
             Touch(1, tile);
             Touch(1, new Vector2(top.x, top.y));
