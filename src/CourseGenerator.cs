@@ -259,7 +259,7 @@ namespace BlockRacers
                 // A 14 m deep valley under the middle of a bridge.
                 c.Floor[i] = points[i].y - 0.05f - (module == Bridge ? 14f * Mathf.Sin(Mathf.PI * along[i]) : 0f);
             }
-            // A mountain 45 m over the middle of each tunnel module, 110 m round.
+            // A mountain rising 45 m over the middle of each tunnel module and reaching 110 m out.
             for (int i = 1; i < n; i++)
                 if (owner[i] >= 0 && modules[owner[i]] == Mountain && along[i - 1] < 0.5f && along[i] >= 0.5f)
                     c.Mountains.Add(new Vector4(points[i].x, points[i].z, points[i].y + 45f - land[i], 110f));
