@@ -11,15 +11,7 @@ namespace BlockRacers
         [RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.AfterSceneLoad)]
         static void BuildScene()
         {
-            // The lot stays flat under the whole garage row and the READY platform, with the
-            // ring track outside them.
-            var ground = new GameObject("Test ground");
-            ground.SetActive(false);
-            var lot = ground.AddComponent<TestGround>();
-            lot.Size = 400f;
-            lot.FlatRadius = 95f;
-            lot.TrackRadius = 125f;
-            ground.SetActive(true);
+            BuildLot();
 
             var lobby = new GameObject("Lobby").AddComponent<LobbyBuilder>();
 
@@ -42,6 +34,22 @@ namespace BlockRacers
             // A headset scene also holds the XR rig.
             if (UnityEngine.XR.XRSettings.isDeviceActive) XrRig.Build(game);
             holder.SetActive(true);
+        }
+
+        /// <summary>
+        /// The build lot's ground, flat under the whole garage row and the READY platform, with the
+        /// ring track outside them.
+        /// </summary>
+        public static TestGround BuildLot()
+        {
+            var ground = new GameObject("Test ground");
+            ground.SetActive(false);
+            var lot = ground.AddComponent<TestGround>();
+            lot.Size = 400f;
+            lot.FlatRadius = 95f;
+            lot.TrackRadius = 125f;
+            ground.SetActive(true);
+            return lot;
         }
     }
 }

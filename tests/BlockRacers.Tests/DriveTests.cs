@@ -12,13 +12,7 @@ namespace BlockRacers.Tests
         static void Lot()
         {
             Host.Start();
-            var ground = new GameObject("Test ground");
-            ground.SetActive(false);
-            var lot = ground.AddComponent<TestGround>();
-            lot.Size = 400f;
-            lot.FlatRadius = 95f;
-            lot.TrackRadius = 125f;
-            ground.SetActive(true);
+            Startup.BuildLot();
         }
 
         /// <summary>The starter car on the lot, settled on its wheels.</summary>
