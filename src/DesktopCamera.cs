@@ -208,15 +208,16 @@ namespace BlockRacers
             if (Pivot)
             {
                 // Keep the focus within a square around the pivot, in its local
-                // space, and at a sensible height above it.
-                Vector3 local = Pivot.InverseTransformPoint(focus);
+                // space, and at a sensible height above it. Measured from the target the
+                // centre eases to, so the easing's lag never ends up in the pan.
+                Vector3 local = Pivot.InverseTransformPoint(target + pan);
                 local.x = Mathf.Clamp(local.x, 0f - PanArea, PanArea);
                 local.z = Mathf.Clamp(local.z, 0f - PanArea, PanArea);
                 local.y = Mathf.Clamp(local.y, 0.25f, 4f);
-                focus = Pivot.TransformPoint(local);
-                // Pan is rewritten from the clamped focus, so dragging past the edge builds up no
+                // Pan is rewritten from the clamped point, so dragging past the edge builds up no
                 // hidden offset that would later have to be dragged back.
-                pan = focus - center;
+                pan = Pivot.TransformPoint(local) - target;
+                focus = center + pan;
             }
 
             // Don't orbit through anything solid.

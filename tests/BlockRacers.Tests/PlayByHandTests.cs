@@ -69,5 +69,19 @@ namespace BlockRacers.Tests
             Assert.Equal(GarageGame.Phase.Lobby, game.State);
             Assert.Equal(GarageGame.Mode.Offline, game.Net);
         }
+
+        [Fact]
+        public void AfterPlayOfflineTheViewSettlesOverThePad()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+            TypedInput.Do("click Play offline");
+            Frames(120);
+
+            var cam = game.DesktopCamera.GetComponent<Camera>();
+            var ray = cam.ScreenPointToRay(new Vector3(Screen.width / 2f, Screen.height / 2f, 0f));
+            Assert.True(Physics.Raycast(ray.origin, ray.direction, out var hit, 100f, ~0, QueryTriggerInteraction.Ignore));
+            Assert.Equal("Build pad", hit.collider.name);
+        }
     }
 }
