@@ -69,5 +69,24 @@ namespace BlockRacers.Tests
             Assert.Equal(GarageGame.Phase.Lobby, game.State);
             Assert.Equal(GarageGame.Mode.Offline, game.Net);
         }
+
+        [Fact]
+        public void MouseClickOnASwatchPicksThatColor()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+            TypedInput.Do("click Play offline");
+            Frames(2);
+            PlayerSlot bot = game.Slots[0];
+            int mine = game.Local.ColorIndex;
+
+            // Bot 1's swatch, the first under "Your color": `screen` prints it at 1680,528 24x24.
+            Assert.Null(TypedInput.Do("click 1692 540"));
+            Frames(2);
+
+            Assert.Equal(0, game.Local.ColorIndex);
+            Assert.Equal(mine, bot.ColorIndex);
+            Assert.Equal(0, PlayerPrefs.GetInt("BlockRacers.Color"));
+        }
     }
 }

@@ -20,7 +20,7 @@ namespace UnityEngine
             public double Start;
         }
 
-        private const string Usage = "commands: screen, click TEXT, type N TEXT, key NAME [SECONDS], mouse X Y, "
+        private const string Usage = "commands: screen, click TEXT, click X Y, type N TEXT, key NAME [SECONDS], mouse X Y, "
             + "drag left|right|middle X1 Y1 X2 Y2 [SECONDS], scroll DY, touch ID X Y, release ID, wait SECONDS, quit";
 
         // Buttons down until this real time; a press for one frame is down until the time it starts.
@@ -42,8 +42,15 @@ namespace UnityEngine
                 case "screen":
                     return GuiHost.Print();
                 case "click":
+                    if (words.Length == 3 && Number(words[1], out float atX) && Number(words[2], out float atY))
+                    {
+                        // A left press and release at the point, for a frame each.
+                        pointer = new Vector2(atX, atY);
+                        asked.Add((Mouse.current.leftButton, 0f, null));
+                        return null;
+                    }
                     string caption = Rest(line, 1);
-                    if (caption.Length == 0) return "click TEXT";
+                    if (caption.Length == 0) return "click TEXT, click X Y";
                     if (GuiHost.Clickable(caption) is not Vector2 centre) return "no enabled button or toggle holds \"" + caption + "\"";
                     pointer = centre;
                     asked.Add((Mouse.current.leftButton, 0f, caption));

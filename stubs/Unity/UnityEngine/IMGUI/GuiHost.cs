@@ -50,6 +50,12 @@ namespace UnityEngine
         private static int fields;
         private static int typedField;
         private static string typedText;
+        // Buttons and toggles counted in this pass; the one the left button went down on (Unity's hotControl), 0 if none.
+        private static int clickables;
+        private static int hot;
+        // This pass's left press is a `click TEXT`'s, so it doesn't also press the control under the pointer.
+        private static bool captionPress;
+        private static bool leftUp;
 
         /// <summary>Set for the pass a click lands in: the first enabled button or toggle whose caption holds it returns true.</summary>
         internal static string Clicking;
@@ -62,6 +68,8 @@ namespace UnityEngine
         {
             drawing = new List<Drawn>();
             fields = 0;
+            clickables = 0;
+            captionPress = Clicking != null;
             Event e = new Event { type = EventType.Repaint };
             ButtonControl[] buttons = { Mouse.current.leftButton, Mouse.current.rightButton, Mouse.current.middleButton };
             for (int i = 0; i < buttons.Length && e.type == EventType.Repaint; i++)
@@ -73,6 +81,7 @@ namespace UnityEngine
             Vector2 at = Mouse.current.position.ReadValue();
             e.mousePosition = new Vector2(at.x, Screen.height - at.y);
             Event.current = e;
+            leftUp = e.type == EventType.MouseUp && e.button == 0;
         }
 
         /// <summary>Each OnGUI starts from the default GUI state, with no area, group or scroll view open.</summary>
@@ -86,10 +95,11 @@ namespace UnityEngine
             GUI.matrix = Matrix4x4.identity;
         }
 
-        /// <summary>The pass is done: its record is what `screen` shows; a click or typing it didn't take is dropped.</summary>
+        /// <summary>The pass is done: its record is what `screen` shows; a click or typing it didn't take is dropped, and a release lets go of the pressed control.</summary>
         internal static void EndPass()
         {
             shown = drawing;
+            if (leftUp) hot = 0;
             Clicking = null;
             typedField = 0;
         }
@@ -100,6 +110,7 @@ namespace UnityEngine
             shown = new List<Drawn>();
             Clicking = null;
             typedField = 0;
+            hot = 0;
             Event.current = new Event { type = EventType.Repaint };
         }
 
@@ -190,7 +201,8 @@ namespace UnityEngine
         /// <summary>
         /// Every control comes here: kind, rect in screen pixels, caption, and the value it returns
         /// when nothing is clicked or typed (buttons false, toggles and fields their current value).
-        /// Returns what the input did, and records the control as drawn.
+        /// Returns what the input did, and records the control as drawn. As in Unity, a button is
+        /// clicked (a toggle flips) when the left button goes down and comes up again over it.
         /// </summary>
         private static object Control(GuiControlKind kind, Rect rect, string text, GUIStyle style, object value, int maxLength = 0)
         {
@@ -200,6 +212,22 @@ namespace UnityEngine
             {
                 Clicking = null;
                 value = kind == GuiControlKind.Button || !(bool)value;
+            }
+            Event e = Event.current;
+            if (clickable)
+            {
+                int id = ++clickables;
+                if (e.type == EventType.MouseDown && e.button == 0 && GUI.enabled && !captionPress && d.Rect.Contains(e.mousePosition))
+                {
+                    hot = id;
+                    e.Use();
+                }
+                else if (e.type == EventType.MouseUp && e.button == 0 && hot == id)
+                {
+                    hot = 0;
+                    e.Use();
+                    if (GUI.enabled && d.Rect.Contains(e.mousePosition)) value = kind == GuiControlKind.Button || !(bool)value;
+                }
             }
             if (kind == GuiControlKind.TextField)
             {
