@@ -77,7 +77,12 @@ namespace BlockRacers
                 bool held = rear && car.Handbrake;
                 float hold = held ? 1f : brake > 0f ? brake * BrakeShare : Rolling;
                 float longitudinal = (held ? 0f : drive) - Mathf.Sign(along) * Mathf.Min(Mathf.Abs(along) * stop, hold * grip);
-                Vector3 tyre = forward * longitudinal - side * (Vector3.Dot(v, side) * stop * SideStiffness);
+                // The same for the slide sideways at the ground, where the car gives as if lighter: the push also rolls and turns it.
+                Vector3 arm = body.InverseTransformDirection(Vector3.Cross(hit.point - rb.worldCenterOfMass, side));
+                Vector3 inertia = rb.inertiaTensor;
+                float sideStop = 1f / (1f / rb.mass + arm.x * arm.x / inertia.x + arm.y * arm.y / inertia.y + arm.z * arm.z / inertia.z)
+                                 / car.Wheels.Count / dt;
+                Vector3 tyre = forward * longitudinal - side * (Vector3.Dot(v, side) * sideStop * SideStiffness);
                 if (tyre.magnitude > grip) tyre = tyre.normalized * grip;
                 rb.AddForceAtPosition(body.up * load + tyre, hit.point);
                 spin = (spin + along / radius * Mathf.Rad2Deg * dt) % 360f;

@@ -63,6 +63,23 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
+        public void StarterCarDrivenStraightAt45DegreesKeepsItsWheelsDownWithoutRockingAndItsSpeed()
+        {
+            Lot();
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), Quaternion.Euler(0f, 45f, 0f));
+            Run(1f);
+            car.Pedal = 1f;
+            for (int step = 0; step < 150; step++)
+            {
+                Host.Step(0.02f);
+                Assert.Equal(4, car.GroundedWheels);
+                Assert.True(Mathf.Abs(Vector3.Dot(car.Body.angularVelocity, car.transform.forward)) < 0.05f, "roll rate at step " + step);
+            }
+            // Heading 0 makes about 72 km/h in the 3 s.
+            Assert.True(car.SpeedKmh > 69f, "speed " + car.SpeedKmh);
+        }
+
+        [Fact]
         public void WheelsHeldBySuspensionBlocksRideOnSprings()
         {
             // The starter with its rear wheels moved out onto a suspension block each.
