@@ -161,6 +161,23 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
+        public void CarDrivenFastIntoAWallFlushWithTheGroundMeetsItsFaceAndStaysUpright()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
+            GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.transform.position = new Vector3(0f, 1f, 50f);
+            wall.transform.localScale = new Vector3(8f, 2f, 1f);
+            ImpactProbe probe = car.gameObject.AddComponent<ImpactProbe>();
+
+            car.Pedal = 1f;
+            for (int i = 0; i < 300 && probe.Hits == 0; i++) Host.Step(0.02f);
+            Assert.True(Vector3.Angle(probe.LastNormal, -Vector3.forward) < 1f, "normal " + probe.LastNormal);
+            car.Pedal = 0f;
+            Run(2f);
+            Assert.True(car.transform.up.y > 0.95f && car.transform.position.z < 49.5f, "up " + car.transform.up + " at " + car.transform.position);
+        }
+
+        [Fact]
         public void CarsPassThroughEachOtherOnlyWhileCollisionsAreOff()
         {
             VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));

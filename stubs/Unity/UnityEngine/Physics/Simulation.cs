@@ -72,18 +72,22 @@ namespace UnityEngine
                 return e;
             }
 
-            // Inside: the way out through the nearest face, and how far that is.
-            public bool Inside(Vector3 p, out Vector3 normal, out float depth)
+            // Inside: the way out through the nearest face the point crossed, having moved that far in the step (through
+            // any face, if it was inside already), and how far that is.
+            public bool Inside(Vector3 p, Vector3 moved, out Vector3 normal, out float depth)
             {
                 normal = Vector3.zero;
                 depth = float.MaxValue;
+                bool came = false;
                 for (int i = 0; i < 3; i++)
                 {
                     float along = Vector3.Dot(p - Center, Axes[i]);
                     float d = Half[i] - Mathf.Abs(along);
                     if (d <= 0f) return false;
-                    if (d < depth)
+                    bool through = Mathf.Abs(along - Vector3.Dot(moved, Axes[i])) >= Half[i];
+                    if (through && !came || through == came && d < depth)
                     {
+                        came |= through;
                         depth = d;
                         normal = along < 0f ? -Axes[i] : Axes[i];
                     }
@@ -133,7 +137,7 @@ namespace UnityEngine
             if (bodies.Count == 0) return;
 
             foreach (Rigidbody body in bodies) Accelerate(body, dt);
-            List<Contact> contacts = Contacts(colliders);
+            List<Contact> contacts = Contacts(colliders, dt);
             for (int i = 0; i < Iterations; i++)
             {
                 foreach (Contact c in contacts) Solve(c);
@@ -171,7 +175,7 @@ namespace UnityEngine
             body.transform.SetPositionAndRotation(center + body.linearVelocity * dt + turn * (body.position - center), r);
         }
 
-        static List<Contact> Contacts(List<Collider> colliders)
+        static List<Contact> Contacts(List<Collider> colliders, float dt)
         {
             var contacts = new List<Contact>();
             var low = new Vector3[colliders.Count];
@@ -193,7 +197,7 @@ namespace UnityEngine
                     if (low[i].x > high[j].x || low[j].x > high[i].x || low[i].y > high[j].y || low[j].y > high[i].y
                         || low[i].z > high[j].z || low[j].z > high[i].z) continue;
                     int first = contacts.Count;
-                    if (other is BoxCollider box) BoxInBox(Box.Of(own), Box.Of(box), contacts);
+                    if (other is BoxCollider box) BoxInBox(Box.Of(own), Box.Of(box), p => (Velocity(a, p) - Velocity(b, p)) * dt, contacts);
                     else if (other is MeshCollider mesh && b == null)
                     {
                         if (!faces.TryGetValue((a, mesh), out var near)) faces[(a, mesh)] = near = Near(a, mesh, colliders, low, high);
@@ -235,24 +239,25 @@ namespace UnityEngine
             }
         }
 
-        // The corners of each box inside the other, and the middles of the edges that cross the other.
-        static void BoxInBox(Box own, Box other, List<Contact> contacts)
+        // The corners of each box inside the other, and the middles of the edges that cross the other; moved is how far
+        // a point of own moves against other in a step.
+        static void BoxInBox(Box own, Box other, System.Func<Vector3, Vector3> moved, List<Contact> contacts)
         {
             for (int k = 0; k < 8; k++)
             {
                 Vector3 p = own.Corner(k);
-                if (other.Inside(p, out Vector3 n, out float d)) contacts.Add(new Contact { Point = p, Normal = n, Depth = d });
+                if (other.Inside(p, moved(p), out Vector3 n, out float d)) contacts.Add(new Contact { Point = p, Normal = n, Depth = d });
                 p = other.Corner(k);
-                if (own.Inside(p, out n, out d)) contacts.Add(new Contact { Point = p, Normal = -n, Depth = d });
+                if (own.Inside(p, -moved(p), out n, out d)) contacts.Add(new Contact { Point = p, Normal = -n, Depth = d });
             }
             foreach ((Vector3 p0, Vector3 p1) in own.Edges())
             {
-                if (other.Crossed(p0, p1, out Vector3 m) && other.Inside(m, out Vector3 n, out float d))
+                if (other.Crossed(p0, p1, out Vector3 m) && other.Inside(m, moved(m), out Vector3 n, out float d))
                     contacts.Add(new Contact { Point = m, Normal = n, Depth = d });
             }
             foreach ((Vector3 p0, Vector3 p1) in other.Edges())
             {
-                if (own.Crossed(p0, p1, out Vector3 m) && own.Inside(m, out Vector3 n, out float d))
+                if (own.Crossed(p0, p1, out Vector3 m) && own.Inside(m, -moved(m), out Vector3 n, out float d))
                     contacts.Add(new Contact { Point = m, Normal = -n, Depth = d });
             }
         }
