@@ -75,9 +75,12 @@ namespace BlockRacers
                 // The force that would stop this wheel's share of the car within the step.
                 float stop = rb.mass / car.Wheels.Count / dt;
                 bool held = rear && car.Handbrake;
-                float hold = held ? 1f : brake > 0f ? brake * BrakeShare : Rolling;
-                float longitudinal = (held ? 0f : drive) - Mathf.Sign(along) * Mathf.Min(Mathf.Abs(along) * stop, hold * grip);
-                // The same for the slide sideways at the ground, where the car gives as if lighter: the push also rolls and turns it.
+                float hold = brake > 0f ? brake * BrakeShare : Rolling;
+                // A wheel the handbrake holds is locked and slides: it would stop its whole slide, and the grip left after
+                // braking is all it has sideways.
+                float longitudinal = held ? -along * stop : drive - Mathf.Sign(along) * Mathf.Min(Mathf.Abs(along) * stop, hold * grip);
+                // Sideways at the ground the car gives as if lighter, as the push also rolls and turns it: the force that stops
+                // this wheel's share of that slide within the step is less.
                 Vector3 arm = body.InverseTransformDirection(Vector3.Cross(hit.point - rb.worldCenterOfMass, side));
                 Vector3 inertia = rb.inertiaTensor;
                 float sideStop = 1f / (1f / rb.mass + arm.x * arm.x / inertia.x + arm.y * arm.y / inertia.y + arm.z * arm.z / inertia.z)

@@ -80,6 +80,21 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
+        public void RearWheelsLockedByTheHandbrakeSlideOutUnderPowerAtFullLock()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, -40f));
+            car.Pedal = 1f;
+            Run(1f);
+            // As -park leaves it once it has been by its spot: the handbrake on, full lock, the pedal at 0.8.
+            car.Handbrake = true;
+            car.SteerInput = 1f;
+            car.Pedal = 0.8f;
+            Run(3f);
+            float slide = Vector3.Dot(car.Body.GetPointVelocity(car.Wheels[0].transform.position), car.transform.right);
+            Assert.True(Mathf.Abs(slide) > 0.4f, "rear wheels slide sideways at " + slide + " m/s");
+        }
+
+        [Fact]
         public void WheelsHeldBySuspensionBlocksRideOnSprings()
         {
             // The starter with its rear wheels moved out onto a suspension block each.
