@@ -63,6 +63,38 @@ namespace BlockRacers.Tests
         }
 
         [Fact]
+        public void StarterCarDrivenStraightAt45DegreesKeepsItsWheelsDownWithoutRockingAndItsSpeed()
+        {
+            Lot();
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), Quaternion.Euler(0f, 45f, 0f));
+            Run(1f);
+            car.Pedal = 1f;
+            for (int step = 0; step < 150; step++)
+            {
+                Host.Step(0.02f);
+                Assert.Equal(4, car.GroundedWheels);
+                Assert.True(Mathf.Abs(Vector3.Dot(car.Body.angularVelocity, car.transform.forward)) < 0.05f, "roll rate at step " + step);
+            }
+            // Heading 0 makes about 72 km/h in the 3 s.
+            Assert.True(car.SpeedKmh > 69f, "speed " + car.SpeedKmh);
+        }
+
+        [Fact]
+        public void RearWheelsLockedByTheHandbrakeSlideOutUnderPowerAtFullLock()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, -40f));
+            car.Pedal = 1f;
+            Run(1f);
+            // As -park leaves it once it has been by its spot: the handbrake on, full lock, the pedal at 0.8.
+            car.Handbrake = true;
+            car.SteerInput = 1f;
+            car.Pedal = 0.8f;
+            Run(3f);
+            float slide = Vector3.Dot(car.Body.GetPointVelocity(car.Wheels[0].transform.position), car.transform.right);
+            Assert.True(Mathf.Abs(slide) > 0.4f, "rear wheels slide sideways at " + slide + " m/s");
+        }
+
+        [Fact]
         public void WheelsHeldBySuspensionBlocksRideOnSprings()
         {
             // The starter with its rear wheels moved out onto a suspension block each.
@@ -141,6 +173,23 @@ namespace BlockRacers.Tests
             Assert.True(probe.MaxImpulse > 1000f);
             // Stopped at the wall's face, not through it.
             Assert.True(car.transform.position.z < 19.5f && car.transform.position.z > 16f, "at " + car.transform.position);
+        }
+
+        [Fact]
+        public void CarDrivenFastIntoAWallFlushWithTheGroundMeetsItsFaceAndStaysUpright()
+        {
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f));
+            GameObject wall = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            wall.transform.position = new Vector3(0f, 1f, 50f);
+            wall.transform.localScale = new Vector3(8f, 2f, 1f);
+            ImpactProbe probe = car.gameObject.AddComponent<ImpactProbe>();
+
+            car.Pedal = 1f;
+            for (int i = 0; i < 300 && probe.Hits == 0; i++) Host.Step(0.02f);
+            Assert.True(Vector3.Angle(probe.LastNormal, -Vector3.forward) < 1f, "normal " + probe.LastNormal);
+            car.Pedal = 0f;
+            Run(2f);
+            Assert.True(car.transform.up.y > 0.95f && car.transform.position.z < 49.5f, "up " + car.transform.up + " at " + car.transform.position);
         }
 
         [Fact]
