@@ -46,7 +46,7 @@ namespace UnityEngine
                     {
                         // A left press and release at the point, for a frame each.
                         pointer = new Vector2(atX, atY);
-                        asked.Add((Mouse.current.leftButton, 0f, null));
+                        Press(Mouse.current.leftButton, 0f);
                         return null;
                     }
                     string caption = Rest(line, 1);
