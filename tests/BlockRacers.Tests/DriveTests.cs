@@ -16,10 +16,10 @@ namespace BlockRacers.Tests
         }
 
         /// <summary>The starter car on the lot, settled on its wheels.</summary>
-        static VehicleBody StarterOnTheLot(Vector3 position)
+        static VehicleBody StarterOnTheLot(Vector3 position, float yaw = 0f)
         {
             Lot();
-            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), position, Quaternion.identity);
+            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), position, Quaternion.Euler(0f, yaw, 0f));
             Run(1f);
             return car;
         }
@@ -65,9 +65,7 @@ namespace BlockRacers.Tests
         [Fact]
         public void StarterCarDrivenStraightAt45DegreesKeepsItsWheelsDownWithoutRockingAndItsSpeed()
         {
-            Lot();
-            VehicleBody car = VehicleBody.Spawn(VehicleDesign.Starter(), new Vector3(0f, 0.05f, 0f), Quaternion.Euler(0f, 45f, 0f));
-            Run(1f);
+            VehicleBody car = StarterOnTheLot(new Vector3(0f, 0.05f, 0f), 45f);
             car.Pedal = 1f;
             for (int step = 0; step < 150; step++)
             {
