@@ -1820,6 +1820,7 @@ namespace BlockRacers
         }
 
         private LineRenderer vrLine;
+        private GameObject vrTable;
 
         /// <summary>
         /// The laser pointer a VR player builds with: a thin line from the right controller to
@@ -1854,16 +1855,17 @@ namespace BlockRacers
 
         /// <summary>
         /// Puts the build on a table for VR: shrunk to <see cref="VrScale"/>, with a slab under it.
-        /// Off returns it to full size.
+        /// Off returns it to full size, without the slab.
         /// </summary>
         public void UseVrTable(bool on)
         {
             transform.localScale = Vector3.one * (on ? VrScale : 1f);
+            if (vrTable) Destroy(vrTable);
             if (!on)
             {
                 return;
             }
-            GameObject slab = GameObject.CreatePrimitive(PrimitiveType.Cube);
+            GameObject slab = vrTable = GameObject.CreatePrimitive(PrimitiveType.Cube);
             Destroy(slab.GetComponent<Collider>());
             slab.name = "Build table";
             slab.transform.SetParent(transform, false);

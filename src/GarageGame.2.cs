@@ -549,7 +549,7 @@ namespace BlockRacers
                 shown++;
             }
             if (listed && listings.Count == 0) page.AddText("No rooms open. Create one.", 0, 0, 8, 1, true);
-            page.Add("Refresh", () => nextRefresh = 0, 0, 5, !VrBusy);
+            page.Add("Refresh", () => { listed = false; nextRefresh = 0; }, 0, 5, !VrBusy);
             page.Add("Back", () => { vrPage = VrPage.Main; menuNotice = ""; }, 4, 5, true);
         }
 

@@ -344,6 +344,8 @@ namespace BlockRacers
                 port = parsed;
                 address = address.Substring(0, colon);
             }
+            // The transport takes an IPv6 address without its brackets.
+            if (address.StartsWith("[") && address.EndsWith("]")) address = address.Substring(1, address.Length - 2);
             // ":7777" alone leaves an empty address, which is refused here.
             if (string.IsNullOrEmpty(address))
             {
@@ -447,6 +449,9 @@ namespace BlockRacers
             r.ReadValueSafe(out double raceStart, default);
             r.ReadValueSafe(out float endsIn, default);
             r.ReadValueSafe(out int seed, default);
+            // Compared before it is stored. A race start still waiting for its course is asked
+            // again on each update, as it is from the lobby.
+            bool newRace = seed != CourseSeed || waitingForRaceCourse;
             CourseSeed = seed;
             r.ReadValueSafe(out byte dirt, default);
             r.ReadValueSafe(out byte laps, default);
@@ -563,7 +568,7 @@ namespace BlockRacers
             }
 
             Phase incoming = (Phase)phase;
-            if (incoming != State || (incoming == Phase.Race && seed != CourseSeed))
+            if (incoming != State || (incoming == Phase.Race && newRace))
             {
                 switch (incoming)
                 {

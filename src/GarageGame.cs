@@ -692,7 +692,7 @@ namespace BlockRacers
             moduleScroll = GUI.BeginScrollView(new Rect(x + 6, y + 50, 232, height - 56), moduleScroll,
                                                new Rect(0, 0, 210, count * 22));
             bool wasEnabled = GUI.enabled;
-            GUI.enabled = edit;
+            GUI.enabled = wasEnabled && edit;
             for (int i = 0; i < count; i++)
             {
                 // Bit i of the mask stands for CourseModules.All[i].

@@ -232,9 +232,9 @@ namespace BlockRacers
 		{
 			Transform head = Head != null ? Head() : null;
 			if (!head) return;
-			// Re-placed only when the head is more than 2.4 world units from the panel, so small
-			// head turns leave it still.
-			if (placed && Vector3.Distance(head.position, root.position) <= 2.4f) return;
+			// Re-placed only when the head is more than 2.4 units times the player's scale from the
+			// panel, so small head turns leave it still.
+			if (placed && Vector3.Distance(head.position, root.position) <= 2.4f * Mathf.Max(0.01f, head.lossyScale.y)) return;
 			placed = true;
 			// With a player scale of 2, the panel sits 2.2 ahead and 0.2 below. The clamp keeps a
 			// zero scale from collapsing it.

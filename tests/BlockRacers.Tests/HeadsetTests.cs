@@ -30,20 +30,48 @@ namespace BlockRacers.Tests
         {
             Play(3);
             var game = Host.Find<GarageGame>();
-            Transform origin = game.XrOrigin.transform;
 
-            // The menu floats in front of the head; point the right hand at its button from 30 cm
-            // back and pull the trigger.
-            Image button = origin.GetComponentsInChildren<Image>().Single(i => i.name == "Button Play offline");
+            Trigger(game, "Play offline");
+
+            Assert.Equal(GarageGame.Phase.Lobby, game.State);
+            Assert.Equal(GarageGame.Mode.Offline, game.Net);
+        }
+
+        [Fact]
+        public void RefreshOnTheVrRoomListFetchesItAgain()
+        {
+            int port = OnlineTests.FreePort();
+            PlayerPrefs.SetString("BlockRacers.JoinAddress", "127.0.0.1:" + port);
+            Play(3);
+            var master = new GameObject("Master").AddComponent<OnlineTests.RecordingMaster>();
+            master.Begin(port);
+            var game = Host.Find<GarageGame>();
+            Transform origin = game.XrOrigin.transform;
+            bool Shows(string text) => origin.GetComponentsInChildren<Text>().Any(t => t.text.StartsWith(text));
+
+            Trigger(game, "Browse rooms");
+            OnlineTests.Until(() => Shows("No rooms open"));
+            // Ann makes a room on the master meanwhile.
+            MasterClient.Ask("127.0.0.1", port, "CREATE|Ann|3|1|4|3|2|0|7|6", 5000, 1);
+            OnlineTests.Until(() => master.Switches != null);
+            string code = master.Arg("-code");
+            OnlineTests.Report(port, code + "|Ann|1|3|1|1|4|3|2|0");
+            Trigger(game, "Refresh");
+            OnlineTests.Until(() => Shows(code + "  Ann  1/8"));
+        }
+
+        // The menu floats in front of the head; point the right hand at a button from 30 cm back
+        // and pull the trigger.
+        static void Trigger(GarageGame game, string label)
+        {
+            Transform origin = game.XrOrigin.transform;
+            Image button = origin.GetComponentsInChildren<Image>().Single(i => i.name == "Button " + label);
             RectTransform rect = button.rectTransform;
             Vector3 at = origin.InverseTransformPoint(rect.parent.TransformPoint(rect.anchoredPosition));
             TypedXr.Do(FormattableString.Invariant($"xr hand right {at.x} {at.y} {at.z - 0.3f}"));
             Frames(1);
             TypedXr.Do("xr press right trigger");
             Frames(2);
-
-            Assert.Equal(GarageGame.Phase.Lobby, game.State);
-            Assert.Equal(GarageGame.Mode.Offline, game.Net);
         }
 
         [Fact]

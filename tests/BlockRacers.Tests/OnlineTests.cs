@@ -18,7 +18,7 @@ namespace BlockRacers.Tests
     public class OnlineTests : Scene
     {
         /// <summary>A master whose rooms are only recorded, not started.</summary>
-        class RecordingMaster : MasterServer
+        internal class RecordingMaster : MasterServer
         {
             public List<string> Switches;
 
@@ -136,6 +136,57 @@ namespace BlockRacers.Tests
             Until(() => master.Switches != null);
             for (int i = 0; i < 31; i++) Host.Step(1f);
             Assert.StartsWith("ERR|", Answer(lost));
+        }
+
+        [Fact]
+        public void AClientInARaceStartsTheNextRaceWhenItsCourseComesNew()
+        {
+            Play(3);
+            var game = Host.Find<GarageGame>();
+            ushort port = (ushort)FreePort();
+            NetworkManager server = Manager(port);
+            server.ConnectionApprovalCallback = (request, response) => response.Approved = true;
+            ulong client = 0;
+            server.OnClientConnectedCallback += id => client = id;
+            Assert.True(server.StartServer());
+            game.JoinRoom("127.0.0.1:" + port, "Ann");
+            Until(() => client != 0);
+            // The welcome: garage 1, colour 2, dirt 0, 4 power cores, 1 min, 1 lap, two sections, 2 modules.
+            using (var w = NetProtocol.Writer(64))
+            {
+                foreach (byte b in new byte[] { 0, 2, 0, 4, 1, 1 }) w.WriteValueSafe(b);
+                w.WriteValueSafe(0b11);
+                w.WriteValueSafe((byte)2);
+                server.CustomMessagingManager.SendNamedMessage("br.welcome", client, w, NetworkDelivery.ReliableFragmentedSequenced);
+            }
+            Until(() => game.Local != null);
+
+            // Room updates come five times a second, as the server sends them.
+            int frame = 0;
+            void Race(int seed, Func<bool> done) => Until(() => { if (frame++ % 12 == 0) SendRace(server, client, seed); return done(); });
+            Race(11, () => game.State == GarageGame.Phase.Race && game.Course.Course != null);
+            CourseData first = game.Course.Course;
+            // The next race comes before this client saw the results or the lobby.
+            Race(12, () => game.Course.Course != first);
+            Assert.Equal(12, game.CourseSeed);
+        }
+
+        // A room update in the race phase on course seed, with the settings of the welcome, a plan
+        // of modules 0 and 1 with no votes, host slot 0, code ABCD and no players listed.
+        static void SendRace(NetworkManager server, ulong to, int seed)
+        {
+            using var w = NetProtocol.Writer(128);
+            w.WriteValueSafe((byte)GarageGame.Phase.Race);
+            w.WriteValueSafe(60f);
+            w.WriteValueSafe(server.ServerTime.Time + 60);
+            w.WriteValueSafe(120f);
+            w.WriteValueSafe(seed);
+            foreach (byte b in new byte[] { 0, 1, 4, 1, 0 }) w.WriteValueSafe(b);
+            w.WriteValueSafe(0b11);
+            foreach (byte b in new byte[] { 2, 2, 0, 0, 1, 0, 0 }) w.WriteValueSafe(b);
+            w.WriteValueSafe("ABCD");
+            w.WriteValueSafe((byte)0);
+            server.CustomMessagingManager.SendNamedMessage("br.room", to, w, NetworkDelivery.ReliableFragmentedSequenced);
         }
 
         [Fact]
@@ -279,7 +330,7 @@ namespace BlockRacers.Tests
             return ask.Result;
         }
 
-        static void Report(int port, string fields)
+        internal static void Report(int port, string fields)
         {
             using var udp = new UdpClient();
             byte[] b = Encoding.UTF8.GetBytes(MasterClient.Tag + "|REG|" + fields);
@@ -287,7 +338,7 @@ namespace BlockRacers.Tests
         }
 
         // Frames of 1/60 s until done, a few real seconds at most.
-        static void Until(Func<bool> done)
+        internal static void Until(Func<bool> done)
         {
             var clock = Stopwatch.StartNew();
             while (!done())
@@ -308,7 +359,7 @@ namespace BlockRacers.Tests
         }
 
         // A port nothing on this machine uses right now, for TCP and UDP alike.
-        static int FreePort()
+        internal static int FreePort()
         {
             while (true)
             {
