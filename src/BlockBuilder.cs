@@ -1609,6 +1609,8 @@ namespace BlockRacers
 
             drag = DragKind.None;
             grab = null;
+            // Only VR and the level editor aim again each frame, so the hover ends with the drag.
+            hoveredBlock = -1;
             HideGhosts();
         }
 
@@ -1775,6 +1777,7 @@ namespace BlockRacers
             grab = null;
             handle = -1;
             arrowDir = -1;
+            hoveredBlock = -1;
         }
 
         // --- Per-frame input ---

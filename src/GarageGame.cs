@@ -559,11 +559,15 @@ namespace BlockRacers
 
             GUILayout.FlexibleSpace();
             GUILayout.BeginHorizontal();
+            // Back works while a list request is pending, as on the VR page: a server that never
+            // answers keeps one pending nearly all the time.
+            GUI.enabled = true;
             if (GUILayout.Button("Back", GUILayout.Height(30)))
             {
                 menuPage = MenuPage.Main;
                 menuNotice = "";
             }
+            GUI.enabled = !busy;
             if (GUILayout.Button("Refresh", GUILayout.Height(30))) nextRefresh = 0f;
             GUILayout.EndHorizontal();
         }

@@ -96,6 +96,7 @@ namespace BlockRacers
 		/// Shared by every menu. It records the frame of the last click on any panel.
 		/// </summary>
 		static int clickFrame = -1;
+		static readonly List<VrMenu> menus = new List<VrMenu>();
 		readonly List<Hand> hands = new List<Hand>();
 		struct Hand
 		{
@@ -122,6 +123,7 @@ namespace BlockRacers
 
 		void Build(Placement place, Transform left, Transform right, Transform host, float cellPx, float metersPerPixel)
 		{
+			menus.Add(this);
 			placement = place;
 			leftHand = left; rightHand = right;
 			owner = place == Placement.Wrist ? host : null;
@@ -167,6 +169,7 @@ namespace BlockRacers
 
 		void OnDestroy()
 		{
+			menus.Remove(this);
 			toggle?.Dispose();
 			foreach (Hand hand in hands) hand.Press?.Dispose();
 		}
@@ -266,6 +269,9 @@ namespace BlockRacers
 				if (!hand.T || hand.T == owner) continue;
 				Ray ray = new Ray(hand.T.position, hand.T.forward);
 				bool hitQuad = hitBox.Raycast(ray, out RaycastHit hit, 3f);
+				// A nearer open panel on the same beam hides this one, unless it is worn by this hand.
+				foreach (VrMenu other in menus)
+					if (hitQuad && other != this && other.visible && other.owner != hand.T && other.hitBox.Raycast(ray, out _, hit.distance)) hitQuad = false;
 				Vector2 plane = default;
 				if (hitQuad)
 				{

@@ -62,6 +62,15 @@ namespace BlockRacers.Tests
             // Cell (2, 0, 1) is under the finger, and the box stands on the mat from there.
             Assert.Equal(new Vector3Int(2, 0, 1), builder.Design.blocks[0].min);
             Assert.Equal("Placed Box", builder.Status);
+
+            // A second box dropped on the first and deleted: a Delete with nothing selected removes nothing.
+            Finger(tile, true, true);
+            Finger(pad, true, false);
+            Finger(pad, false, false);
+            Assert.Equal(2, builder.Design.Count);
+            builder.Remove();
+            builder.Remove();
+            Assert.Equal(1, builder.Design.Count);
         }
 
         [Fact]

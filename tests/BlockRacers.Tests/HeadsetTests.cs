@@ -35,6 +35,15 @@ namespace BlockRacers.Tests
 
             Assert.Equal(GarageGame.Phase.Lobby, game.State);
             Assert.Equal(GarageGame.Mode.Offline, game.Net);
+
+            // Facing the garage wall, X opens the menu in front of it: a click on the menu leaves the
+            // yellow swatch behind it alone.
+            TypedXr.Do("xr head 0.09 1.6 0 180 0");
+            Frames(1);
+            TypedXr.Do("xr press left primary");
+            Frames(2);
+            Trigger(game, "Back to the game");
+            Assert.Equal(-1, PlayerPrefs.GetInt("BlockRacers.Color", -1));
         }
 
         [Fact]
@@ -60,15 +69,17 @@ namespace BlockRacers.Tests
             OnlineTests.Until(() => Shows(code + "  Ann  1/8"));
         }
 
-        // The menu floats in front of the head; point the right hand at a button from 30 cm back
-        // and pull the trigger.
+        // Point the right hand at a button from 30 cm in front of its panel and pull the trigger.
         static void Trigger(GarageGame game, string label)
         {
             Transform origin = game.XrOrigin.transform;
             Image button = origin.GetComponentsInChildren<Image>().Single(i => i.name == "Button " + label);
             RectTransform rect = button.rectTransform;
             Vector3 at = origin.InverseTransformPoint(rect.parent.TransformPoint(rect.anchoredPosition));
-            TypedXr.Do(FormattableString.Invariant($"xr hand right {at.x} {at.y} {at.z - 0.3f}"));
+            Vector3 facing = origin.InverseTransformDirection(rect.parent.forward);
+            Vector3 hand = at - facing * 0.3f;
+            float yaw = Mathf.Atan2(facing.x, facing.z) * Mathf.Rad2Deg;
+            TypedXr.Do(FormattableString.Invariant($"xr hand right {hand.x} {hand.y} {hand.z} {yaw} 0"));
             Frames(1);
             TypedXr.Do("xr press right trigger");
             Frames(2);

@@ -1,3 +1,5 @@
+using System.Net;
+using System.Net.Sockets;
 using UnityEngine;
 using Xunit;
 
@@ -68,6 +70,21 @@ namespace BlockRacers.Tests
 
             Assert.Equal(GarageGame.Phase.Lobby, game.State);
             Assert.Equal(GarageGame.Mode.Offline, game.Net);
+        }
+
+        [Fact]
+        public void BackLeavesTheRoomListWhileTheServerNeverAnswers()
+        {
+            using var silent = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            PlayerPrefs.SetString("BlockRacers.JoinAddress", "127.0.0.1:" + ((IPEndPoint)silent.Client.LocalEndPoint).Port);
+            Play(3);
+            TypedInput.Do("click Browse rooms");
+            Frames(3);
+            Assert.Contains("Looking for rooms", TypedInput.Do("screen"));
+
+            Assert.Null(TypedInput.Do("click Back"));
+            Frames(2);
+            Assert.Contains("button \"Browse rooms\"", TypedInput.Do("screen"));
         }
 
         [Fact]
