@@ -59,9 +59,9 @@ namespace BlockRacers
                 // A thin plate on the block's back face, the name on its back, read from behind.
                 shape.localScale = new Vector3(size.x, size.y, PlateThickness);
                 shape.localPosition = new Vector3(0f, 0f, (PlateThickness - size.z) * 0.5f);
-                Transform name = Part(root, "Owner", materialOverride);
-                name.localPosition = new Vector3(0f, 0f, -size.z * 0.5f - 0.002f);
-                TextMesh text = name.gameObject.AddComponent<TextMesh>();
+                Transform label = Part(root, "Owner", materialOverride);
+                label.localPosition = new Vector3(0f, 0f, -size.z * 0.5f - 0.002f);
+                TextMesh text = label.gameObject.AddComponent<TextMesh>();
                 text.text = ownerName ?? "";
                 text.anchor = TextAnchor.MiddleCenter;
                 text.characterSize = 0.02f;

@@ -143,10 +143,10 @@ namespace BlockRacers
 					Vector3 mark = game.Lobby.ReadySpot(Slot.Index);
 					// The final leg is when the target is already the mark, compared flat within
 					// 0.1 units.
-					bool ramming = (Flat(target) - Flat(mark)).sqrMagnitude < 0.01f;
-					float d = Drive(target, ramming ? 4f : 12f, dt);
-					if (!ramming && d < 4f) target = mark; /* got close, now head for the spot itself */
-					else if (ramming && d < 1.8f)
+					bool finalLeg = (Flat(target) - Flat(mark)).sqrMagnitude < 0.01f;
+					float d = Drive(target, finalLeg ? 4f : 12f, dt);
+					if (!finalLeg && d < 4f) target = mark; /* got close, now head for the spot itself */
+					else if (finalLeg && d < 1.8f)
 					{
 						Slot.Car.Locked = true;
 						State = Phase.Parked;
@@ -164,7 +164,7 @@ namespace BlockRacers
 			Vector3 local = body.transform.InverseTransformPoint(point);
 			float dist = new Vector2(local.x, local.z).magnitude;
 			// Speed regardless of direction, so reversing also counts as moving.
-			float forward = body.Body.linearVelocity.magnitude;
+			float currentSpeed = body.Body.linearVelocity.magnitude;
 			// In radians: 0 is dead ahead, and positive is to the car's right.
 			float heading = Mathf.Atan2(local.x, local.z);
 			if (reverseFor > 0f)
@@ -180,9 +180,9 @@ namespace BlockRacers
 			float wanted = Mathf.Min(speed, 1.5f + dist * 0.6f) * Mathf.Lerp(1f, 0.4f, Mathf.Abs(heading) / Mathf.PI);
 			// The 1.5 gap between speeding up and braking keeps the pedal from flicking every
 			// frame.
-			body.Pedal = forward < wanted ? 1f : forward > wanted + 1.5f ? -0.5f : 0f;
+			body.Pedal = currentSpeed < wanted ? 1f : currentSpeed > wanted + 1.5f ? -0.5f : 0f;
 			body.Handbrake = false;
-			stuckFor = forward < 0.6f && body.Pedal > 0f ? stuckFor + dt : 0f;
+			stuckFor = currentSpeed < 0.6f && body.Pedal > 0f ? stuckFor + dt : 0f;
 			// After 2.5 s of pedal down below 0.6 speed, it backs up for 1.6 s.
 			if (stuckFor > 2.5f) { reverseFor = 1.6f; stuckFor = 0f; }
 			return dist;

@@ -25,7 +25,7 @@ namespace BlockRacers
             port = DefaultPort;
             int colon = host.LastIndexOf(':');
             bool onePort = colon > 0 && (host.IndexOf(':') == colon || host[colon - 1] == ']');
-            if (onePort && int.TryParse(host.Substring(colon + 1), out int parsed) && parsed > 0 && parsed <= 65535)
+            if (onePort && int.TryParse(host.Substring(colon + 1), out int parsed) && parsed > 0 && parsed <= IPEndPoint.MaxPort)
             {
                 port = parsed;
                 host = host.Substring(0, colon);

@@ -192,7 +192,7 @@ namespace BlockRacers
         {
             var taken = new HashSet<int>();
             foreach (Room r in rooms.Values) taken.Add(r.Port);
-            for (int p = port + 1; p <= 65535; p++)
+            for (int p = port + 1; p <= IPEndPoint.MaxPort; p++)
             {
                 if (taken.Contains(p)) continue;
                 try

@@ -28,7 +28,7 @@ namespace BlockRacers
 		int framesAtLastLog;
 		float nextLog;
 		Camera plain;
-		string lastCameras = "";
+		string lastCamera = "";
 
 		[RuntimeInitializeOnLoadMethod(RuntimeInitializeLoadType.BeforeSceneLoad)]
 		static void Begin()
@@ -95,7 +95,7 @@ namespace BlockRacers
 		{
 			if (cam.targetTexture == null) framesRendered++; // to the screen: a frame the user sees
 			// Holds only the most recent camera, not every camera of the frame.
-			lastCameras = cam.name + (cam.targetTexture ? "->RT" : "->screen");
+			lastCamera = cam.name + (cam.targetTexture ? "->RT" : "->screen");
 		}
 
 		void Start()
@@ -139,7 +139,7 @@ namespace BlockRacers
 			StringBuilder sb = new StringBuilder();
 			sb.Append("[diag] t ").Append(t.ToString("0.0")).Append(" s, frame ").Append(Time.frameCount)
 				.Append(", screen frames drawn ").Append(framesRendered).Append(" (+").Append(framesRendered - framesAtLastLog).Append(")")
-				.Append(", last ").Append(lastCameras)
+				.Append(", last ").Append(lastCamera)
 				.Append(", ").Append(Screen.width).Append('x').Append(Screen.height)
 				.Append(", dt ").Append((Time.unscaledDeltaTime * 1000f).ToString("0")).Append(" ms, cameras:");
 			// The "+" figure is screen frames drawn since the previous log.

@@ -67,11 +67,11 @@ namespace BlockRacers
             for (int z = 0; z < Resolution; z++)
                 for (int x = 0; x < Resolution; x++)
                 {
-                    int row = z * verticesAcross + x;
+                    int corner = z * verticesAcross + x;
                     // Two triangles per cell. This winding keeps the faces and normals pointing
                     // up, and swapping two indices would flip them.
-                    triangles[i++] = row;            triangles[i++] = row + verticesAcross; triangles[i++] = row + 1;
-                    triangles[i++] = row + 1;        triangles[i++] = row + verticesAcross; triangles[i++] = row + verticesAcross + 1;
+                    triangles[i++] = corner;            triangles[i++] = corner + verticesAcross; triangles[i++] = corner + 1;
+                    triangles[i++] = corner + 1;        triangles[i++] = corner + verticesAcross; triangles[i++] = corner + verticesAcross + 1;
                 }
 
             var mesh = new Mesh
@@ -87,18 +87,18 @@ namespace BlockRacers
 
             // Vertex colours mark the kinds of ground for the shader.
             var normals = mesh.normals;
-            for (int i2 = 0; i2 < vertices.Length; i2++)
+            for (int vertex = 0; vertex < vertices.Length; vertex++)
             {
-                var point = vertices[i2];
+                var point = vertices[vertex];
                 float distance = new Vector2(point.x, point.z).magnitude;
                 // Full within half the width of the ring (4.5 m), fading to 0 over the next 1.5 m.
                 float track = Mathf.Clamp01(1f - (Mathf.Abs(distance - TrackRadius) - TrackWidth * 0.5f) / 1.5f);
                 // Noise above 0.62 ramps to full by about 0.79, and only outside FlatRadius.
                 float patchy = Mathf.Clamp01((Mathf.PerlinNoise(point.x * 0.03f + 40f, point.z * 0.03f) - 0.62f) * 6f) * (distance > FlatRadius ? 1f : 0f);
                 // Starts once the normal's y falls below 0.93 and is full at about 0.81.
-                float steep = Mathf.Clamp01((0.93f - normals[i2].y) * 8f);
+                float steep = Mathf.Clamp01((0.93f - normals[vertex].y) * 8f);
                 // red: the ring track; green: patches outside the lot and off the track; blue: steep slopes
-                colors[i2] = new Color(track, patchy * (1f - track), steep, 0f);
+                colors[vertex] = new Color(track, patchy * (1f - track), steep, 0f);
             }
             mesh.colors = colors;
             mesh.RecalculateBounds();
