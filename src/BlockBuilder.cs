@@ -99,7 +99,7 @@ namespace BlockRacers
         private int handle = -1;
         private int handleTwin = -1;
         private BlockData handleStart;
-        private Vector3Int handleSize;
+        private Vector3Int handleDragSize;
         private Plane handlePlane;
 
         // Arrow buttons along the block's own axes: click one to slide the block (with its mirror
@@ -788,7 +788,7 @@ namespace BlockRacers
 
             // One arrow per axis direction, sticking out past the block's face; selection only (the
             // handles keep the corner drags).
-            while (arrows.Count < 6)
+            while (arrows.Count < ArrowDirs.Length)
             {
                 int n = arrows.Count;
                 GameObject arrow = new GameObject("Move arrow");
@@ -810,9 +810,9 @@ namespace BlockRacers
                 arrows.Add(arrow.transform);
             }
             Vector3 center = (min + max) * 0.5f;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < ArrowDirs.Length; i++)
             {
-                Vector3 axis = (Vector3)ArrowDirs[i];
+                Vector3 axis = ArrowDirs[i];
                 // The up arrow is pushed further out on resizable blocks so it clears the top
                 // handle, which sits handleSize * 0.9 above the block.
                 float standoff = 0.05f + ((i == 2 && resizable) ? handleSize * 1.6f : 0f);
@@ -866,16 +866,16 @@ namespace BlockRacers
                 }
                 const float half = 0.018f, baseZ = 0.13f, radius = 0.05f, tip = 0.22f;
                 Vector3[] base4 = { new Vector3(-half, -half, 0f), new Vector3(half, -half, 0f), new Vector3(half, half, 0f), new Vector3(-half, half, 0f) };
-                Vector3[] cone = new Vector3[4];
+                Vector3[] shaftEnd = new Vector3[4];
                 for (int i = 0; i < 4; i++)
                 {
-                    cone[i] = base4[i] + new Vector3(0f, 0f, baseZ);
+                    shaftEnd[i] = base4[i] + new Vector3(0f, 0f, baseZ);
                 }
                 for (int i = 0; i < 4; i++)
                 {
                     // Each quad and triangle gets its own vertices, so RecalculateNormals gives
                     // flat faces. The reversed vertex orders on the two caps make them face -Z.
-                    Quad(base4[i], cone[i], cone[(i + 1) % 4], base4[(i + 1) % 4]);
+                    Quad(base4[i], shaftEnd[i], shaftEnd[(i + 1) % 4], base4[(i + 1) % 4]);
                 }
                 Quad(base4[3], base4[2], base4[1], base4[0]);
                 Vector3[] rim = { new Vector3(-radius, -radius, baseZ), new Vector3(radius, -radius, baseZ), new Vector3(radius, radius, baseZ), new Vector3(-radius, radius, baseZ) };
@@ -935,7 +935,7 @@ namespace BlockRacers
             arrowSteps = 0;
             arrowMoved = false;
             // If the ray is near parallel to the axis at the press, the drag counts from 0.
-            arrowStartAlong = AlongArrow(arrowStart.Center, (Vector3)ArrowDirs[dir]) ?? 0f;
+            arrowStartAlong = AlongArrow(arrowStart.Center, ArrowDirs[dir]) ?? 0f;
             drag = DragKind.Arrow;
             foreach (Transform h in handles)
             {
@@ -945,7 +945,7 @@ namespace BlockRacers
 
         private void UpdateArrowDrag()
         {
-            float? along = AlongArrow(arrowStart.Center, (Vector3)ArrowDirs[arrowDir]);
+            float? along = AlongArrow(arrowStart.Center, ArrowDirs[arrowDir]);
             if (along == null)
             {
                 return;
@@ -1117,14 +1117,14 @@ namespace BlockRacers
                 {
                     // Centred under the hit, or held where it was grabbed when moving a part.
                     floored[axis] = anchorCell[axis] - (grab != null ? Mathf.Clamp(grab.Value[axis], 0, size[axis] - 1) : (size[axis] - 1) / 2);
-                    int zMin = axis == 1 ? 0 : -12;        // The pad is a floor, not a wall.
-                    int zMax = axis == 1 ? 16 : 12;
+                    int axisMin = axis == 1 ? 0 : -12;        // The pad is a floor, not a wall.
+                    int axisMax = axis == 1 ? 16 : 12;
                     // Sideways axes keep the block within -12..12 cells and height within 0..16,
                     // but only when the block fits. Size 4 on x clamps min.x to -12..8. A wider
                     // block isn't clamped at all.
-                    if (zMax - zMin >= size[axis])
+                    if (axisMax - axisMin >= size[axis])
                     {
-                        floored[axis] = Mathf.Clamp(floored[axis], zMin, zMax - size[axis]);
+                        floored[axis] = Mathf.Clamp(floored[axis], axisMin, axisMax - size[axis]);
                     }
                 }
             }
@@ -1188,14 +1188,14 @@ namespace BlockRacers
                     return;   // Handles win.
                 }
             }
-            if (RaycastBuild(ray, out RaycastHit hit2))
+            if (RaycastBuild(ray, out RaycastHit blockHit))
             {
-                BlockTag blockTag = hit2.collider.GetComponent<BlockTag>();
+                BlockTag blockTag = blockHit.collider.GetComponent<BlockTag>();
                 if (blockTag != null)
                 {
                     blockIndex = blockTag.Index;
                     // A quarter cell inside the surface, so the point falls clearly in the block's cell.
-                    blockPoint = transform.InverseTransformPoint(hit2.point - hit2.normal * (Cell * 0.25f * WorldScale));
+                    blockPoint = transform.InverseTransformPoint(blockHit.point - blockHit.normal * (Cell * 0.25f * WorldScale));
                 }
             }
         }
@@ -1219,7 +1219,7 @@ namespace BlockRacers
         /// <summary>
         /// The mirror line, in doubled cells: the seat's centre line, or 0 without a seat.
         /// </summary>
-        private int MirrorLine2()
+        private int DoubledMirrorLine()
         {
             int seat = design.SeatIndex();
             if (seat < 0)
@@ -1239,7 +1239,7 @@ namespace BlockRacers
             // Reflects the span [min.x, min.x + width) about the line, working in doubled cells to
             // avoid halves. With a seat at min.x 2 and width 2, the line is 6 (cell 3). A block at
             // min.x 4, width 1 (cells 4..5) lands at 6 - 5 = 1 (cells 1..2).
-            m.min.x = MirrorLine2() - (b.min.x + b.RotatedSize.x);
+            m.min.x = DoubledMirrorLine() - (b.min.x + b.RotatedSize.x);
             return m;
         }
 
@@ -1261,7 +1261,7 @@ namespace BlockRacers
             mirrorLine.gameObject.SetActive(show);
             if (show)
             {
-                mirrorLine.localPosition = new Vector3(MirrorLine2() * 0.5f * Cell, 0.004f, 0f);
+                mirrorLine.localPosition = new Vector3(DoubledMirrorLine() * 0.5f * Cell, 0.004f, 0f);
             }
         }
 
@@ -1431,11 +1431,11 @@ namespace BlockRacers
                 // The centre in doubled cells, so odd sizes stay whole. A block at min (0,0,0)
                 // with rotated size (4,1,2) has centre (4,1,2).
                 Vector3Int center = b.min * 2 + b.RotatedSize;
-                Vector3Int before = rotated.RotatedSize;
+                Vector3Int turnedSize = rotated.RotatedSize;
                 for (int i = 0; i < 3; i++)
                 {
                     // The turned block keeps its centre.
-                    rotated.min[i] = Mathf.FloorToInt((center[i] - before[i]) * 0.5f);
+                    rotated.min[i] = Mathf.FloorToInt((center[i] - turnedSize[i]) * 0.5f);
                 }
                 // This can lift the block, so after a tumble near the mat the centre is no longer
                 // exactly kept.
@@ -1454,26 +1454,26 @@ namespace BlockRacers
         {
             // A selected block is edited only when no drag is running. Otherwise the keys reshape
             // the brush.
-            BlockData target0 = Selected >= 0 && !Dragging ? design.blocks[Selected] : brush;
-            if (!BlockCatalog.IsResizable(target0.type))
+            BlockData edited = Selected >= 0 && !Dragging ? design.blocks[Selected] : brush;
+            if (!BlockCatalog.IsResizable(edited.type))
             {
-                Status = BlockCatalog.DisplayName(target0.type) + " has a fixed size";
+                Status = BlockCatalog.DisplayName(edited.type) + " has a fixed size";
                 return;
             }
 
-            Vector3Int size = target0.RotatedSize;
+            Vector3Int size = edited.RotatedSize;
             // Each world extent stays within 1..12 cells. The result is stored as a local size,
             // since size is kept in the block's own axes.
             size[worldAxis] = Mathf.Clamp(size[worldAxis] + delta, 1, 12);
-            target0.size = LocalSize(target0.orientation, size);
+            edited.size = LocalSize(edited.orientation, size);
             string message = "Size " + size.x + " x " + size.y + " x " + size.z;
 
             if (Selected >= 0 && !Dragging)
             {
-                EditSelected(target0, message);
+                EditSelected(edited, message);
                 return;
             }
-            brush = target0;
+            brush = edited;
             ghostDirty = true;
             Status = message;
         }
@@ -1624,7 +1624,7 @@ namespace BlockRacers
             handle = index;
             handleStart = design.blocks[Selected];
             handleTwin = TwinOf(Selected);
-            handleSize = handleStart.RotatedSize;
+            handleDragSize = handleStart.RotatedSize;
 
             // Corner handles ride the building plane (the car's floor); the top handle rides a
             // vertical plane facing the viewer so it follows the pointer up and down.
@@ -1672,7 +1672,7 @@ namespace BlockRacers
             {
                 return;
             }
-            Vector3 world = transform.InverseTransformPoint(ray.GetPoint(distance)) / Cell;
+            Vector3 cellPoint = transform.InverseTransformPoint(ray.GetPoint(distance)) / Cell;
 
             Vector3Int a = handleStart.min;
             Vector3Int b = a + handleStart.RotatedSize;
@@ -1681,13 +1681,13 @@ namespace BlockRacers
             {
                 // The top edge snaps to the nearest grid line, between 1 and 12 cells above the
                 // bottom.
-                b.y = Mathf.Clamp(Mathf.RoundToInt(world.y), a.y + 1, a.y + span);
+                b.y = Mathf.Clamp(Mathf.RoundToInt(cellPoint.y), a.y + 1, a.y + span);
             }
             else
             {
                 // Only the grabbed corner moves; the opposite corner holds still.
-                int cx = Mathf.RoundToInt(world.x);
-                int cz = Mathf.RoundToInt(world.z);
+                int cx = Mathf.RoundToInt(cellPoint.x);
+                int cz = Mathf.RoundToInt(cellPoint.z);
                 if ((handle & 1) != 0)
                 {
                     // Only the grabbed corner's sides move. Each stays 1 to 12 cells from the
@@ -1713,7 +1713,7 @@ namespace BlockRacers
             changed.min = a;
             changed.size = LocalSize(handleStart.orientation, newSize);
             // Nothing changed since the last frame, so there is no validation or preview rebuild.
-            if (changed.RotatedSize == handleSize && changed.min == design.blocks[Selected].min)
+            if (changed.RotatedSize == handleDragSize && changed.min == design.blocks[Selected].min)
             {
                 return;
             }
@@ -1743,7 +1743,7 @@ namespace BlockRacers
             design = attempt;
             // Updated only when the resize fits, so the check above compares with the last
             // accepted size.
-            handleSize = newSize;
+            handleDragSize = newSize;
             Status = "Size " + newSize.x + " x " + newSize.y + " x " + newSize.z;
             // Revision is not bumped mid-drag; EndHandleDrag does that once.
             RebuildPreview();
@@ -1803,7 +1803,7 @@ namespace BlockRacers
             }
             else
             {
-                UpdateMouse();
+                UpdatePointer();
             }
         }
 
@@ -1811,14 +1811,14 @@ namespace BlockRacers
         private void UpdateVr()
         {
             ReadXR();
-            // Brush and move drags aim inside UpdateMouse. Here the ghost only follows the ray
+            // Brush and move drags aim inside UpdatePointer. Here the ghost only follows the ray
             // while nothing is held.
             if (drag == DragKind.None)
             {
                 Aim();
                 ShowBrushGhosts(!VrSelectMode);
             }
-            UpdateMouse();
+            UpdatePointer();
             UpdateVrLine();
         }
 
@@ -1872,14 +1872,14 @@ namespace BlockRacers
             Destroy(slab.GetComponent<Collider>());
             slab.name = "Build table";
             slab.transform.SetParent(transform, false);
-            float size = 3.6f;
-            slab.transform.localScale = new Vector3(1.6f, size, 1.6f);
+            float height = 3.6f;
+            slab.transform.localScale = new Vector3(1.6f, height, 1.6f);
             // The slab's top is at -0.04, exactly the underside of the pad.
-            slab.transform.localPosition = new Vector3(0f, -0.04f - size * 0.5f, 0f);
+            slab.transform.localPosition = new Vector3(0f, -0.04f - height * 0.5f, 0f);
             slab.GetComponent<MeshRenderer>().sharedMaterial = BlockVisuals.ForColor(new Color(0.22f, 0.24f, 0.28f));
         }
 
-        private void UpdateMouse()
+        private void UpdatePointer()
         {
             // ReadPointer first: it sets this frame's pointer fields that everything below reads.
             if (!ReadPointer())
@@ -1909,7 +1909,7 @@ namespace BlockRacers
                         }
                         else
                         {
-                            PointerTarget(out int handleIndex, out int pressed, out pressPoint);
+                            PointerTarget(out int handleIndex, out int pressedBlock, out pressPoint);
                             // Arrows carry tags 100 and up, and those also pass the handle test
                             // below, so they must be checked first.
                             if (handleIndex >= 100 && Selected >= 0)
@@ -1930,7 +1930,7 @@ namespace BlockRacers
                             {
                                 drag = DragKind.Pending;
                                 pressPosition = screen;
-                                pressBlock = pressed;
+                                pressBlock = pressedBlock;
                             }
                         }
                     }
@@ -2260,7 +2260,7 @@ namespace BlockRacers
                 {
                     GUI.Box(tile, GUIContent.none);
                 }
-                GUI.Label(new Rect(tile.x - 3 * scale, tile.yMax, tile.width + 6 * scale, 16 * scale), BlockCatalog.DisplayName(type), label);
+                GUI.Label(new Rect(tile.x - 3 * scale, tile.yMax, tile.width + 6 * scale, TileLabel * scale), BlockCatalog.DisplayName(type), label);
                 string points = type == BlockType.PowerCore
                     ? "+1 (" + BlockCatalog.Mass(type, Vector3Int.one).ToString("0") + " kg)"
                     : BlockCatalog.IsEngine(type) ? EngineSpec.For(type).Points.ToString() : null;
