@@ -37,14 +37,14 @@ namespace BlockRacers
                 // A NextGate of 0 is shown as the checkpoint count, so with 8 checkpoints it reads
                 // "8/8" rather than "0/8".
                 int nextCp = run.NextGate == 0 ? c.Checkpoints.Length : run.NextGate;
-                string log = status + "   " + Mathf.Abs(local.Car.SpeedKmh).ToString("0") + " km/h\nThis lap "
+                string text = status + "   " + Mathf.Abs(local.Car.SpeedKmh).ToString("0") + " km/h\nThis lap "
                              + (run.Started && !run.Finished ? CourseRun.FormatTime(run.LapTime) : "--:--.--")
                              + "   last " + CourseRun.FormatTime(run.LastLap)
                              + "   best " + CourseRun.FormatTime(run.BestLap)
                              + "\nNext checkpoint " + nextCp + "/" + c.Checkpoints.Length + "   " + SurfaceUnder(local.Car);
-                if (run.WrongWay) log += "\n<color=#ff8a80><b>Wrong way!</b></color>";
+                if (run.WrongWay) text += "\n<color=#ff8a80><b>Wrong way!</b></color>";
                 // The box grows by 20 px for the extra wrong-way line.
-                GUI.Box(new Rect(10, 10, 400, run.WrongWay ? 92 : 72), log, box);
+                GUI.Box(new Rect(10, 10, 400, run.WrongWay ? 92 : 72), text, box);
             }
 
             // Length is in metres and is shown as km with two decimals: 12345 becomes "12.35 km".
@@ -196,16 +196,16 @@ namespace BlockRacers
             {
                 // The casts keep only the low 8 bits, so a value above 255 wraps.
                 byte bots = (byte)Settings.Bots, dirt = (byte)Settings.DirtLevel,
-                     ph = (byte)Settings.PowerCores, mins = (byte)Settings.BuildMinutes,
+                     cores = (byte)Settings.PowerCores, mins = (byte)Settings.BuildMinutes,
                      laps = (byte)Settings.Laps, count = (byte)Settings.ModuleCount;
                 w.WriteValueSafe(ref bots, default);
                 w.WriteValueSafe(ref dirt, default);
-                w.WriteValueSafe(ref ph, default);
+                w.WriteValueSafe(ref cores, default);
                 w.WriteValueSafe(ref mins, default);
                 w.WriteValueSafe(ref laps, default);
                 w.WriteValueSafe(ref Settings.Modules, default);
                 w.WriteValueSafe(ref count, default);
-                Send("br.settings", 0ul, w, NetworkDelivery.ReliableSequenced);
+                Send("br.settings", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
             {
@@ -220,7 +220,7 @@ namespace BlockRacers
             {
                 byte c = (byte)color;
                 w.WriteValueSafe(ref c, default);
-                Send("br.color", 0ul, w, NetworkDelivery.ReliableSequenced);
+                Send("br.color", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
             {
@@ -259,7 +259,7 @@ namespace BlockRacers
                 byte to = (byte)colorAskFrom;
                 w.WriteValueSafe(ref to, default);
                 w.WriteValueSafe(ref answer, default);
-                Send("br.colorreply", 0ul, w, NetworkDelivery.ReliableSequenced);
+                Send("br.colorreply", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
             {
@@ -318,7 +318,7 @@ namespace BlockRacers
                 w.WriteValueSafe(ref action, default);
                 byte s = (byte)slot;
                 w.WriteValueSafe(ref s, default);
-                Send("br.admin", 0ul, w, NetworkDelivery.ReliableSequenced);
+                Send("br.admin", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
             {
@@ -412,7 +412,7 @@ namespace BlockRacers
             r.ReadValueSafe(out byte slot, default);
             r.ReadValueSafe(out byte color, default);
             r.ReadValueSafe(out byte dirt, default);
-            r.ReadValueSafe(out byte ph, default);
+            r.ReadValueSafe(out byte cores, default);
             r.ReadValueSafe(out byte mins, default);
             r.ReadValueSafe(out byte laps, default);
             r.ReadValueSafe(out int modules);
@@ -420,7 +420,7 @@ namespace BlockRacers
             // The welcome carries no bot count, so it starts at 0 until a room update sets it.
             Settings = new RoomSettings
             {
-                Bots = 0, DirtLevel = dirt, PowerCores = ph,
+                Bots = 0, DirtLevel = dirt, PowerCores = cores,
                 BuildMinutes = mins, Laps = laps, Modules = modules, ModuleCount = modCount
             };
             ApplySettings();
@@ -455,7 +455,7 @@ namespace BlockRacers
             CourseSeed = seed;
             r.ReadValueSafe(out byte dirt, default);
             r.ReadValueSafe(out byte laps, default);
-            r.ReadValueSafe(out byte ph, default);
+            r.ReadValueSafe(out byte cores, default);
             r.ReadValueSafe(out byte mins, default);
             r.ReadValueSafe(out byte bots, default);
             r.ReadValueSafe(out int modules);
@@ -480,18 +480,18 @@ namespace BlockRacers
             {
                 // Only these three fields trigger ApplySettings. The others are stored without
                 // reapplying.
-                bool changed = Settings.PowerCores != ph || Settings.BuildMinutes != mins
+                bool changed = Settings.PowerCores != cores || Settings.BuildMinutes != mins
                                || Settings.Laps != laps;
                 Settings.Bots = bots;
                 Settings.DirtLevel = dirt;
-                Settings.PowerCores = ph;
+                Settings.PowerCores = cores;
                 Settings.BuildMinutes = mins;
                 Settings.Laps = laps;
                 Settings.Modules = modules;
                 Settings.ModuleCount = modCount;
                 if (changed) ApplySettings();
             }
-            else if (phase == 2)
+            else if ((Phase)phase == Phase.Race)
             {
                 // Inside the window, only Modules is taken, and only when the phase byte is 2.
                 Settings.Modules = modules;
@@ -563,7 +563,7 @@ namespace BlockRacers
                 {
                     p.Garage.Open = testing;
                     // In phase 1, a remote car whose player stopped testing is removed.
-                    if (phase == 1 && !testing && p.Car) RemoveCar(p);
+                    if ((Phase)phase == Phase.Lobby && !testing && p.Car) RemoveCar(p);
                 }
             }
 
@@ -638,9 +638,9 @@ namespace BlockRacers
                 }
                 // A car counts as out when it is testing in the lobby, or racing in the race and
                 // results phases.
-                bool out_ = State == Phase.Lobby ? p.Testing
+                bool isOut = State == Phase.Lobby ? p.Testing
                             : (State == Phase.Race || State == Phase.Results) && p.Result.Racing;
-                if (!out_)
+                if (!isOut)
                 {
                     poseSkipped[state.Slot] = "server says not out";
                     continue;
@@ -664,7 +664,7 @@ namespace BlockRacers
             b.Append("[net] ").Append(State).Append(", me garage ").Append(local.Index + 1)
              .Append(local.Car ? " (driving)" : " (in garage)")
              .Append(", sent ").Append(posesSent).Append(" poses, ping ")
-             .Append(transport != null ? transport.GetCurrentRtt(0ul).ToString() : "?")
+             .Append(transport != null ? transport.GetCurrentRtt(NetworkManager.ServerClientId).ToString() : "?")
              .Append(" ms, clock ").Append(now.ToString("0.0"));
             posesSent = 0;
 

@@ -431,7 +431,7 @@ namespace BlockRacers
             Settings.BuildMinutes = Mathf.Clamp(IntArg("-build", Settings.BuildMinutes), 1, 10);
             Settings.Laps = Mathf.Clamp(IntArg("-laps", Settings.Laps), 1, 5);
             Settings.Modules = RoomSettings.CleanModules(IntArg("-modules", CourseModules.AllMask));
-            Settings.ModuleCount = Mathf.Clamp(IntArg("-sections", Settings.ModuleCount), 2, 12);
+            Settings.ModuleCount = Mathf.Clamp(IntArg("-sections", Settings.ModuleCount), RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount);
             // Clamping before the cast keeps an out-of-range port from wrapping around in the
             // ushort.
             StartServerRoom((ushort)Mathf.Clamp(IntArg("-port", 7777), 1, 65535));
@@ -441,16 +441,16 @@ namespace BlockRacers
         {
             int robots = 0, cars = 0;
             foreach (var s in slots) { if (s.Bot != null) robots++; if (s.Car) cars++; }
-            string s2 = State + ", " + HumanCount() + " players + " + robots + " bots, " + cars + " cars";
-            if (courseGeneration != null && !courseGeneration.IsCompleted) s2 += ", generating a course";
+            string status = State + ", " + HumanCount() + " players + " + robots + " bots, " + cars + " cars";
+            if (courseGeneration != null && !courseGeneration.IsCompleted) status += ", generating a course";
             if (network && network.IsListening && transport != null && network.ConnectedClientsIds.Count > 0)
             {
                 var pings = new List<string>();
                 foreach (ulong id in network.ConnectedClientsIds)
                     if (id != NetworkManager.ServerClientId) pings.Add(transport.GetCurrentRtt(id).ToString());
-                if (pings.Count > 0) s2 += ", ping " + string.Join("/", pings) + " ms";
+                if (pings.Count > 0) status += ", ping " + string.Join("/", pings) + " ms";
             }
-            return s2;
+            return status;
         }
 
         public void StartServerRoom(ushort port)
@@ -505,7 +505,7 @@ namespace BlockRacers
         void ApproveConnection(NetworkManager.ConnectionApprovalRequest request, NetworkManager.ConnectionApprovalResponse response)
         {
             response.CreatePlayerObject = false;
-            if (!NetProtocol.ReadPayload(request.Payload, out int version, out string who, out int code, out string device))
+            if (!NetProtocol.ReadPayload(request.Payload, out int version, out string who, out int color, out string device))
             {
                 response.Approved = false; response.Reason = "This doesn't look like Block Racers."; return;
             }
@@ -532,7 +532,7 @@ namespace BlockRacers
                 response.Approved = false; response.Reason = "The room is full."; return;
             }
             pendingNames[request.ClientNetworkId] = who;
-            pendingColors[request.ClientNetworkId] = code;
+            pendingColors[request.ClientNetworkId] = color;
             deviceOf[request.ClientNetworkId] = device;
             response.Approved = true;
         }
@@ -543,29 +543,29 @@ namespace BlockRacers
             if (id == NetworkManager.ServerClientId) return;
             string who = pendingNames.TryGetValue(id, out string n) ? n : "Player";
             pendingNames.Remove(id);
-            PlayerSlot fill = null;
+            PlayerSlot displacedBot = null;
             int slot = -1;
             // Takes the lowest free garage.
             for (int i = 0; i < Lobby.Slots && slot < 0; i++) if (SlotAt(i) == null) slot = i;
             if (slot < 0)   // No free space: a robot steps aside.
-                foreach (var s in slots) if (s.Bot != null) { fill = s; slot = s.Index; break; }
+                foreach (var s in slots) if (s.Bot != null) { displacedBot = s; slot = s.Index; break; }
             if (slot < 0)
             {
                 network.DisconnectClient(id, "The room is full.");
                 return;
             }
             // The robot is removed before the new seat is added at its index.
-            if (fill != null) RemoveSlot(fill);
+            if (displacedBot != null) RemoveSlot(displacedBot);
             int color = pendingColors.TryGetValue(id, out int c) ? c : -1;
             pendingColors.Remove(id);
             var seat = new PlayerSlot { Index = slot, Garage = Lobby.Garages[slot], Name = who, IsRemote = true, ClientId = id };
-            var taken = color >= 0 && color < LobbyBuilder.PlayerColors.Length ? SlotWithColor(color) : null;
+            var holder = color >= 0 && color < LobbyBuilder.PlayerColors.Length ? SlotWithColor(color) : null;
             // A requested color is granted if it is unused or held by a robot; that robot gets a
             // free color.
-            if (color >= 0 && color < LobbyBuilder.PlayerColors.Length && (taken == null || taken.Bot != null))
+            if (color >= 0 && color < LobbyBuilder.PlayerColors.Length && (holder == null || holder.Bot != null))
             {
                 SetSlotColor(seat, color);
-                if (taken != null) SetSlotColor(taken, FreeColor(taken.Index));
+                if (holder != null) SetSlotColor(holder, FreeColor(holder.Index));
             }
             else SetSlotColor(seat, FreeColor(slot));
             AddSlot(seat);
@@ -653,15 +653,15 @@ namespace BlockRacers
             if (want)
             {
                 reader.ReadValueSafe(out byte[] bytes);
-                var paintOnly = NetProtocol.Unpack(bytes);
+                var design = NetProtocol.Unpack(bytes);
                 // An unreadable design, or one over 300 parts, is refused before the room update;
                 // WantsTesting is still set.
-                if (paintOnly == null || paintOnly.Count > 300)
+                if (design == null || design.Count > 300)
                 {
-                    Debug.Log("[room] " + who.Name + " test drives, but their design " + (paintOnly == null ? "couldn't be read" : "has too many parts"));
+                    Debug.Log("[room] " + who.Name + " test drives, but their design " + (design == null ? "couldn't be read" : "has too many parts"));
                     return;
                 }
-                who.Design = paintOnly;
+                who.Design = design;
                 if (!who.Car && !StartTesting(who))
                     Debug.Log("[room] " + who.Name + " test drives, but the server can't build a drivable car from their design");
             }
@@ -688,7 +688,7 @@ namespace BlockRacers
             reader.ReadValueSafe(out int modules);
             reader.ReadValueSafe(out byte sections);
             var next = Settings.Copy();
-            next.ModuleCount = Mathf.Clamp(sections, 2, 12);
+            next.ModuleCount = Mathf.Clamp(sections, RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount);
             next.Bots = Mathf.Clamp(bots, 0, 7);
             next.DirtLevel = Mathf.Clamp(dirt, 0, CourseGenerator.DirtLevels.Length - 1);
             next.PowerCores = Mathf.Clamp(cores, 1, 8);
@@ -711,7 +711,7 @@ namespace BlockRacers
             Settings = next;
             if (planAffected && OwnsPlan) FitPlan();
             // Settings are saved only when offline.
-            if (Net == default(Mode)) Settings.Save();
+            if (Net == Mode.Offline) Settings.Save();
             ApplySettings();
             // The build timer restarts only if its length changed during the lobby.
             if (buildChanged && State == Phase.Lobby) TimeLeft = BuildTime;

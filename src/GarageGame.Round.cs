@@ -152,10 +152,10 @@ public partial class GarageGame : MonoBehaviour
                 // five-second log timer has come due.
                 if (!loggingReady || s.Ready) continue;
                 ReadyCheck(s, out seat, out speed, out age);
-                Vector3 h = Lobby.FromReadyCenter(seat);
+                Vector3 offset = Lobby.FromReadyCenter(seat);
                 // The gap is -1 when no state has arrived yet for this slot.
                 float gap = lastStates.TryGetValue(s.Index, out CarState snap) ? Vector3.Distance(s.Car.Body.position, snap.Position) : -1f;
-                UnityEngine.Debug.Log($"[room] {s.Name} not ready: seat {h.x:0.0}, {h.y:0.0}, {h.z:0.0} from the platform's middle, speed {speed * 3.6f:0.0} km/h, pose {age * 1000:0} ms old, proxy {gap:0.0} m behind; server {1 / Mathf.Max(0.0001f, (float)frameAverage):0} fps, worst frame {frameWorst * 1000:0} ms");
+                UnityEngine.Debug.Log($"[room] {s.Name} not ready: seat {offset.x:0.0}, {offset.y:0.0}, {offset.z:0.0} from the platform's middle, speed {speed * 3.6f:0.0} km/h, pose {age * 1000:0} ms old, proxy {gap:0.0} m behind; server {1 / Mathf.Max(0.0001f, frameAverage):0} fps, worst frame {frameWorst * 1000:0} ms");
             }
         }
         // The timer resets after the loop, so every driver is logged in the same pass, and the
@@ -187,7 +187,7 @@ public partial class GarageGame : MonoBehaviour
         Rigidbody b = car.Body;
         Vector3 world = car.Seat ? car.Seat.position : b.worldCenterOfMass;
         // Expressed in the body's own terms, so it can be checked on either machine.
-        var local = Quaternion.Inverse(b.rotation) * (world - b.position);
+        var localSeat = Quaternion.Inverse(b.rotation) * (world - b.position);
 
         poseAge = 0;
         if (s.Proxy)
@@ -200,7 +200,7 @@ public partial class GarageGame : MonoBehaviour
             {
                 // The seat is rebuilt from the last state the client sent, not from the lagging
                 // proxy on this machine.
-                seat = state.Position + state.Rotation * local;
+                seat = state.Position + state.Rotation * localSeat;
                 speed = state.Velocity.magnitude;
                 poseAge = Now - state.Time;
                 return true;
@@ -621,9 +621,8 @@ public partial class GarageGame : MonoBehaviour
         else
         {
             BlockBuilder b = Builder;
-            Rect menu = b.MenuRect;
             // MenuRect is in pixels; dividing by hudScale puts it in HUD points.
-            float panelX = menu.xMax / hudScale + 10;
+            float panelX = b.MenuRect.xMax / hudScale + 10;
             b.Design.EnginePoints(out int pointsUsed, out int pointsBought);
             string power = "engine points " + pointsUsed + "/" + pointsBought;
             if (pointsUsed > pointsBought) power = "<color=#ff8a80>" + power + "</color>";

@@ -79,18 +79,18 @@ namespace BlockRacers
         // once a minute
         private void OnColorMessage(ulong sender, FastBufferReader reader)
         {
-            var asked = SlotOfClient(sender);
-            if (asked == null) return;
+            var asker = SlotOfClient(sender);
+            if (asker == null) return;
             reader.ReadValueSafe(out byte color);
             // A colour index past the palette, or the one the player already has, is dropped
             // without a notice.
-            if (color >= LobbyBuilder.PlayerColors.Length || asked.ColorIndex == color) return;
+            if (color >= LobbyBuilder.PlayerColors.Length || asker.ColorIndex == color) return;
             var holder = SlotWithColor(color);
             // The room goes out at once only when RequestColor reports that the colour changed.
             if (holder == null || holder.Bot != null)
             {
                 // free, or only a bot has it: just take it
-                if (RequestColor(asked, color)) SendRoomNow();
+                if (RequestColor(asker, color)) SendRoomNow();
                 return;
             }
             // Only a remote client can be asked, so a colour held by a player on this machine
@@ -106,9 +106,9 @@ namespace BlockRacers
             }
             float now = Time.unscaledTime;
             // Asked at 100.0 and again at 135.2: 24.8 s remain, and CeilToInt shows 25 s.
-            if (lastColorAsk.TryGetValue(sender, out float last) && now - last < 60f)
+            if (lastColorAsk.TryGetValue(sender, out float last) && now - last < ColorAskDelay)
             {
-                SendNotice(sender, "You can ask for another player's color again in " + Mathf.CeilToInt(60f - (now - last)) + " s");
+                SendNotice(sender, "You can ask for another player's color again in " + Mathf.CeilToInt(ColorAskDelay - (now - last)) + " s");
                 return;
             }
             // The clock starts only when a question really goes out; taking a free colour never
@@ -121,10 +121,10 @@ namespace BlockRacers
             {
                 // The asker is named by slot index, and the reply sends that index back. A missing
                 // colour (-1) goes out as 0 because a byte can't hold it.
-                byte from = (byte)asked.Index;
+                byte from = (byte)asker.Index;
                 w.WriteValueSafe(from);
                 w.WriteValueSafe(color);
-                w.WriteValueSafe((byte)Mathf.Max(0, asked.ColorIndex));
+                w.WriteValueSafe((byte)Mathf.Max(0, asker.ColorIndex));
                 Send("br.colorask", holder.ClientId, w, NetworkDelivery.ReliableSequenced);
             }
             SendNotice(sender, "Asked " + holder.Name + " to swap colors with you");
@@ -137,11 +137,11 @@ namespace BlockRacers
         {
             reader.ReadValueSafe(out byte asker);
             reader.ReadValueSafe(out byte answer);
-            var held = SlotOfClient(sender);
-            var asked = SlotAt(asker);
+            var holder = SlotOfClient(sender);
+            var askerSlot = SlotAt(asker);
             // A reply counts only if it matches an open question from that asker to this sender.
-            if (held == null || asked == null || !asked.IsRemote) return;
-            int idx = colorAsks.FindIndex(a => a.To == sender && a.From == asked.ClientId);
+            if (holder == null || askerSlot == null || !askerSlot.IsRemote) return;
+            int idx = colorAsks.FindIndex(a => a.To == sender && a.From == askerSlot.ClientId);
             if (idx < 0) return;
             var open = colorAsks[idx];
             // The question is removed before the answer is acted on, so a repeated reply finds
@@ -163,18 +163,18 @@ namespace BlockRacers
             // gets the longer one.
             if (answer != 1)
             {
-                SendNotice(open.From, held.Name + (answer == 0 ? " kept their color" : " kept their color and isn't taking color requests"));
+                SendNotice(open.From, holder.Name + (answer == 0 ? " kept their color" : " kept their color and isn't taking color requests"));
                 return;
             }
             if (Time.unscaledTime > open.Until) return;     // the question ran out while the answer was in flight
             // The holder may have changed colour while the question was open.
-            if (held.ColorIndex != open.Color) { SendNotice(open.From, held.Name + " doesn't have that color any more"); return; }
-            int wanted = asked.ColorIndex;                   // the colour the asker has now
-            SetSlotColor(asked, open.Color);
+            if (holder.ColorIndex != open.Color) { SendNotice(open.From, holder.Name + " doesn't have that color any more"); return; }
+            int askerColor = askerSlot.ColorIndex;                   // the colour the asker has now
+            SetSlotColor(askerSlot, open.Color);
             // If the asker had no colour, the holder gets a free one instead. The old colour is
             // read before the first SetSlotColor, which changes it.
-            SetSlotColor(held, wanted >= 0 ? wanted : FreeColor(held.Index));
-            SendNotice(open.From, held.Name + " swapped colors with you");
+            SetSlotColor(holder, askerColor >= 0 ? askerColor : FreeColor(holder.Index));
+            SendNotice(open.From, holder.Name + " swapped colors with you");
             SendRoomNow();
         }
 
@@ -408,8 +408,7 @@ namespace BlockRacers
                 // -1 outside the race.
                 left = State == Phase.Race ? RaceEndsIn : -1f;
                 w.WriteValueSafe(left);
-                int seed = CourseSeed;
-                w.WriteValueSafe(seed);
+                w.WriteValueSafe(CourseSeed);
 
                 byte dirt = (byte)Settings.DirtLevel;                       // every room slider, so the joiner's lobby
                 w.WriteValueSafe(dirt);                                     // reads the host's choices
@@ -418,7 +417,7 @@ namespace BlockRacers
                 byte cores = (byte)Settings.PowerCores;         w.WriteValueSafe(cores);
                 byte minutes = (byte)Settings.BuildMinutes;     w.WriteValueSafe(minutes);
                 byte bots = (byte)Settings.Bots;                w.WriteValueSafe(bots);
-                int modules = Settings.Modules;                 w.WriteValueSafe(modules);
+                w.WriteValueSafe(Settings.Modules);
                 byte pieces = (byte)Settings.ModuleCount;       w.WriteValueSafe(pieces);
                 WritePlan(ref w);
 
@@ -442,8 +441,8 @@ namespace BlockRacers
                     // Built counts only in the lobby; in other phases it is always false.
                     bool built = State == Phase.Lobby && s.Car != null; w.WriteValueSafe(built);
                     byte dv = (byte)s.DesignVersion; w.WriteValueSafe(dv);         // which of this slot's designs is sent
-                    byte card = (byte)(s.Run != null ? s.Run.Slot : 255);          // on the race track; 255 off it
-                    w.WriteValueSafe(card);
+                    byte grid = (byte)(s.Run != null ? s.Run.Slot : 255);          // on the race track; 255 off it
+                    w.WriteValueSafe(grid);
                     var r = s.Result;
                     w.WriteValueSafe(r.Racing);
                     byte place = (byte)r.Place; w.WriteValueSafe(place);
