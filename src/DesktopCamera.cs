@@ -16,7 +16,7 @@ namespace BlockRacers
         private float yaw = 215f, pitch = 28f, distance = 6f;
         private float lookPitch = 14f;
         private float chaseDistance = 6f, chaseReach = 6f; // smoothed so walls don't flicker
-        private float seatPitch = 12f;                        // free-look offset, seat view
+        private float seatPitch = SeatRestPitch;               // free-look offset, seat view
         private const float MouseSensitivity = 0.15f;
         private const float MinPitch = -25f;
         private const float LookReturnDelay = 1.5f;
@@ -211,8 +211,8 @@ namespace BlockRacers
                 // space, and at a sensible height above it. Measured from the target the
                 // centre eases to, so the easing's lag never ends up in the pan.
                 Vector3 local = Pivot.InverseTransformPoint(target + pan);
-                local.x = Mathf.Clamp(local.x, 0f - PanArea, PanArea);
-                local.z = Mathf.Clamp(local.z, 0f - PanArea, PanArea);
+                local.x = Mathf.Clamp(local.x, -PanArea, PanArea);
+                local.z = Mathf.Clamp(local.z, -PanArea, PanArea);
                 local.y = Mathf.Clamp(local.y, 0.25f, 4f);
                 // Pan is rewritten from the clamped point, so dragging past the edge builds up no
                 // hidden offset that would later have to be dragged back.
@@ -268,9 +268,9 @@ namespace BlockRacers
         {
             // A full-height swipe turns 200 degrees on any screen. Max(1, …) avoids dividing by
             // zero when the height is 0.
-            float h = 200f / Mathf.Max(1f, Screen.height);
-            yaw += pixels.x * h;
-            pitch = Mathf.Clamp(pitch - pixels.y * h, MinPitch, 85f);
+            float degreesPerPixel = 200f / Mathf.Max(1f, Screen.height);
+            yaw += pixels.x * degreesPerPixel;
+            pitch = Mathf.Clamp(pitch - pixels.y * degreesPerPixel, MinPitch, 85f);
         }
 
         public void TouchPan(Vector2 pixels)

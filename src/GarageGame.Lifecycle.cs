@@ -45,7 +45,7 @@ namespace BlockRacers
             // On a headset the design spot is 0.9 up and 3.3 back in the garage's own space.
             // Otherwise it sits on the garage pad.
             var spot = xr
-                ? garage.transform.TransformPoint(new Vector3(0f, 0.9f, -3.3f))
+                ? garage.transform.TransformPoint(new Vector3(0f, BlockBuilder.VrTableHeight, -3.3f))
                 : garage.PadPosition;
             Builder.transform.SetPositionAndRotation(spot, garage.Facing);
 
@@ -399,7 +399,7 @@ namespace BlockRacers
             Row(3, "Power cores", s.PowerCores, 1, 8, s.PowerCores.ToString(), (n, v) => n.PowerCores = v);
             Row(4, "Build time", s.BuildMinutes, 1, 10, s.BuildMinutes + " min", (n, v) => n.BuildMinutes = v);
             Row(5, "Laps", s.Laps, 1, 5, s.Laps.ToString(), (n, v) => n.Laps = v);
-            Row(6, "Modules", s.ModuleCount, 2, 12, s.ModuleCount.ToString(),
+            Row(6, "Modules", s.ModuleCount, RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount, s.ModuleCount.ToString(),
                 (n, v) => n.ModuleCount = v);
 
             int allowed = CourseModules.CountIn(s.Modules);

@@ -95,8 +95,8 @@ namespace BlockRacers
                 string status = player.Ready ? "<color=#7CFC8A>ready</color>" : player.Status;
                 // The host tag is shown only on clients, since the host already knows it is the
                 // host.
-                string host_ = Net == Mode.Client && player.Index == hostSlot ? " <color=#ffd54f>host</color>" : "";
-                string row = "<color=#" + swatch + ">■</color> " + (player.IsLocal ? "<b>" + player.Name + "</b>" : player.Name) + host_ + "  <size=12>" + status + "</size>";
+                string hostTag = Net == Mode.Client && player.Index == hostSlot ? " <color=#ffd54f>host</color>" : "";
+                string row = "<color=#" + swatch + ">■</color> " + (player.IsLocal ? "<b>" + player.Name + "</b>" : player.Name) + hostTag + "  <size=12>" + status + "</size>";
                 // Kick and Ban appear only for the host, and only beside other human players. The
                 // name column narrows to make room for them.
                 bool controllable = host && !player.IsLocal && !player.IsBot && player.Bot == null;
@@ -252,10 +252,10 @@ namespace BlockRacers
             PlanVotes[position] ^= 1 << slot.Index;
             if (VotesFor(position) < VotesNeeded) return;
 
-            bool earlierUsedBlocks = false;
-            for (int before = 0; before < ModulePlan.Count; before++)
-                if (before != position && CourseModules.All[ModulePlan[before]].IsArea) earlierUsedBlocks = true;
-            int replacement = CourseModules.Draw(planRng, Settings.Modules, ModulePlan, earlierUsedBlocks, module);
+            bool areaUsedElsewhere = false;
+            for (int other = 0; other < ModulePlan.Count; other++)
+                if (other != position && CourseModules.All[ModulePlan[other]].IsArea) areaUsedElsewhere = true;
+            int replacement = CourseModules.Draw(planRng, Settings.Modules, ModulePlan, areaUsedElsewhere, module);
             // The votes at this position are cleared even when no replacement can be drawn, so
             // everyone has to vote again.
             PlanVotes[position] = 0;
@@ -399,13 +399,13 @@ namespace BlockRacers
 
             if (vrWall != null && Lobby != null && LocalSlot >= 0 && LocalSlot < Lobby.Garages.Length)
             {
-                Transform slot = Lobby.Garages[LocalSlot].transform;
+                Transform garage = Lobby.Garages[LocalSlot].transform;
                 // The wall panel is re-attached only when your garage changes, not every frame.
-                if (slot != vrWallGarage)
+                if (garage != vrWallGarage)
                 {
-                    vrWallGarage = slot;
+                    vrWallGarage = garage;
                     const float wallZ = -7.42f;
-                    vrWall.AttachTo(slot, new Vector3(0, 1.5f, wallZ), Quaternion.Euler(0, 180, 0));
+                    vrWall.AttachTo(garage, new Vector3(0, 1.5f, wallZ), Quaternion.Euler(0, 180, 0));
                 }
             }
         }
@@ -528,7 +528,7 @@ namespace BlockRacers
             page.Add("Power cores: " + s.PowerCores, () => s.PowerCores = s.PowerCores % 8 + 1, 4, 3, true);
             page.Add("Build time: " + s.BuildMinutes + " min", () => s.BuildMinutes = s.BuildMinutes % 10 + 1, 4, 4, true);
             page.Add("Laps: " + s.Laps, () => s.Laps = s.Laps % 5 + 1, 4, 5, true);
-            page.Add("Modules: " + s.ModuleCount, () => s.ModuleCount = s.ModuleCount >= 12 ? 2 : s.ModuleCount + 1, 4, 6, true);
+            page.Add("Modules: " + s.ModuleCount, () => s.ModuleCount = s.ModuleCount >= RoomSettings.MaxModuleCount ? RoomSettings.MinModuleCount : s.ModuleCount + 1, 4, 6, true);
         }
 
         void OpenKeys(VrKey key) { vrKey = key; vrPage = VrPage.Keys; }
@@ -542,10 +542,9 @@ namespace BlockRacers
             int shown = 0;
             foreach (RoomListing room in listings)
             {
-                if (shown >= 5) break;
-                RoomListing chosen = room;
+                if (shown >= VrBrowseRows) break;
                 // At most 5 rooms are listed. A room with 8 humans can't be joined.
-                page.Add(room.Code + "  " + room.Host + "  " + room.Humans + "/8", () => JoinListed(chosen), 0, shown, !VrBusy && room.Humans < 8, 8);
+                page.Add(room.Code + "  " + room.Host + "  " + room.Humans + "/8", () => JoinListed(room), 0, shown, !VrBusy && room.Humans < 8, 8);
                 shown++;
             }
             if (listed && listings.Count == 0) page.AddText("No rooms open. Create one.", 0, 0, 8, 1, true);
@@ -558,21 +557,21 @@ namespace BlockRacers
             // These are length limits: name 16, room code 4, server address 64. Codes accept only
             // A–Z.
             int max = vrKey == VrKey.Name ? 16 : vrKey == VrKey.Code ? 4 : 64;
-            page.Cols = 8;
+            page.Cols = VrKeyColumns;
             int n = 0;
             foreach (char c in KeyChars)
             {
                 bool enabled = vrKey != VrKey.Code || (c >= 'A' && c <= 'Z');
                 char key = c;
                 // The key is copied into a local so each button adds its own character.
-                page.Add(c.ToString(), () => AddKey(key, max), n % 8, n / 8, enabled, 1);
+                page.Add(c.ToString(), () => AddKey(key, max), n % VrKeyColumns, n / VrKeyColumns, enabled, 1);
                 n++;
             }
-            page.Add("Del", DeleteKey, n % 8, n / 8, true, 1);
+            page.Add("Del", DeleteKey, n % VrKeyColumns, n / VrKeyColumns, true, 1);
             n++;
-            page.Add("Done", () => { vrPage = VrPage.Main; menuNotice = ""; }, n % 8, n / 8, true, 1);
+            page.Add("Done", () => { vrPage = VrPage.Main; menuNotice = ""; }, n % VrKeyColumns, n / VrKeyColumns, true, 1);
             // The key grid is 8 wide, with enough rows to include Del and Done.
-            page.Rows = n / 8 + 1;
+            page.Rows = n / VrKeyColumns + 1;
         }
 
         void AddKey(char c, int max)

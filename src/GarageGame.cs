@@ -127,10 +127,10 @@ namespace BlockRacers
             courseGeneration = Task.Run(() =>
             {
                 Stopwatch t = Stopwatch.StartNew();
-                CourseData b = CourseGenerator.Generate(seed, settingsDirt, modules, plan);
+                CourseData course = CourseGenerator.Generate(seed, settingsDirt, modules, plan);
                 if (log) Debug.Log("[perf] course generated in " + t.ElapsedMilliseconds + " ms (worker thread; " +
-                                   plan.Count + " planned, " + b.Modules.Count + " placed)");
-                return b;
+                                   plan.Count + " planned, " + course.Modules.Count + " placed)");
+                return course;
             });
         }
 
@@ -234,7 +234,7 @@ namespace BlockRacers
         /// Turns "ERR|Room is full" into "Room is full". Any other shape, including a bare "ERR" or
         /// an "OK" answer, gives the fallback.
         /// </summary>
-        static string Fail(string answer, string fallback)
+        static string ErrorText(string answer, string fallback)
         {
             string[] parts = answer.Split('|');
             if (parts.Length <= 1 || parts[0] != "ERR") return fallback;
@@ -263,7 +263,7 @@ namespace BlockRacers
         void JoinWithCode()
         {
             RememberMenu();
-            // Codes are matched in capitals, the same form CodeField produces.
+            // Codes are matched in capitals, the same form CodeLetters produces.
             Ask("FIND|" + joinCode.Trim().ToUpperInvariant(), 1500, 3,
                 "Looking for the room…", JoinFromAnswer);
         }
@@ -281,7 +281,7 @@ namespace BlockRacers
             // the host that answered, e.g. "OK|x|7802" connects to askHost:7802.
             if (parts.Length >= 3 && parts[0] == "OK")
                 JoinRoom(askHost + ":" + parts[2], NetProtocol.Clean(playerName));
-            else menuNotice = Fail(answer, "The server gave an answer this game doesn't understand.");
+            else menuNotice = ErrorText(answer, "The server gave an answer this game doesn't understand.");
         }
 
         void RefreshRooms()
@@ -296,7 +296,7 @@ namespace BlockRacers
                 // reply.
                 if (lines[0] != "LIST")
                 {
-                    menuNotice = Fail(answer, "Couldn't read the room list.");
+                    menuNotice = ErrorText(answer, "Couldn't read the room list.");
                     return;
                 }
                 // The old list is replaced only after a well-formed answer. Lines that do not
@@ -366,11 +366,11 @@ namespace BlockRacers
         void MenuContents(Rect area, bool wide, float col)
         {
             RoomSettings s = Settings;
-            float w = area.width, mid = area.height;
+            float w = area.width, height = area.height;
             GUI.Box(area, GUIContent.none);
             // The room list uses the full width; the main page uses only the left column.
             GUILayout.BeginArea(new Rect(area.x + 24, area.y + 14,
-                                         (menuPage == MenuPage.Browse ? w : col) - 48, mid - 28));
+                                         (menuPage == MenuPage.Browse ? w : col) - 48, height - 28));
             var title = new GUIStyle(GUI.skin.label) { fontSize = 34, fontStyle = FontStyle.Bold,
                                                        alignment = TextAnchor.MiddleCenter };
             title.normal.textColor = Color.white;
@@ -426,7 +426,7 @@ namespace BlockRacers
             }
             GUILayout.BeginHorizontal();
             GUILayout.Label("Room code", label, GUILayout.Width(110), GUILayout.Height(28));
-            joinCode = CodeField(GUILayout.TextField(joinCode, 4, field,
+            joinCode = CodeLetters(GUILayout.TextField(joinCode, 4, field,
                                                      GUILayout.Height(26), GUILayout.Width(80)));
             // Joining needs exactly four letters.
             GUI.enabled = idle && joinCode.Length == 4;
@@ -443,7 +443,7 @@ namespace BlockRacers
                 TestServerButton();
                 GUILayout.EndArea();
                 // Second column of the wide layout.
-                GUILayout.BeginArea(new Rect(area.x + col + 24, area.y + 14, col - 48, mid - 28));
+                GUILayout.BeginArea(new Rect(area.x + col + 24, area.y + 14, col - 48, height - 28));
                 // The right column stays usable while the section list covers the left one.
                 GUI.enabled = !busy;
             }
@@ -463,7 +463,7 @@ namespace BlockRacers
             s.Laps = Stepper("Laps", s.Laps, 1, 5,
                              s.Laps.ToString(), label);
             s.ModuleCount = Stepper("Modules in the course", s.ModuleCount,
-                                    2, 12,
+                                    RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount,
                                     s.ModuleCount.ToString(), label);
             GUILayout.BeginHorizontal();
             GUILayout.Label("Course sections", label, GUILayout.Width(150), GUILayout.Height(28));
@@ -498,7 +498,7 @@ namespace BlockRacers
                 // them, so both are clickable.
                 if (wide)
                 {
-                    Rect list = new Rect(area.x + 4, area.y + 4, col - 8, mid - 8);
+                    Rect list = new Rect(area.x + 4, area.y + 4, col - 8, height - 8);
                     GUI.Box(list, GUIContent.none);              // Opaque, so the skybox doesn't show through.
                     GUI.Box(list, GUIContent.none);
                     // Centred in the left column: (480 − 240) / 2 = 120.
@@ -517,7 +517,7 @@ namespace BlockRacers
         }
 
         // Only letters, and always capitals, so a code can be read out or spoken.
-        static string CodeField(string typed)
+        static string CodeLetters(string typed)
         {
             var sb = new System.Text.StringBuilder();
             string upper = typed.ToUpperInvariant();
@@ -552,7 +552,7 @@ namespace BlockRacers
                 GUI.enabled = !busy && room.Humans < 8;
                 if (GUILayout.Button(room.Humans < 8 ? "Join" : "Full",
                                      GUILayout.Width(70), GUILayout.Height(36)))
-                    { RoomListing r = room; Later(() => JoinListed(r)); }
+                    Later(() => JoinListed(room));
                 GUI.enabled = !busy;
                 GUILayout.EndHorizontal();
             }
@@ -606,22 +606,22 @@ namespace BlockRacers
             {
                 // Clamped so a level outside the known range cannot index past the names.
                 string dirt = CourseGenerator.DirtLevels[Mathf.Clamp(s.DirtLevel, 0, CourseGenerator.DirtLevels.Length - 1)];
-                float shown = 200;
-                GUI.Box(new Rect(x, y, 240, shown), "<b>Room settings</b> (host decides)\nBots " + s.Bots +
+                float summaryHeight = 200;
+                GUI.Box(new Rect(x, y, 240, summaryHeight), "<b>Room settings</b> (host decides)\nBots " + s.Bots +
                         "\nDirt sections " + dirt + "\nPower core limit " + s.PowerCores +
                         "\nBuild time " + s.BuildMinutes + " min\nLaps " + s.Laps +
                         "\nModules in the course " + s.ModuleCount + "\nCourse sections " + modulesLine, box);
-                if (GUI.Button(new Rect(x + 140, y + shown - 26, 92, 20), showModules ? "Hide list" : "Show list"))
+                if (GUI.Button(new Rect(x + 140, y + summaryHeight - 26, 92, 20), showModules ? "Hide list" : "Show list"))
                     showModules = !showModules;
                 if (showModules) ModulesPanel(x - 250, y, box, false);
-                return shown;
+                return summaryHeight;
             }
 
             float height = 252;
             GUI.Box(new Rect(x, y, 240, height), "<b>Room settings</b>" + (Net == Mode.Offline ? "" : " (you're the host)"), box);
             GUILayout.BeginArea(new Rect(x + 8, y + 34, 224, height - 42));
-            var l2 = new GUIStyle(GUI.skin.label) { fontSize = 13, richText = true };
-            l2.normal.textColor = Color.white;
+            var smallLabel = new GUIStyle(GUI.skin.label) { fontSize = 13, richText = true };
+            smallLabel.normal.textColor = Color.white;
 
             // The steppers fill a copy, and the copy is compared with the settings as they were
             // before this frame.
@@ -630,21 +630,21 @@ namespace BlockRacers
             // Settings change only between races. The steppers stay visible but disabled during
             // one.
             GUI.enabled = BetweenRaces;
-            now.Bots      = SmallStepper("Bots", s.Bots, 0, 7, s.Bots.ToString(), l2);
+            now.Bots      = SmallStepper("Bots", s.Bots, 0, 7, s.Bots.ToString(), smallLabel);
             now.DirtLevel = SmallStepper("Dirt", s.DirtLevel, 0, CourseGenerator.DirtLevels.Length - 1,
-                                         CourseGenerator.DirtLevels[s.DirtLevel], l2);
+                                         CourseGenerator.DirtLevels[s.DirtLevel], smallLabel);
             now.PowerCores = SmallStepper("Power cores", s.PowerCores, 1,
-                                          8, s.PowerCores.ToString(), l2);
+                                          8, s.PowerCores.ToString(), smallLabel);
             now.BuildMinutes = SmallStepper("Build time", s.BuildMinutes, 1,
-                                            10, s.BuildMinutes + " min", l2);
+                                            10, s.BuildMinutes + " min", smallLabel);
             now.Laps      = SmallStepper("Laps", s.Laps, 1, 5,
-                                         s.Laps.ToString(), l2);
+                                         s.Laps.ToString(), smallLabel);
             now.ModuleCount = SmallStepper("Modules", s.ModuleCount,
-                                           2, 12,
-                                           s.ModuleCount.ToString(), l2);
+                                           RoomSettings.MinModuleCount, RoomSettings.MaxModuleCount,
+                                           s.ModuleCount.ToString(), smallLabel);
             GUILayout.BeginHorizontal();
-            GUILayout.Label("Sections", l2, GUILayout.Width(84), GUILayout.Height(24));
-            GUILayout.Label(modulesLine, new GUIStyle(l2) { alignment = TextAnchor.MiddleCenter },
+            GUILayout.Label("Sections", smallLabel, GUILayout.Width(84), GUILayout.Height(24));
+            GUILayout.Label(modulesLine, new GUIStyle(smallLabel) { alignment = TextAnchor.MiddleCenter },
                             GUILayout.Width(62), GUILayout.Height(24));
             // The section list can be opened at any time, even when it cannot be edited.
             GUI.enabled = true;

@@ -53,28 +53,28 @@ namespace BlockRacers
             var screen = Touchscreen.current;
             if (screen == null) return;
 
-            var zoom = Game.DesktopCamera;
+            var cam = Game.DesktopCamera;
 
             if (twoFingers)
             {
-                if (!TwoDown(screen, out var spread, out var other))
+                if (!TwoDown(screen, out var a, out var b))
                 {
                     // Camera mode ends only once every finger is up, bar included; lifting one of
                     // the pair leaves the other idle rather than starting a placement.
                     if (!AnyDown(screen)) twoFingers = false;
                     return;
                 }
-                const float reach = 1f;
+                const float minSpan = 1f;
                 // Floored at one pixel so the ratio below never divides by zero when both fingers
                 // meet.
-                var span = Mathf.Max(reach, (spread - other).magnitude);
-                var middle = (spread + other) * 0.5f;
-                if (zoom)
+                var span = Mathf.Max(minSpan, (a - b).magnitude);
+                var middle = (a + b) * 0.5f;
+                if (cam)
                 {
                     // The change in span zooms the camera, and the middle
                     // wandering off sideways sweeps its centre about.
-                    zoom.TouchZoom(pinchSpan / span);
-                    zoom.TouchPan(middle - pinchMiddle);
+                    cam.TouchZoom(pinchSpan / span);
+                    cam.TouchPan(middle - pinchMiddle);
                 }
                 // Stored even without a camera, so each frame's change is measured from the frame
                 // before.
@@ -104,13 +104,13 @@ namespace BlockRacers
             }
             // CancelTouch is asked only once two fingers are down; if it returns false, the
             // placing finger carries on and the second finger is ignored.
-            if (TwoDown(screen, out var start, out var kept) && Builder.CancelTouch())
+            if (TwoDown(screen, out var first, out var second) && Builder.CancelTouch())
             {
                 finger = -1;
                 twoFingers = true;
                 // Seeded here so the first camera frame zooms and pans by nothing.
-                pinchSpan = Mathf.Max(1f, (start - kept).magnitude);
-                pinchMiddle = (start + kept) * 0.5f;
+                pinchSpan = Mathf.Max(1f, (first - second).magnitude);
+                pinchMiddle = (first + second) * 0.5f;
                 return;
             }
             foreach (var touch in screen.touches)
@@ -123,7 +123,7 @@ namespace BlockRacers
                     // the build floor does, because a floor point can be repeatedly
                     // reprojected as the camera turns, whereas sky has to be moved
                     // through the player's orbit before it can be clicked.
-                    if (Builder.Looking && zoom) zoom.TouchOrbit(at - last);
+                    if (Builder.Looking && cam) cam.TouchOrbit(at - last);
                     last = at;
                     Builder.TouchPointer(last, true, false, false);
                     return;

@@ -8,7 +8,7 @@ namespace BlockRacers
     public class VehicleBody : MonoBehaviour
     {
         /// <summary>The layers car colliders are on.</summary>
-        public const int LayerMask = 1 << 9;
+        public const int LayerMask = 1 << Layer;
         const int Layer = 9;
         const float Cell = 0.25f;
         /// <summary>Front wheel angle at full lock when standing, in degrees; it narrows with speed.</summary>

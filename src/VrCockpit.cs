@@ -70,8 +70,7 @@ namespace BlockRacers
         public static VrCockpit Create(
             VehicleBody car, VehicleInput input, Transform left, Transform right)
         {
-            var holder = new GameObject("VR cockpit");
-            var cockpit = holder.AddComponent<VrCockpit>();
+            var cockpit = new GameObject("VR cockpit").AddComponent<VrCockpit>();
             cockpit.car = car;
             cockpit.input = input;
             cockpit.hands[0] = MakeHand(left, "<XRController>{LeftHand}/{GripButton}",
@@ -171,21 +170,21 @@ namespace BlockRacers
 
             // Read each lever's angle off the hand that holds it, the same
             // way the grip above already decided which lever it closed on.
-            var levered = false;
-            var pulled = false;
+            var throttleHeld = false;
+            var handbrakeHeld = false;
             foreach (var hand in hands)
             {
                 if (!hand.T) continue;
                 if (hand.Holding == Grab.Throttle && car.ThrottleLever)
                 {
-                    levered = true;
+                    throttleHeld = true;
                     // 28 degrees either side of the hinge is full travel, so 14 degrees gives 0.5.
                     pedal = Mathf.Clamp(LeverAngle(car.ThrottleLever, hand.T.position)
                                         / 28f, -1f, 1f);
                 }
                 else if (hand.Holding == Grab.Handbrake && car.HandbrakeLever)
                 {
-                    pulled = true;
+                    handbrakeHeld = true;
                     // The lever reads 62 degrees at rest and 22 degrees at
                     // full pull.
                     var pull = Mathf.InverseLerp(62f, 22f,
@@ -194,9 +193,9 @@ namespace BlockRacers
                 }
             }
 
-            if (!levered) pedal = Mathf.MoveTowards(pedal, 0f, ThrottleCenterSpeed * dt);
+            if (!throttleHeld) pedal = Mathf.MoveTowards(pedal, 0f, ThrottleCenterSpeed * dt);
             // Unlike the wheel and the throttle, the handbrake drops at once when let go.
-            if (!pulled) handbrake = false;
+            if (!handbrakeHeld) handbrake = false;
 
             input.SetPhysical(pedal, steer, handbrake);
         }

@@ -383,12 +383,12 @@ namespace BlockRacers
 			headerText.text = page.Header;
 			float rowsTop = top - titleH - headerH;
 			// The first column starts one margin in from the panel's left edge.
-			float right = -width / 2f + margin;
+			float left = -width / 2f + margin;
 			foreach (Item item in page.Items)
 			{
 				float w = (item.W > 0 ? item.W : 1f) * cell;
 				float h = (item.H > 0 ? item.H : 1f) * cell;
-				float cx = right + item.Col * cell + w / 2f;
+				float cx = left + item.Col * cell + w / 2f;
 				float cy = rowsTop - item.Row * cell - h / 2f;
 				Vector2 centre = new Vector2(cx, cy);
 				// A 4-unit gap separates neighbouring cells.
@@ -423,19 +423,19 @@ namespace BlockRacers
 				if (item.Icon)
 				{
 					/* The icon takes the cell, with a small name line under it when there is a label. */
-					float headH = string.IsNullOrEmpty(item.Label) ? 0f : 20f;
-					Vector2 iconSize = new Vector2(cellSize.x - 8f, cellSize.y - 8f - headH);
+					float captionH = string.IsNullOrEmpty(item.Label) ? 0f : 20f;
+					Vector2 iconSize = new Vector2(cellSize.x - 8f, cellSize.y - 8f - captionH);
 					GameObject iconGo = new GameObject("Icon", typeof(RectTransform), typeof(RawImage));
 					iconGo.transform.SetParent(root, false);
-					SetRect((RectTransform)iconGo.transform, new Vector2(cx, cy + headH / 2f), iconSize);
+					SetRect((RectTransform)iconGo.transform, new Vector2(cx, cy + captionH / 2f), iconSize);
 					RawImage raw = iconGo.GetComponent<RawImage>();
 					raw.texture = item.Icon;
 					raw.raycastTarget = false;
 					built.Add(iconGo);
-					if (headH > 0f)
+					if (captionH > 0f)
 					{
-						built.Add(AddLabel(root, "Label", new Vector2(cx, cy - cellSize.y / 2f + headH / 2f + 2f),
-							new Vector2(cellSize.x - 4f, headH),
+						built.Add(AddLabel(root, "Label", new Vector2(cx, cy - cellSize.y / 2f + captionH / 2f + 2f),
+							new Vector2(cellSize.x - 4f, captionH),
 							item.Label, 13, item.Enabled ? Color.white : new Color(1f, 1f, 1f, 0.45f), true).gameObject);
 					}
 				}
