@@ -198,13 +198,13 @@ namespace BlockRacers
                 byte bots = (byte)Settings.Bots, dirt = (byte)Settings.DirtLevel,
                      cores = (byte)Settings.PowerCores, mins = (byte)Settings.BuildMinutes,
                      laps = (byte)Settings.Laps, count = (byte)Settings.ModuleCount;
-                w.WriteValueSafe(ref bots, default);
-                w.WriteValueSafe(ref dirt, default);
-                w.WriteValueSafe(ref cores, default);
-                w.WriteValueSafe(ref mins, default);
-                w.WriteValueSafe(ref laps, default);
-                w.WriteValueSafe(ref Settings.Modules, default);
-                w.WriteValueSafe(ref count, default);
+                w.WriteValueSafe(bots, default);
+                w.WriteValueSafe(dirt, default);
+                w.WriteValueSafe(cores, default);
+                w.WriteValueSafe(mins, default);
+                w.WriteValueSafe(laps, default);
+                w.WriteValueSafe(Settings.Modules, default);
+                w.WriteValueSafe(count, default);
                 Send("br.settings", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
@@ -219,7 +219,7 @@ namespace BlockRacers
             try
             {
                 byte c = (byte)color;
-                w.WriteValueSafe(ref c, default);
+                w.WriteValueSafe(c, default);
                 Send("br.color", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
@@ -257,8 +257,8 @@ namespace BlockRacers
             try
             {
                 byte to = (byte)colorAskFrom;
-                w.WriteValueSafe(ref to, default);
-                w.WriteValueSafe(ref answer, default);
+                w.WriteValueSafe(to, default);
+                w.WriteValueSafe(answer, default);
                 Send("br.colorreply", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
@@ -315,9 +315,9 @@ namespace BlockRacers
             FastBufferWriter w = NetProtocol.Writer(8);
             try
             {
-                w.WriteValueSafe(ref action, default);
+                w.WriteValueSafe(action, default);
                 byte s = (byte)slot;
-                w.WriteValueSafe(ref s, default);
+                w.WriteValueSafe(s, default);
                 Send("br.admin", NetworkManager.ServerClientId, w, NetworkDelivery.ReliableSequenced);
             }
             finally
