@@ -281,7 +281,7 @@ namespace BlockRacers
 
             b.Design.EnginePoints(out int used, out int limit);
             var issue = b.Issues.Count > 0 ? $"<color=#ff8a80>{b.Issues[0]}</color>" : "";
-            page.Header = $"{b.Design.Count}/300 parts   " +
+            page.Header = $"{b.Design.Count}/{VehicleDesign.MaxParts} parts   " +
                           $"engine {used}/{limit}\n{(string.IsNullOrEmpty(b.Status) ? "" : b.Status)}\n{issue}";
 
             page.Add("Undo", () => b.Undo(), 0, 0, true, 1);

@@ -510,10 +510,10 @@ namespace BlockRacers
                 response.Approved = false; response.Reason = "This doesn't look like Block Racers."; return;
             }
             // The client's version must equal 12, the protocol the server logs.
-            if (version != 12)
+            if (version != NetProtocol.Protocol)
             {
                 response.Approved = false;
-                response.Reason = version < 12
+                response.Reason = version < NetProtocol.Protocol
                     ? "Your game is out of date: update it to join this room."
                     : "This server is out of date.";
                 return;
@@ -656,7 +656,7 @@ namespace BlockRacers
                 var design = NetProtocol.Unpack(bytes);
                 // An unreadable design, or one over 300 parts, is refused before the room update;
                 // WantsTesting is still set.
-                if (design == null || design.Count > 300)
+                if (design == null || design.Count > VehicleDesign.MaxParts)
                 {
                     Debug.Log("[room] " + who.Name + " test drives, but their design " + (design == null ? "couldn't be read" : "has too many parts"));
                     return;

@@ -626,7 +626,7 @@ public partial class GarageGame : MonoBehaviour
             b.Design.EnginePoints(out int pointsUsed, out int pointsBought);
             string power = "engine points " + pointsUsed + "/" + pointsBought;
             if (pointsUsed > pointsBought) power = "<color=#ff8a80>" + power + "</color>";
-            string line1 = "<b>Your garage</b>   " + b.Design.Count + "/" + 300 + " parts   "
+            string line1 = "<b>Your garage</b>   " + b.Design.Count + "/" + VehicleDesign.MaxParts + " parts   "
                 + power + "   power cores " + b.Design.CountOf(BlockType.PowerCore) + "/" + BlockCatalog.MaxPowerCores
                 + (b.Mirror ? "   mirror on" : "");
             if (b.Selected >= 0)

@@ -261,7 +261,7 @@ namespace BlockRacers
             if (slot == null) return;
             reader.ReadValueSafe(out byte[] bytes);
             var d = NetProtocol.Unpack(bytes);
-            if (d == null || d.Count > 300) return;        // not a design, or too big
+            if (d == null || d.Count > VehicleDesign.MaxParts) return;        // not a design, or too big
             slot.Design = d;
         }
 

@@ -12,7 +12,7 @@ namespace BlockRacers
     public static class NetProtocol
     {
         /// <summary>The room protocol's version; client and server must agree on it.</summary>
-        const int Protocol = 12;
+        public const int Protocol = 12;
 
         /// <summary>
         /// A player name fit for the pipe-separated texts: no separators or control characters,

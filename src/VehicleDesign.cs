@@ -8,7 +8,7 @@ namespace BlockRacers
     [Serializable]
     public class VehicleDesign
     {
-        const int MaxParts = 300;
+        public const int MaxParts = 300;
         /// <summary>What the engines may use without power cores; each core adds one.</summary>
         const int BasePoints = 2;
 
